@@ -49,7 +49,7 @@ internal sealed class ClassPage : IWindowPage {
 
     public RectTransform Root { get; }
 
-    internal ClassPage(Transform host, Kit.Frame frame, KScale s) {
+    internal ClassPage(Transform host, Frame frame, KScale s) {
         _s = s;
         Root = PrivaFen.Kit.Ui.Row(host, s.Gap, -1);
         Root.anchorMin = UnityVec2.zero;
