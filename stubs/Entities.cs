@@ -79,7 +79,7 @@ namespace Unity.Entities
             AccessModeType = accessMode;
         }
 
-        public static ComponentType Of<T>() => new ComponentType(typeof(T));
+        internal static ComponentType Of<T>() => new ComponentType(typeof(T));
     }
 
     /// <summary>A list of elements on one entity; an element is copied out and written back by index.</summary>
@@ -113,6 +113,7 @@ namespace Unity.Entities
         EntityStore Store => _world.Store;
 
         public int EntityCapacity => Store.Capacity;
+        public EntityQuery CreateEntityQuery(params ComponentType[] all) => new EntityQuery(_world, all);
         public bool Exists(Entity e) => Store.Exists(e);
         public Entity CreateEntity(params ComponentType[] types) => Store.Create(types);
         public void DestroyEntity(Entity e) => Store.Destroy(e);
@@ -232,8 +233,6 @@ namespace Unity.Entities
             _systems.Add(system);
             return system;
         }
-
-        public EntityQuery Query(params ComponentType[] all) => new EntityQuery(this, all);
 
         public void Dispose()
         {

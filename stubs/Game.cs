@@ -93,6 +93,8 @@ namespace ProjectM
     public struct AbilityChargesState { public int CurrentCharges; public float ChargeTime; }
     public struct AbilityCooldownState { public double CooldownEndTime; public float CurrentCooldown; }
     public struct AbilityCooldownData { public ModifiableFloat Cooldown; }
+    /// <summary>One input of a recipe, on the recipe's prefab entity.</summary>
+    public struct RecipeRequirementBuffer { public PrefabGUID Guid; public int Amount; }
     public struct LocalUser { }
     public struct LocalCharacter { }
 
@@ -131,8 +133,8 @@ namespace ProjectM
 
     public class CommonClientDataSystem : SystemBase
     {
-        public EntityQuery __query_1840110770_0 => World.Query(ComponentType.Of<LocalUser>());
-        public EntityQuery __query_1840110770_1 => World.Query(ComponentType.Of<LocalCharacter>());
+        public EntityQuery __query_1840110770_0 => World.EntityManager.CreateEntityQuery(ComponentType.Of<LocalUser>());
+        public EntityQuery __query_1840110770_1 => World.EntityManager.CreateEntityQuery(ComponentType.Of<LocalCharacter>());
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnUpdate() { }
@@ -219,7 +221,7 @@ namespace ProjectM.UI
         /// <summary>The input context the chat box registers while it has focus: gameplay input pauses under it.</summary>
         public class ChatFocusedInputContext : Il2CppObjectBase, IInputContext { }
 
-        public EntityQuery _ReceiveChatMessagesQuery => World.Query(ComponentType.Of<ChatMessageServerEvent>());
+        public EntityQuery _ReceiveChatMessagesQuery => World.EntityManager.CreateEntityQuery(ComponentType.Of<ChatMessageServerEvent>());
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnUpdate() { }

@@ -45,4 +45,33 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    /// <summary>A text field: the player stand-in focuses it and types into it.</summary>
+    public class TMP_InputField : Selectable
+    {
+        string _text = "";
+
+        public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
+
+        public TMP_Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public OnChangeEvent onValueChanged { get; } = new();
+        public bool isFocused { get; private set; }
+
+        public string text
+        {
+            get => _text;
+            set
+            {
+                value ??= "";
+                if (value == _text) return;
+                _text = value;
+                if (textComponent != null) textComponent.text = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        public void ActivateInputField() => isFocused = true;
+        public void DeactivateInputField() => isFocused = false;
+    }
 }

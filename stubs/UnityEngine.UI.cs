@@ -171,6 +171,18 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : Behaviour { }
 
+    /// <summary>Scrolls its content inside its viewport; the player stand-in moves it by whole pixels.</summary>
+    public class ScrollRect : Behaviour
+    {
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
+    }
+
+    public class RectMask2D : Behaviour { }
+
     public static class LayoutRebuilder
     {
         /// <summary>No layout engine: sizes stay as set.</summary>

@@ -31,7 +31,7 @@ internal sealed class CharacterHud
             DefaultPos = new Vector2(24, -320)
         });
 
-        var root = Ui.Column(Frame.Content, autoHeight: true);
+        var root = Ui.Column(Frame.Content, fill: true);
 
         _head = new HudHeader(root);
 

@@ -47,7 +47,7 @@ internal sealed class CornerCompactHud
             DefaultOpacity = 0f
         });
 
-        var col = Ui.Column(Frame.Content, spacing: 6, autoHeight: true);
+        var col = Ui.Column(Frame.Content, gap: 6, fill: true);
 
         _xp = new Block(col, "Experience", KTheme.Xp, out var xpExtra);
         _gain = new KFlash(Ui.Text(xpExtra, KTheme.FontSmall, KTheme.Xp, TMPro.TextAlignmentOptions.MidlineRight), KTheme.Xp);
@@ -186,7 +186,7 @@ internal sealed class CornerCompactHud
 
         internal Block(Transform parent, string title, Color fill, out Transform extraSlot)
         {
-            var root = Ui.Column(parent, 3, autoHeight: false);
+            var root = Ui.Column(parent, 3, fill: false);
 
             // header row — title, max tick, link dot, extra text and a spare slot
             var head = Ui.Row(root, 6, 18);
@@ -250,7 +250,7 @@ internal sealed class CornerCompactHud
 
         internal Prof(Transform parent, int index)
         {
-            var col = Ui.Column(parent, 2, autoHeight: false);
+            var col = Ui.Column(parent, 2, fill: false);
             var lay = col.GetComponent<VerticalLayoutGroup>();
             lay.childAlignment = TextAnchor.UpperCenter;
             lay.childForceExpandWidth = false;

@@ -83,7 +83,7 @@ namespace PrivaFen.Kit
         /// Size a node and mark it for its parent layout group. Returns the node for
         /// chaining.
         /// </summary>
-        internal static RectTransform Size(RectTransform rt, float width, float height, float flex = 0f)
+        internal static RectTransform Size(RectTransform rt, float width = -1f, float height = -1f, float flex = 0f)
         {
             // Reusing an existing LayoutElement means repeated Size calls adjust one component
             // instead of stacking several.

@@ -163,7 +163,7 @@ internal static class EclipseSync
             if (payload != _lastAppliedPayload)
             {
                 _lastAppliedPayload = payload;
-                EclipseApply.Apply(progress);
+                EclipseStoreAdapter.Apply(progress);
             }
         }
         else if (type == EclipseProtocol.EventType.ConfigsToClient
@@ -172,7 +172,7 @@ internal static class EclipseSync
             Config = config;
             // Let the next progress push be applied again.
             _lastAppliedPayload = null;
-            EclipseApply.Apply(config);
+            EclipseStoreAdapter.Apply(config);
             LogUtils.LogInfo("Eclipse sync: server configuration received");
         }
     }

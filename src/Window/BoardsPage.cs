@@ -49,7 +49,7 @@ internal sealed class BoardsPage : IWindowPage
         // Let both columns take the full height of the page.
         Root.GetComponent<HorizontalLayoutGroup>().childForceExpandHeight = true;
 
-        var list = W.Panel(Root);
+        var list = W.Panel(Root, s.Pad, s.Gap);
         Ui.Size(list, 220f);
         W.Flex(list, 0f, 1f);
         var l = new KScroll(list);
@@ -68,12 +68,12 @@ internal sealed class BoardsPage : IWindowPage
         _title = W.Text(titles, s.FontTitle + 2f, KTheme.Bone, null, 0, TextAlignmentOptions.MidlineLeft);
         _meta = W.Text(titles, s.FontSmall, KTheme.Muted, null, 0, TextAlignmentOptions.MidlineLeft);
         _updated = W.Text(head, s.FontSmall, KTheme.Silver, null, 0, TextAlignmentOptions.MidlineRight);
-        _refresh = new KButton(head, s.Control - 4f, KButtonStyle.Secondary, onClick: () => Fetch()) { Text = "Refresh" };
+        _refresh = new KButton(head, s.Control - 4f, KButtonStyle.Secondary, false, () => Fetch()) { Text = "Refresh" };
         Ui.Size(_refresh.Rect, 104f, s.Control - 4f);
         _rule = W.Text(_board, s.FontSmall, KTheme.Silver, null, 0, TextAlignmentOptions.MidlineLeft);
         _rule.Wrap = true;
 
-        var board = W.Flex(W.Panel(_board, s.Pad), 1f, 1f);
+        var board = W.Flex(W.Panel(_board, s.Pad, s.Gap), 1f, 1f);
         var x = W.Row(board, 8f, s.Control - 6f);
         Head(x, "Rank", RankLine.RankWidth, TextAlignmentOptions.MidlineLeft);
         Head(x, "Character", 0f, TextAlignmentOptions.MidlineLeft);

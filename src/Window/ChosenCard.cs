@@ -27,7 +27,7 @@ namespace PrivaFen.Window
             _rect = W.Flex(W.Panel(parent, pad: 10, gap: 6, bg: Kit.KTheme.Hex(0x202B30), edge: Kit.KTheme.Hex(0x42515A)), 1f, 0f);
             _bg = _rect.GetComponent<Image>();
             var row = W.Row(_rect, 6, 20);
-            _icon = KE.Icon(row, size: 18);
+            _icon = KE.Icon(row, null, 18);
             _name = W.Text(row, s.FontSmall, Kit.KTheme.Bone, style: FontStyles.Bold);
             W.Flex(_name.Rect);
             _value = W.Text(row, s.FontSmall, Kit.KTheme.Bone, align: TextAlignmentOptions.MidlineRight);

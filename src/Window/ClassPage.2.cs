@@ -6,7 +6,7 @@ using PrivaFen.Services;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using W = PrivaFen.Window.WindowBuilder;
+using W = PrivaFen.Window.W;
 
 namespace PrivaFen.Window;
 

@@ -67,7 +67,7 @@ internal sealed class ClassPage : IWindowPage {
 
         RectTransform head = Row(leftPanel, 6, 20, 0);
         Flex(Eyebrow(head, s.FontSmall, "Classes").Rect, 1, 0);
-        _count = Text(head, s.FontSmall - 1, KTheme.Muted, alignment: TMPro.TextAlignmentOptions.MidlineRight);
+        _count = Text(head, s.FontSmall - 1, KTheme.Muted, align: TMPro.TextAlignmentOptions.MidlineRight);
 
         KScroll list = new(leftPanel, 2);
         _rows = new(
@@ -97,22 +97,22 @@ internal sealed class ClassPage : IWindowPage {
 
         RectTransform heroText = Flex(Column(hero, 5), 1, 0);
         _heroName = Text(heroText, s.FontTitle + 5, KTheme.Bone,
-            style: TMPro.FontStyles.Bold | TMPro.FontStyles.SmallCaps, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+            style: TMPro.FontStyles.Bold | TMPro.FontStyles.SmallCaps, align: TMPro.TextAlignmentOptions.MidlineLeft);
         _heroName.Tmp.characterSpacing = 6;
         RectTransform tags = Row(heroText, 10, -1);
         _heroTag = Tag(tags, s.FontSmall - 1, out _);
-        _heroMeta = Text(tags, s.FontSmall + 1, KTheme.Silver, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
-        _play = Text(heroText, s.FontBody, KTheme.Bone, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+        _heroMeta = Text(tags, s.FontSmall + 1, KTheme.Silver, align: TMPro.TextAlignmentOptions.MidlineLeft);
+        _play = Text(heroText, s.FontBody, KTheme.Bone, align: TMPro.TextAlignmentOptions.MidlineLeft);
         _play.Wrap = true;
         _flavour = Text(heroText, s.FontBody, KTheme.Gold,
-            style: TMPro.FontStyles.Italic, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+            style: TMPro.FontStyles.Italic, align: TMPro.TextAlignmentOptions.MidlineLeft);
         _flavour.Wrap = true;
 
         // Changing -------------------------------------------------------------
         _changePanel = Panel(detail, s.Pad, 0);
         RectTransform changeRow = Row(_changePanel, 10, -1);
         _changeText = Text(changeRow, s.FontSmall + 1, KTheme.Silver,
-            alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+            align: TMPro.TextAlignmentOptions.MidlineLeft);
         _changeText.Wrap = true;
         Flex(_changeText.Rect, 1, 0);
         _change = new KButton(changeRow, s.Control, KButtonStyle.Danger, true, Change);
@@ -120,25 +120,25 @@ internal sealed class ClassPage : IWindowPage {
         // Synergy --------------------------------------------------------------
         RectTransform synPanel = Panel(detail, s.Pad, s.Gap);
         RectTransform synHead = Row(synPanel, 8, 24, 0);
-        _synTitle = Text(synHead, s.FontTitle, KTheme.Bone, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+        _synTitle = Text(synHead, s.FontTitle, KTheme.Bone, align: TMPro.TextAlignmentOptions.MidlineLeft);
         Spacer(synHead);
         Text(synHead, s.FontSmall - 1, KTheme.Muted,
             $"<color={W.Hex(KTheme.Weapon)}>weapon</color> · " +
-            $"<color={W.Hex(KTheme.BloodBar)}>blood</color>", alignment: TMPro.TextAlignmentOptions.MidlineRight);
+            $"<color={W.Hex(KTheme.BloodBar)}>blood</color>", align: TMPro.TextAlignmentOptions.MidlineRight);
         _synGrid = Column(synPanel, 6);
 
         // On-hit ---------------------------------------------------------------
         RectTransform hitPanel = Panel(detail, s.Pad, s.Gap);
         RectTransform hitHead = Row(hitPanel, 8, 24, 0);
         Flex(Text(hitHead, s.FontTitle, KTheme.Bone, "On-hit sequence",
-            alignment: TMPro.TextAlignmentOptions.MidlineLeft).Rect, 1, 0);
-        _hitNote = Text(hitHead, s.FontSmall, KTheme.Muted, alignment: TMPro.TextAlignmentOptions.MidlineRight);
+            align: TMPro.TextAlignmentOptions.MidlineLeft).Rect, 1, 0);
+        _hitNote = Text(hitHead, s.FontSmall, KTheme.Muted, align: TMPro.TextAlignmentOptions.MidlineRight);
 
         _chain = Row(hitPanel, 12, -1);
         (_procA, _procAName) = Proc(_chain, s);
         PrivaFen.Kit.Ui.Icon(_chain, KitGlyphs.Get(KGlyph.Arrow), 18).Color = KTheme.Hex(0x8A6E48);
         (_procB, _procBName) = Proc(_chain, s);
-        _hitText = Text(_chain, s.FontSmall, KTheme.Silver, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+        _hitText = Text(_chain, s.FontSmall, KTheme.Silver, align: TMPro.TextAlignmentOptions.MidlineLeft);
         _hitText.Wrap = true;
         Flex(_hitText.Rect, 1, 0);
 
@@ -146,9 +146,9 @@ internal sealed class ClassPage : IWindowPage {
         RectTransform spellPanel = Flex(Panel(detail, s.Pad, s.Gap), 1, 1);
         RectTransform spellHead = Row(spellPanel, 10, 24, 0);
         Text(spellHead, s.FontTitle, KTheme.Bone, "Shift spells",
-            alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+            align: TMPro.TextAlignmentOptions.MidlineLeft);
         Spacer(spellHead);
-        _spellNote = Text(spellHead, s.FontSmall, KTheme.Muted, alignment: TMPro.TextAlignmentOptions.MidlineRight);
+        _spellNote = Text(spellHead, s.FontSmall, KTheme.Muted, align: TMPro.TextAlignmentOptions.MidlineRight);
 
         _shift = new KSwitch(spellHead, "Shift spell", SetShift);
 
@@ -158,7 +158,7 @@ internal sealed class ClassPage : IWindowPage {
         Flex(_spellRow, 1, 0);
 
         _spellFootRow = Row(spellPanel, 10, s.Control);
-        _spellFoot = Text(_spellFootRow, s.FontSmall, KTheme.Silver, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+        _spellFoot = Text(_spellFootRow, s.FontSmall, KTheme.Silver, align: TMPro.TextAlignmentOptions.MidlineLeft);
         Flex(_spellFoot.Rect, 1, 0);
         _equip = new KButton(_spellFootRow, s.Control, KButtonStyle.Secondary, false, Equip);
 
@@ -181,7 +181,7 @@ internal sealed class ClassPage : IWindowPage {
         chrome.raycastTarget = false;
         PrivaFen.Kit.Ui.Outline(p, KTheme.PanelEdge);
         KIcon icon = PrivaFen.Kit.Ui.Icon(p, null, 30);
-        KText name = Text(p, s.FontSmall, KTheme.Bone, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+        KText name = Text(p, s.FontSmall, KTheme.Bone, align: TMPro.TextAlignmentOptions.MidlineLeft);
         return (icon, name);
     }
 
@@ -311,7 +311,7 @@ internal sealed class ClassPage : IWindowPage {
             ? $"Click again to become {cls.Name} · {cost}"
             : $"Click again to become {cls.Name}";
         // Clickable only in the Playable or Cloaked modes and while no other action is busy.
-        _change.Interactable = (mode == ActionMode.Playable || mode == ActionMode.Cloaked) && !CharacterActions.Busy;
+        _change.Interactable = (mode == ActionMode.Act || mode == ActionMode.Chat) && !CharacterActions.Busy;
     }
 
     private static string ChangeCost() {
@@ -451,7 +451,7 @@ internal sealed class ClassPage : IWindowPage {
         ActionMode mode = CharacterActions.Mode;
         // Shift must not be known to be off. The pick must differ from the equipped spell and be
         // unlocked by prestige.
-        bool can = (mode == ActionMode.Playable || mode == ActionMode.Cloaked) && lock_ != false && pick != null && _selectedSpell != equipped
+        bool can = (mode == ActionMode.Act || mode == ActionMode.Chat) && lock_ != false && pick != null && _selectedSpell != equipped
             && prestige >= pick.Prestige;
         _equip.Text = mode == ActionMode.Paused ? "Equip · paused while reconnecting"
             : CharacterActions.PendingKey == SpellKey ? "Equipping…"

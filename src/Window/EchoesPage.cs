@@ -69,7 +69,7 @@ internal sealed class EchoesPage : IWindowPage
     {
         _s = s;
         _showInBoxes = showInBoxes;
-        Root = Ui.Column(host, s.Gap, flexible: true);
+        Root = Ui.Column(host, s.Gap, fill: true);
         _fade = Root.gameObject.AddComponent<CanvasGroup>();
 
         // Currency and tokens, one line. The currency is the server's, so it is never
@@ -112,8 +112,8 @@ internal sealed class EchoesPage : IWindowPage
         Ui.Size(list, 420, -1); W.Flex(list, 0, 1);
         _findField = new KSearch(list, "Find a V Blood…", s.Control, v => { _query = v.Trim(); Draw(); });
         RectTransform toolbar = W.Row(list, 8, s.Control);
-        _filters = new KSegmented(toolbar, new[] { "All", "Can take", "Owned" }, thumb: false, minWidth: s.Control - 4, fontSize: s.FontSmall,
-            onPick: i => { _filter = (Filter)i; Draw(); });
+        _filters = new KSegmented(toolbar, new[] { "All", "Can take", "Owned" }, true, s.Control - 4, s.FontSmall,
+            i => { _filter = (Filter)i; Draw(); });
         W.Spacer(toolbar);
         _ownedCount = W.Text(toolbar, s.FontSmall - 1, KTheme.Muted, align: TextAlignmentOptions.MidlineRight);
         KScroll scroll = new(list, 2);
@@ -370,7 +370,7 @@ internal sealed class EchoesPage : IWindowPage
         ActionMode mode = CharacterActions.Mode;
         // Buttons work only in normal mode with no request pending, so one request is in flight at
         // a time.
-        bool idle = mode == ActionMode.Normal && !CharacterActions.Busy;
+        bool idle = mode == ActionMode.Act && !CharacterActions.Busy;
         string bk = BuyKey(item.Guid); string ck = ClaimKey(item.Guid);
         bool canShowBuy = takeable && e.Buy && CharacterActions.Offered("fam.echoes", false);
         _buy.Visible = canShowBuy;

@@ -394,7 +394,7 @@ internal sealed class FamiliarsPage : IWindowPage
         var mode = CharacterActions.Mode;
         // Actions are enabled in Normal and Paused modes, but not while another action is busy.
         // DrawManage uses a stricter rule.
-        bool go = (mode == ActionMode.Normal || mode == ActionMode.Paused) && !CharacterActions.Busy;
+        bool go = (mode == ActionMode.Act || mode == ActionMode.Paused) && !CharacterActions.Busy;
 
         DrawCurrent(fam, boxes, mode, go);
         DrawQuick(fam, mode, go);
@@ -456,9 +456,9 @@ internal sealed class FamiliarsPage : IWindowPage
         _stats.gameObject.SetActive(bound && unlocked);
         if (bound && unlocked) DrawStats(fam);
 
-        bool show = bound && CharacterActions.Offered("fam.call");
-        bool showOut = bound && CharacterActions.Offered("fam.unbind");
-        bool showCombat = bound && unlocked && fam.Combat != null && CharacterActions.Offered("fam.combat");
+        bool show = bound && CharacterActions.Offered("fam.call", true);
+        bool showOut = bound && CharacterActions.Offered("fam.unbind", true);
+        bool showCombat = bound && unlocked && fam.Combat != null && CharacterActions.Offered("fam.combat", true);
         bool showFx = bound && unlocked;
         bool fxOn = true;
         // fxOn keeps its true value off the link, since TryGetPref is then never called. effectsOn
@@ -539,7 +539,7 @@ internal sealed class FamiliarsPage : IWindowPage
         var cfg = HudData.Config;
         bool show = link && fam is { Bound: true } && fam.Dust != null
             && cfg?.Shiny is { Quantity: int } && cfg.ShinyChange is { Quantity: int }
-            && CharacterActions.Offered("fam.shiny", visibility: false);
+            && CharacterActions.Offered("fam.shiny", false);
         _shinyPanel.gameObject.SetActive(show);
         if (!show) return;
 
@@ -697,11 +697,11 @@ internal sealed class FamiliarsPage : IWindowPage
     void DrawManage()
     {
         var boxes = QualeniaStore.Live("boxes") ? QualeniaStore.Boxes : null;
-        bool add = boxes != null && CharacterActions.Offered("box.add", visibility: false);
+        bool add = boxes != null && CharacterActions.Offered("box.add", false);
         _manage.gameObject.SetActive(add);
         if (!add) return;
         // Stricter than Draw's go: box edits stay off while Paused.
-        bool go = CharacterActions.Mode == ActionMode.Normal && !CharacterActions.Busy;
+        bool go = CharacterActions.Mode == ActionMode.Act && !CharacterActions.Busy;
         var sel = _box == null ? null : FindBox(boxes, _box);
 
         // A space is refused server-side with no reason; say it before sending.
@@ -835,7 +835,7 @@ internal sealed class FamiliarsPage : IWindowPage
         if (f.Shiny != null) _cardSchool.Set(SchoolLabel(f.Shiny));
 
         var cfg = HudData.Config;
-        bool canShiny = CharacterActions.Offered("fam.shiny", visibility: false)
+        bool canShiny = CharacterActions.Offered("fam.shiny", false)
             && cfg?.Shiny is { Quantity: int } && cfg.ShinyChange is { Quantity: int };
         string noun = canShiny && !string.IsNullOrEmpty(cfg.Shiny.Name)
             ? cfg.Shiny.Name : "Vampiric Dust";
@@ -852,7 +852,7 @@ internal sealed class FamiliarsPage : IWindowPage
             : bindHint ?? "");
         _cardHint.Visible = note != null || bindHint != null;
 
-        bool showBind = CharacterActions.Offered(bound ? "fam.unbind" : "fam.bind", visibility: false);
+        bool showBind = CharacterActions.Offered(bound ? "fam.unbind" : "fam.bind", false);
         _bind.Visible = showBind;
         _bind.Text = mode == ActionMode.Paused ? "Paused"
             : CharacterActions.PendingKey is { } k && (k == "unbind" || k.StartsWith("bind:", StringComparison.Ordinal)) ? "…"
@@ -864,7 +864,7 @@ internal sealed class FamiliarsPage : IWindowPage
         _lockButton.Text = locked ? "Unlock delete and move" : "Lock delete and move";
 
         // Moving needs a second box to move to.
-        bool move = CharacterActions.Offered("fam.move", visibility: false) && boxes.List.Count > 1;
+        bool move = CharacterActions.Offered("fam.move", false) && boxes.List.Count > 1;
         _move.Visible = _moveList.Visible = move;
         if (move) DrawMove(boxes, sel, go, locked);
 
@@ -873,7 +873,7 @@ internal sealed class FamiliarsPage : IWindowPage
             ? $"Prestige {f.Prestige}. Prestige it on the Prestige page."
             : $"Prestige {f.Prestige}. Bind it to prestige it.");
 
-        bool delete = CharacterActions.Offered("fam.delete", visibility: false);
+        bool delete = CharacterActions.Offered("fam.delete", false);
         _delete.Visible = delete;
         _delete.Text = bound ? "Delete · unbind it first"
             : locked ? "Delete · unlock it first" : "Delete forever";

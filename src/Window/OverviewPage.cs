@@ -134,7 +134,7 @@ internal sealed class OverviewPage : IWindowPage
     /// <summary>A titled panel in the lower grid.</summary>
     private static RectTransform Card(Transform row, KScale s, string title, out KText titleText)
     {
-        var card = Ui.Size(W.Panel(row, s.Pad + 4, 6), preferred: 1);
+        var card = Ui.Size(W.Panel(row, s.Pad + 4, 6), flex: 1);
         // A null title leaves the text empty; the professions card fills its title later through
         // _profTitle.
         titleText = W.Text(card, s.FontSmall - 1, KTheme.Muted, title?.ToUpperInvariant(), TMPro.FontStyles.Bold);
@@ -414,7 +414,7 @@ internal sealed class OverviewPage : IWindowPage
 
     /// <summary>A padded, rounded panel for a tile.</summary>
     private static RectTransform TilePanel(Transform row, KScale s)
-        => Ui.Size(W.Panel(row, s.Pad + 4, 9), preferred: 1);
+        => Ui.Size(W.Panel(row, s.Pad + 4, 9), flex: 1);
 
     /// <summary>Tile head: icon, the muted panel name, the entity name and its level tag.</summary>
     private static (KIcon Icon, KText Label, KText Name, KText Tag, RectTransform TagPill) TileHead(Transform panel, KScale s)

@@ -101,7 +101,7 @@ namespace PrivaFen.Window
             var head = W.Row(rows, 6f, 20f);
             W.Flex(W.Eyebrow(head, s.FontSmall, "Prestige").Rect);
             _readyCount = W.Text(head, s.FontSmall - 1f, KTheme.Muted,
-                alignment: TextAlignmentOptions.MidlineRight);
+                align: TextAlignmentOptions.MidlineRight);
 
             var list = new KScroll(rows, 2f);
             _rows = new KRows<PrestigeRow>(list.Content,
@@ -167,7 +167,7 @@ namespace PrivaFen.Window
             var chargeRow = W.Row(_exoBody, 6f, 18f);
             W.Flex(W.Text(chargeRow, s.FontSmall, KTheme.Silver, "Charge").Rect);
             _chargeValue = W.Text(chargeRow, s.FontSmall, KTheme.Bone,
-                alignment: TextAlignmentOptions.MidlineRight);
+                align: TextAlignmentOptions.MidlineRight);
             _charge = Ui.Bar(_exoBody, KTheme.Rested, 8f);
             _chargeHint = W.Text(_exoBody, s.FontSmall - 1f, KTheme.Muted);
             _chargeHint.Wrap = true;
@@ -222,7 +222,7 @@ namespace PrivaFen.Window
             var weaponHead = W.Row(_weaponGroup, 6f, 20f);
             W.Flex(W.Eyebrow(weaponHead, s.FontSmall, "Weapon stats").Rect);
             _weaponCount = W.Text(weaponHead, s.FontSmall - 1f, KTheme.Muted,
-                alignment: TextAlignmentOptions.MidlineRight);
+                align: TextAlignmentOptions.MidlineRight);
             _weaponRows = new KRows<StatPair>(_weaponGroup,
                 p => new StatPair(p, s, PickStat), r => r.Rect);
 
@@ -230,7 +230,7 @@ namespace PrivaFen.Window
             var bloodHead = W.Row(_bloodGroup, 6f, 20f);
             W.Flex(W.Eyebrow(bloodHead, s.FontSmall, "Blood stats").Rect);
             _bloodCount = W.Text(bloodHead, s.FontSmall - 1f, KTheme.Muted,
-                alignment: TextAlignmentOptions.MidlineRight);
+                align: TextAlignmentOptions.MidlineRight);
             _bloodRows = new KRows<StatPair>(_bloodGroup,
                 p => new StatPair(p, s, PickStat), r => r.Rect);
 
@@ -560,7 +560,7 @@ namespace PrivaFen.Window
 
             // Forms can only be picked over the direct link, while nothing else is
             // pending and the server offers the action.
-            bool canPick = CharacterActions.Mode == ActionMode.Eclipse
+            bool canPick = CharacterActions.Mode == ActionMode.Act
                            && !CharacterActions.Busy
                            && CharacterActions.Offered("exo.form", false);
             foreach (FormTile t in _forms)
@@ -647,7 +647,7 @@ namespace PrivaFen.Window
             ActionMode mode = CharacterActions.Mode;
             // Chat mode is allowed for stat picks because PickStat sends a chat fallback along
             // with the request.
-            bool go = (mode == ActionMode.Eclipse || mode == ActionMode.Chat)
+            bool go = (mode == ActionMode.Act || mode == ActionMode.Chat)
                       && !CharacterActions.Busy && CharacterActions.Offered("exo.stat", true);
             for (int i = 0; i < _slots.Length; i++)
             {
@@ -934,7 +934,7 @@ namespace PrivaFen.Window
                 : e.Ready ? label : why;
             _button.ArmedText = "Click again to prestige · cannot be undone";
             // Paused mode never enables the button, because only the Eclipse and chat modes pass.
-            _button.Interactable = e.Ready && (mode == ActionMode.Eclipse || mode == ActionMode.Chat)
+            _button.Interactable = e.Ready && (mode == ActionMode.Act || mode == ActionMode.Chat)
                                    && !CharacterActions.Busy;
         }
 

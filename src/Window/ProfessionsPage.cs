@@ -43,7 +43,7 @@ internal sealed class ProfessionsPage : IWindowPage
 		Root = Ui.Column(host, s.Gap);
 		_fade = Root.gameObject.AddComponent<CanvasGroup>();
 
-		RectTransform summary = W.Row(W.Panel(Root, s.Pad), 8, 22);
+		RectTransform summary = W.Row(W.Panel(Root, s.Pad, s.Gap), 8, 22);
 		W.Text(summary, s.FontSmall, KTheme.Silver, "Highest", align: TextAlignmentOptions.MidlineLeft);
 		_highest = W.Text(summary, s.FontBody, KTheme.Bone, null, FontStyles.Bold, TextAlignmentOptions.MidlineLeft);
 		Ui.Size(Ui.Node(summary, "Gap"), 16f, 1f);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PrivaFen.Ext;
 using PrivaFen.Hud;
 using PrivaFen.Kit;
 using PrivaFen.Services;
@@ -271,7 +270,7 @@ internal sealed class QuestsPage : IWindowPage {
                     : CharacterActions.PendingKey == Key ? "Tracking…" : "Track target";
                 // In Paused mode the button stays visible with the explanatory label, but cannot
                 // be clicked.
-                _button.Interactable = mode == ActionMode.Live && !CharacterActions.Busy;
+                _button.Interactable = mode == ActionMode.Act && !CharacterActions.Busy;
             }
             // A result stays only while tracking is still possible for this quest.
             if (!q.Trackable || !canAct) { _dir = _text = null; }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
-using PrivaFen.Ext;
 using PrivaFen.Hud;
 using PrivaFen.Services;
 

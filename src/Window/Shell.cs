@@ -199,7 +199,7 @@ namespace PrivaFen.Window
         {
             _frame = frame;
             _s = KTheme.Scale(density);
-            _root = Ui.Column(frame.Content, 0f, expand: true);
+            _root = Ui.Column(frame.Content, 0f, fill: true);
             _root.name = "Shell";
 
             var title = W.Row(_root, 18f, 50f, 14f);

@@ -50,7 +50,7 @@ namespace PrivaFen.Window
             _bg.type = Image.Type.Sliced;
             // The background takes no raycasts, so it never catches clicks.
             _bg.raycastTarget = false;
-            _icon = KE.Icon(_rect, size: 18);
+            _icon = KE.Icon(_rect, null, 18);
             _name = W.Text(_rect, s.FontSmall, Kit.KTheme.Bone);
             W.Flex(_name.Rect);
             _value = W.Text(_rect, s.FontSmall, Kit.KTheme.Bone, align: TextAlignmentOptions.MidlineRight);

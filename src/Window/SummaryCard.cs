@@ -20,9 +20,9 @@ internal sealed class SummaryCard {
 
         RectTransform text = W.Flex(W.Column(column, 1), 1, 0);
         W.Text(text, s.FontSmall - 2, KTheme.Muted, label.ToUpperInvariant(),
-            alignment: TMPro.TextAlignmentOptions.MidlineLeft).Tmp.characterSpacing = 6;
-        _name = W.Text(text, s.FontBody + 3, KTheme.Bone, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
-        _sub = W.Text(text, s.FontSmall, KTheme.Silver, alignment: TMPro.TextAlignmentOptions.MidlineLeft);
+            align: TMPro.TextAlignmentOptions.MidlineLeft).Tmp.characterSpacing = 6;
+        _name = W.Text(text, s.FontBody + 3, KTheme.Bone, align: TMPro.TextAlignmentOptions.MidlineLeft);
+        _sub = W.Text(text, s.FontSmall, KTheme.Silver, align: TMPro.TextAlignmentOptions.MidlineLeft);
     }
 
     internal void Set(Sprite icon, string name, Color nameColor, string sub, bool stale, Color? tint = null) {

@@ -198,7 +198,7 @@ internal static class TopBar {
                 KPopup.CloseAny();
                 Draw();
             }));
-            _arrow = KitChevron.Add(arrow, 11);
+            _arrow = KitChevron.Add(arrow, 11, false);
             _arrow.rectTransform.anchorMin = _arrow.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
             _arrow.rectTransform.anchoredPosition = Vector2.zero;
 

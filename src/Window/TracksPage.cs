@@ -61,7 +61,7 @@ internal sealed class TracksPage : IWindowPage
         { _query = q.Trim(); Draw(); }, compact: true);
         RectTransform countRow = Row(list, 6, 20);
         _ = Flex(Eyebrow(countRow, s.FontSmall, weapon ? "Weapons" : "Blood legacies").Rect, 1, 0);
-        _count = Text(countRow, s.FontSmall - 1, Kit.KTheme.Muted, anchor: TMPro.TextAlignmentOptions.MidlineRight);
+        _count = Text(countRow, s.FontSmall - 1, Kit.KTheme.Muted, align: TMPro.TextAlignmentOptions.MidlineRight);
         Kit.KScroll plist = new(list, 2);
         _rows = new Kit.KRows<TrackRow>(plist.Content, p => new TrackRow(p, s, this), r => r.Rect);
         _empty = Text(plist.Content, s.FontSmall, Kit.KTheme.Dim, "No match. Try a shorter name.",
@@ -74,7 +74,7 @@ internal sealed class TracksPage : IWindowPage
         heroBox.gameObject.GetComponent<Image>().color = Kit.KTheme.Hex(0x192226);
         heroBox.gameObject.GetComponent<Image>().raycastTarget = false;
         Kit.Ui.Outline(heroBox, Kit.KTheme.PanelEdge);
-        heroBox.GetComponent<HorizontalLayoutGroup>().Pad(18, 18, 10, 10);
+        Pad(heroBox.GetComponent<HorizontalLayoutGroup>(), 18, 18, 10, 10);
         _heroIcon = Kit.Ui.Icon(heroBox, null, 50);
         RectTransform titles = Flex(Column(heroBox, 6), 1f, 0f);
         _heroName = Text(titles, s.FontTitle + 5, Kit.KTheme.Bone, style: TMPro.FontStyles.UpperCase);
@@ -87,9 +87,9 @@ internal sealed class TracksPage : IWindowPage
         RectTransform xpTop = Row(xpBox, 6, 16);
         _xpLabel = Text(xpTop, s.FontSmall, Kit.KTheme.Silver);
         _ = Flex(_xpLabel.Rect, 1, 0);
-        _xpPct = Text(xpTop, s.FontSmall, Kit.KTheme.Bone, anchor: TMPro.TextAlignmentOptions.MidlineRight, style: TMPro.FontStyles.Bold);
+        _xpPct = Text(xpTop, s.FontSmall, Kit.KTheme.Bone, align: TMPro.TextAlignmentOptions.MidlineRight, style: TMPro.FontStyles.Bold);
         _xp = Kit.Ui.Bar(xpBox, weapon ? Kit.KTheme.Weapon : Kit.KTheme.BloodBar, 8);
-        _xpExact = Text(xpBox, s.FontSmall, Kit.KTheme.Silver, anchor: TMPro.TextAlignmentOptions.MidlineRight);
+        _xpExact = Text(xpBox, s.FontSmall, Kit.KTheme.Silver, align: TMPro.TextAlignmentOptions.MidlineRight);
         _synBox = Panel(side, 10, 0, Kit.KTheme.Hex(0x1D292D), Kit.KTheme.Hex(0x395966));
         _syn = Text(_synBox, s.FontSmall, Kit.KTheme.Bone);
         _syn.Wrap = true;
@@ -100,7 +100,7 @@ internal sealed class TracksPage : IWindowPage
         _chosenPanel = Panel(side, s.Pad, s.Gap);
         RectTransform chosenHead = Row(_chosenPanel, 8, 24);
         _ = Flex(Text(chosenHead, s.FontTitle, Kit.KTheme.Bone, "Chosen stats").Rect, 1f, 0f);
-        _slotsHead = Text(chosenHead, s.FontSmall, Kit.KTheme.Muted, anchor: TMPro.TextAlignmentOptions.MidlineRight);
+        _slotsHead = Text(chosenHead, s.FontSmall, Kit.KTheme.Muted, align: TMPro.TextAlignmentOptions.MidlineRight);
         _cardsRow = Row(_chosenPanel, 8);
         RectTransform foot = Row(_chosenPanel, 10, s.Control);
         _pipRow = Row(foot, 4, 8);
@@ -111,7 +111,7 @@ internal sealed class TracksPage : IWindowPage
         _statsPanel = Flex(Panel(side, s.Pad, s.Gap), 1f, 1f);
         RectTransform statsHead = Row(_statsPanel, 12, s.Control);
         _statsTitle = Text(statsHead, s.FontTitle, Kit.KTheme.Bone);
-        _ = Spacer(statsHead);
+        Spacer(statsHead);
         _include = new Kit.KSwitch(statsHead, "Include chosen", on =>
         { _includeChosen = on; Draw(); });
         Kit.KSearch statSearch = new(statsHead, "Find a stat…", s.Control - 4, q =>
@@ -336,7 +336,7 @@ internal sealed class TracksPage : IWindowPage
         _reset.ArmedText = "Click again to reset · " + cost;
         // Clicks are accepted only while connected or in local preview, and never while another
         // action is in flight.
-        _reset.Interactable = (mode == ActionMode.Connected || mode == ActionMode.LocalPreview) && !CharacterActions.Busy;
+        _reset.Interactable = (mode == ActionMode.Act || mode == ActionMode.Chat) && !CharacterActions.Busy;
     }
 
     private void DrawStats(Services.QualeniaSections.Track track, List<string> syn, string multText)
@@ -409,7 +409,7 @@ internal sealed class TracksPage : IWindowPage
         ActionMode mode = CharacterActions.Mode;
         // Button state.
         cell.Choose.Visible = canChoose && !chosen;
-        cell.Choose.Interactable = (mode == ActionMode.Connected || mode == ActionMode.LocalPreview) && !CharacterActions.Busy;
+        cell.Choose.Interactable = (mode == ActionMode.Act || mode == ActionMode.Chat) && !CharacterActions.Busy;
         // Shows "…" only while the pending request is for this stat on this track.
         cell.Choose.Text = CharacterActions.PendingKey == ChooseKey(d.Key) ? "…" : "Choose";
     }
@@ -512,8 +512,8 @@ internal sealed class TrackRow
         _icon = Kit.Ui.Icon(Rect, null, 24);
         _name = Text(Rect, s.FontBody, Kit.KTheme.Bone);
         _tag = Tag(Rect, s.FontSmall - 2, out _tagPill);
-        _ = Spacer(Rect);
-        _level = Text(Rect, s.FontSmall, Kit.KTheme.Silver, anchor: TMPro.TextAlignmentOptions.MidlineRight);
+        Spacer(Rect);
+        _level = Text(Rect, s.FontSmall, Kit.KTheme.Silver, align: TMPro.TextAlignmentOptions.MidlineRight);
     }
 
     internal void Set(string key, string? held, string? selected)

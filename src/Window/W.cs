@@ -41,7 +41,7 @@ namespace PrivaFen.Window
             return r;
         }
 
-        internal static RectTransform Column(Transform parent, float gap) => KE.Column(parent, gap);
+        internal static RectTransform Column(Transform parent, float gap = -1f) => KE.Column(parent, gap);
 
         internal static void Pad(HorizontalOrVerticalLayoutGroup g, float left, float right, float top, float bottom)
         {

@@ -1,0 +1,3 @@
+namespace PrivaFen.Hud;
+
+internal enum HudKind { Character, Familiar, Quest, CornerCompact, LineCompact }

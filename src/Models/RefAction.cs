@@ -1,0 +1,4 @@
+namespace PrivaFen.Models;
+
+/// <summary>An edit of a value in place.</summary>
+internal delegate void RefAction<T>(ref T value);
