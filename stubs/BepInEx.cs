@@ -80,7 +80,7 @@ namespace BepInEx.Configuration
 
         internal override string DefaultText => Format(Default);
 
-        static string Format(T v) => Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
+        static string Format(T v) => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
 
         static bool TryRead(string text, out T value)
         {

@@ -29,6 +29,8 @@ namespace UnityEngine
                 case GameObject go:
                     go.transform.SetParent(null, false);
                     go.DestroyTree();
+                    GameObject.Live.RemoveAll(g => g.Destroyed);
+                    Kept.Remove(go);
                     break;
                 case Component c:
                     c.gameObject.Components.Remove(c);
@@ -37,7 +39,7 @@ namespace UnityEngine
         }
 
         /// <summary>Objects kept across scene loads: the roots the player's screen shows.</summary>
-        public static readonly List<GameObject> Kept = new();
+        internal static readonly List<GameObject> Kept = new();
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -53,10 +55,14 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public bool active => activeSelf;
 
+        /// <summary>Every GameObject not yet destroyed, for the host's frames and screen.</summary>
+        internal static readonly List<GameObject> Live = new();
+
         public GameObject(string name)
         {
             this.name = name;
             transform = Attach(new Transform());
+            Live.Add(this);
         }
 
         T Attach<T>(T component) where T : Component

@@ -6,6 +6,7 @@ using Xunit;
 namespace PrivaFen.Tests;
 
 /// <summary>The plug-in's patches need Harmony to detour a game method on this runtime.</summary>
+[Collection("in-process")]
 public class HarmonyShimTests
 {
     static readonly List<string> Calls = new();

@@ -1,0 +1,55 @@
+// The start: does the host's part and no more. It starts the server side and the game client from
+// stubs/ with PrivaFen loaded, and turns the player's typed lines into the client's input.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using StandIn;
+
+// example [BEPINEX_FOLDER] [--product NAME]
+var product = Array.IndexOf(args, "--product") is var p and >= 0 ? args[p + 1] : "VRising";
+var root = Path.GetFullPath(args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Path.Combine("run", "BepInEx"));
+var server = new GameServer();
+var client = new GameClient(root, product);
+server.Attach(client);
+client.Load(typeof(PrivaFen.Plugin).Assembly);
+client.Run();
+client.MainMenu();
+client.JoinSession();
+Console.WriteLine($"PrivaFen loaded; BepInEx folder {root}. Type help for the commands.");
+
+string line;
+while (Prompt() && (line = Console.ReadLine()) != null)
+{
+    var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+    if (parts.Length == 0) continue;
+    switch (parts[0].ToLowerInvariant())
+    {
+        case "screen": Console.Write(client.Screen()); break;
+        case "click": Console.WriteLine(client.Click(int.Parse(parts[1])) ? "clicked" : "no such control"); break;
+        case "type": Console.WriteLine(client.Type(int.Parse(parts[1]), parts.Length > 2 ? parts[2] : "") ? "typed" : "no such field"); break;
+        case "unfocus": client.Unfocus(); break;
+        case "mouse": client.MoveMouse(float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture)); break;
+        case "press": client.Press(); break;
+        case "release": client.Release(); break;
+        case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(parts[1], CultureInfo.InvariantCulture))); break;
+        case "menu": client.ToggleGameMenu(); break;
+        case "leave": client.LeaveSession(); client.MainMenu(); break;
+        case "drop": client.DisposeWorld(); break;
+        case "join": client.JoinSession(); break;
+        case "unload": client.Unload(); break;
+        case "quit": client.Quit(); return;
+        case "help":
+            Console.WriteLine("screen | click N | type N TEXT | unfocus | mouse X Y | press | release | wait SECONDS | menu | leave | drop | join | unload | quit");
+            break;
+        default: Console.WriteLine("unknown command; type help"); break;
+    }
+}
+client.Quit();
+
+static bool Prompt()
+{
+    Console.Write("> ");
+    Console.Out.Flush();
+    return true;
+}

@@ -1,0 +1,329 @@
+// Stand-in for the V Rising game client: the loader's load of the plug-in, the client world with the
+// local user and character, the frames (the systems the patches target, MonoBehaviour.Update, time),
+// the session's events (HUD awake, font, game and escape menus, leaving, quit), the player's input
+// (click, type, mouse) and the screen: the active UI tree printed as text.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using ProjectM;
+using ProjectM.Network;
+using ProjectM.Scripting;
+using ProjectM.UI;
+using Stunlock.Core;
+using TMPro;
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace StandIn
+{
+    public sealed class GameClient : IDisposable
+    {
+        const float FrameSeconds = 1f / 30f;
+
+        readonly object _gate = new();
+        readonly Thread _loop;
+        readonly DateTime _started = DateTime.UtcNow;
+        volatile bool _running = true;
+        Vector2 _pointer;
+        bool _down;
+
+        /// <summary>The plug-ins loaded, by GUID.</summary>
+        public Dictionary<string, BasePlugin> Plugins { get; } = new();
+        public World World { get; private set; }
+        public Entity User { get; private set; }
+        public Entity Character { get; private set; }
+        public ulong PlatformId { get; }
+
+        /// <summary>Called on the frame thread after each frame: the server side's turn.</summary>
+        public event Action<GameClient> AfterFrame;
+
+        /// <summary>Called when a session's world is made, before the HUD wakes: the server side fills it.</summary>
+        public event Action<GameClient> SessionStarting;
+
+        readonly TMP_FontAsset _font = new() { name = "Game Font" };
+        readonly Material _fontMaterial = new() { name = "Game Font Material" };
+        UICanvasBase _hud;
+        GameObject _gameMenu;
+        EscapeMenuView _escape;
+        readonly List<GameObject> _sessionObjects = new();
+
+        /// <param name="bepInExRoot">The loader's folder: config/ and plugins/ go under it.</param>
+        /// <param name="productName">The executable's name: VRising for the client, VRisingServer for a server.</param>
+        public GameClient(string bepInExRoot, string productName = "VRising", ulong platformId = 76561198000000001)
+        {
+            Paths.SetRoot(bepInExRoot);
+            Application.productName = productName;
+            Mouse.current = new Mouse();
+            PlatformId = platformId;
+            _loop = new Thread(Loop) { IsBackground = true, Name = "game frames" };
+        }
+
+        /// <summary>The loader's part: each [BepInPlugin] type of the assembly is made, listed and loaded.</summary>
+        public void Load(Assembly assembly)
+        {
+            foreach (var type in assembly.GetTypes().Where(t => typeof(BasePlugin).IsAssignableFrom(t) && !t.IsAbstract))
+            {
+                var meta = type.GetCustomAttribute<BepInPlugin>();
+                if (meta == null) continue;
+                var plugin = (BasePlugin)Activator.CreateInstance(type);
+                Plugins[meta.GUID] = plugin;
+                IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+                plugin.Load();
+            }
+        }
+
+        /// <summary>The main menu: its version label starts, with the game's font on its text.</summary>
+        public void MainMenu()
+        {
+            var label = new GameObject("VersionString");
+            var text = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+            text.transform.SetParent(label.transform, false);
+            text.font = _font;
+            text.fontSharedMaterial = _fontMaterial;
+            label.AddComponent<VersionString>().Start();
+            _sessionObjects.Add(label);
+        }
+
+        /// <summary>Starts the frames on their own thread.</summary>
+        public void Run() => _loop.Start();
+
+        /// <summary>Runs an action on the frame thread between two frames and waits for it.</summary>
+        public T Do<T>(Func<T> action)
+        {
+            lock (_gate) return action();
+        }
+
+        public void Do(Action action)
+        {
+            lock (_gate) action();
+        }
+
+        /// <summary>Joins a server: the client world with its systems, the local user and character, then the HUD.</summary>
+        public void JoinSession() => Do(() =>
+        {
+            World = new World("Client_" + Guid.NewGuid().ToString("N")[..6]);
+            foreach (var system in new ComponentSystemBase[] { new InputActionSystem(), new GameplayInputSystem(), new CommonClientDataSystem(),
+                         new ClientChatSystem(), new GameDataSystem(), new ClientScriptMapper(), new UICanvasSystem() })
+                World.AddSystem(system);
+            var em = World.EntityManager;
+            User = em.CreateEntity(new ComponentType(typeof(ProjectM.Network.User)), new ComponentType(typeof(LocalUser)), new ComponentType(typeof(NetworkId)));
+            em.SetComponentData(User, new ProjectM.Network.User { PlatformId = PlatformId });
+            em.SetComponentData(User, new NetworkId { Normal = User.Index });
+            Character = em.CreateEntity(new ComponentType(typeof(LocalCharacter)), new ComponentType(typeof(Equipment)), new ComponentType(typeof(Health)));
+            em.SetComponentData(Character, new Health { Value = 500, MaxHealth = new ModifiableFloat(500) });
+            SessionStarting?.Invoke(this);
+
+            var canvas = new GameObject("HUDCanvas");
+            _hud = canvas.AddComponent<UICanvasBase>();
+            _hud.HUDMenuParent = new GameObject("HUDMenuParent").transform;
+            _hud.HUDMenuParent.SetParent(canvas.transform, false);
+            _escape = null;
+            _sessionObjects.Add(canvas);
+            var entry = new GameObject("CharacterHUDEntry").AddComponent<CharacterHUDEntry>();
+            entry.transform.SetParent(canvas.transform, false);
+            entry.Awake();
+        });
+
+        /// <summary>Opens or closes a game menu under the HUD's menu parent (the inventory, the map...).</summary>
+        public void ToggleGameMenu() => Do(() =>
+        {
+            if (_hud == null) return;
+            if (_gameMenu == null)
+            {
+                _gameMenu = new GameObject("GameMenu");
+                _gameMenu.transform.SetParent(_hud.HUDMenuParent, false);
+            }
+            else _gameMenu.SetActive(!_gameMenu.activeSelf);
+        });
+
+        /// <summary>Leaves the session from the escape menu: the menu is destroyed, then the world.</summary>
+        public void LeaveSession() => Do(() =>
+        {
+            if (World == null) return;
+            _escape ??= new GameObject("EscapeMenu").AddComponent<EscapeMenuView>();
+            _escape.OnDestroy();
+            UnityEngine.Object.Destroy(_escape.gameObject);
+            EndWorld();
+        });
+
+        /// <summary>The world goes away without the escape menu (a disconnect).</summary>
+        public void DisposeWorld() => Do(EndWorld);
+
+        void EndWorld()
+        {
+            World?.Dispose();
+            World = null;
+            foreach (var go in _sessionObjects) UnityEngine.Object.Destroy(go);
+            _sessionObjects.Clear();
+            _hud = null;
+            _gameMenu = null;
+        }
+
+        /// <summary>The loader unloads the plug-ins.</summary>
+        public void Unload() => Do(() => { foreach (var p in Plugins.Values) p.Unload(); });
+
+        /// <summary>The game quits.</summary>
+        public void Quit()
+        {
+            Do(Application.Quit);
+            Dispose();
+        }
+
+        public void Dispose()
+        {
+            _running = false;
+            if (_loop.IsAlive) _loop.Join(2000);
+        }
+
+        void Loop()
+        {
+            while (_running)
+            {
+                Do(Frame);
+                Thread.Sleep((int)(FrameSeconds * 1000));
+            }
+        }
+
+        /// <summary>One frame: time, the mouse, every active MonoBehaviour's Update, then the systems the patches target.</summary>
+        public void Frame()
+        {
+            var now = (float)(DateTime.UtcNow - _started).TotalSeconds;
+            Time.unscaledDeltaTime = now - Time.unscaledTime;
+            Time.unscaledTime = now;
+            Time.frameCount++;
+            Mouse.current.Set(_pointer, _down);
+            foreach (var behaviour in GameObject.Live.ToArray()
+                         .Where(g => !g.Destroyed && g.activeInHierarchy)
+                         .SelectMany(g => g.Components.OfType<MonoBehaviour>()).Where(b => b.enabled).ToArray())
+                behaviour.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, System.Type.EmptyTypes)?.Invoke(behaviour, null);
+            if (World is { IsCreated: true } world)
+            {
+                world.GetExistingSystemManaged<CommonClientDataSystem>()?.OnUpdate();
+                world.GetExistingSystemManaged<GameplayInputSystem>()?.OnUpdate();
+                if (World != null && _hud != null) world.GetExistingSystemManaged<UICanvasSystem>()?.UpdateHideIfDisabled(_hud);
+                if (World != null) world.GetExistingSystemManaged<ClientChatSystem>()?.OnUpdate();
+            }
+            AfterFrame?.Invoke(this);
+        }
+
+        // ---- the player's input
+
+        public void MoveMouse(float x, float y) => Do(() => _pointer = new Vector2(x, y));
+        public void Press() => Do(() => _down = true);
+        public void Release() => Do(() => _down = false);
+
+        /// <summary>Clicks the numbered control of the screen.</summary>
+        public bool Click(int index) => Do(() =>
+        {
+            var control = Controls().ElementAtOrDefault(index);
+            switch (control)
+            {
+                case Button b when b.interactable:
+                    var triggers = b.gameObject.Components.OfType<EventTrigger>().ToList();
+                    foreach (var e in triggers.SelectMany(t => t.triggers).Where(e => e.eventID == EventTriggerType.PointerClick))
+                        e.callback.Invoke(new PointerEventData { button = PointerEventData.InputButton.Left });
+                    if (triggers.Count == 0) b.onClick.Invoke();
+                    return true;
+                case TMP_InputField f:
+                    Focus(f);
+                    return true;
+                default:
+                    return false;
+            }
+        });
+
+        /// <summary>Focuses the numbered field and types into it, replacing its text.</summary>
+        public bool Type(int index, string text) => Do(() =>
+        {
+            if (Controls().ElementAtOrDefault(index) is not TMP_InputField field) return false;
+            Focus(field);
+            field.text = text;
+            return true;
+        });
+
+        static void Focus(TMP_InputField field)
+        {
+            foreach (var other in GameObject.Live.SelectMany(g => g.Components.OfType<TMP_InputField>())) other.DeactivateInputField();
+            field.ActivateInputField();
+        }
+
+        /// <summary>Clicks nothing: any focused field lets go.</summary>
+        public void Unfocus() => Do(() =>
+        {
+            foreach (var field in GameObject.Live.SelectMany(g => g.Components.OfType<TMP_InputField>())) field.DeactivateInputField();
+        });
+
+        // ---- the screen
+
+        static IEnumerable<GameObject> Roots() =>
+            GameObject.Live.Where(g => !g.Destroyed && g.transform.parent == null && g.activeSelf);
+
+        /// <summary>The clickable controls and fields in screen order: the indexes the screen prints.</summary>
+        List<Selectable> Controls()
+        {
+            var found = new List<Selectable>();
+            foreach (var root in Roots()) Walk(root, 0, null, found);
+            return found;
+        }
+
+        /// <summary>The active UI tree as text: one line a text, "[n] label" a button, "[n] [text|placeholder]" a field.</summary>
+        public string Screen() => Do(() =>
+        {
+            var sb = new StringBuilder();
+            var controls = new List<Selectable>();
+            foreach (var root in Roots())
+            {
+                var font = root.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => Plain(t.text).Length > 0)?.font;
+                if (font == null && root.GetComponentsInChildren<Selectable>().Length == 0) continue;
+                sb.Append("== ").Append(root.name).Append(" (font: ").Append(font?.name ?? "none").AppendLine(")");
+                Walk(root, 1, sb, controls);
+            }
+            return sb.ToString();
+        });
+
+        static readonly Regex Markup = new("<[^>]*>");
+
+        static string Plain(string text) => Markup.Replace(text ?? "", "").Replace('\n', ' ').Trim();
+
+        static void Walk(GameObject go, int depth, StringBuilder sb, List<Selectable> controls)
+        {
+            if (!go.activeSelf) return;
+            var field = go.GetComponent<TMP_InputField>();
+            var button = field == null ? go.GetComponent<Button>() : null;
+            if (field != null)
+            {
+                controls.Add(field);
+                var shown = field.text.Length > 0 ? field.text : Plain((field.placeholder as TMP_Text)?.text);
+                sb?.Append(' ', depth * 2).Append('[').Append(controls.Count - 1).Append("] [").Append(shown).Append(field.isFocused ? "|" : "").AppendLine("]");
+                return;
+            }
+            if (button != null)
+            {
+                controls.Add(button);
+                var label = string.Join(" ", go.GetComponentsInChildren<TMP_Text>().Select(t => Plain(t.text)).Where(t => t.Length > 0));
+                sb?.Append(' ', depth * 2).Append('[').Append(controls.Count - 1).Append("] ").Append(label.Length > 0 ? label : go.name)
+                    .AppendLine(button.interactable ? "" : " (disabled)");
+                depth++;
+                foreach (var child in go.transform.Children.ToArray())
+                    if (child.gameObject.GetComponentsInChildren<Selectable>().Length > 0) Walk(child.gameObject, depth, sb, controls);
+                return;
+            }
+            var text = go.GetComponent<TMP_Text>();
+            if (text != null && Plain(text.text).Length > 0)
+            {
+                sb?.Append(' ', depth * 2).AppendLine(Plain(text.text));
+                depth++;
+            }
+            foreach (var child in go.transform.Children.ToArray()) Walk(child.gameObject, depth, sb, controls);
+        }
+    }
+}

@@ -1,0 +1,55 @@
+// Stand-in for the game's server side as the client sees it: it takes the chat-message entities the
+// plug-in creates in the client's world and answers with server chat-message entities. A chat
+// command with no handler is answered as the server's command framework answers it.
+using System;
+using System.Collections.Generic;
+using ProjectM.Network;
+using Unity.Collections;
+using Unity.Entities;
+
+namespace StandIn
+{
+    public sealed class GameServer
+    {
+        /// <summary>The chat commands the server knows, by their first word; each gets the whole line.</summary>
+        public readonly Dictionary<string, Action<GameClient, string>> Commands = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Every chat line the client sent, with its type, oldest first.</summary>
+        public readonly List<(ChatMessageType Type, string Text)> Received = new();
+
+        /// <summary>Lines that are not commands (a signed registration, say), by their sender's platform id.</summary>
+        public event Action<GameClient, ChatMessageType, string> Chat;
+
+        public void Attach(GameClient client) => client.AfterFrame += Serve;
+
+        void Serve(GameClient client)
+        {
+            if (client.World is not { IsCreated: true } world) return;
+            var em = world.EntityManager;
+            var events = em.CreateEntityQuery(new ComponentType(typeof(ChatMessageEvent))).ToEntityArray(Allocator.Temp);
+            for (var i = 0; i < events.Length; i++)
+            {
+                var e = events[i];
+                unsafe
+                {
+                    var message = *(ChatMessageEvent*)em.GetComponentDataRawRO(e, new ComponentType(typeof(ChatMessageEvent)).TypeIndex);
+                    em.DestroyEntity(e);
+                    var text = message.MessageText.Value;
+                    lock (Received) Received.Add((message.MessageType, text));
+                    if (!text.StartsWith('.')) { Chat?.Invoke(client, message.MessageType, text); continue; }
+                    var word = text.Split(' ', 2)[0];
+                    if (Commands.TryGetValue(word, out var handle)) handle(client, text);
+                    else Say(client, $"Command not found: {text}");
+                }
+            }
+        }
+
+        /// <summary>A System chat message from the server, as the client receives it.</summary>
+        public static void Say(GameClient client, string text)
+        {
+            var em = client.World.EntityManager;
+            var e = em.CreateEntity(new ComponentType(typeof(ChatMessageServerEvent)));
+            em.SetComponentData(e, new ChatMessageServerEvent { MessageType = ServerChatMessageType.System, MessageText = text });
+        }
+    }
+}
