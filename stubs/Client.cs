@@ -82,7 +82,7 @@ namespace StandIn
         }
 
         /// <summary>The main menu: its version label starts, with the game's font on its text.</summary>
-        public void MainMenu()
+        public void MainMenu() => Do(() =>
         {
             var label = new GameObject("VersionString");
             var text = new GameObject("Text").AddComponent<TextMeshProUGUI>();
@@ -91,7 +91,7 @@ namespace StandIn
             text.fontSharedMaterial = _fontMaterial;
             label.AddComponent<VersionString>().Start();
             _sessionObjects.Add(label);
-        }
+        });
 
         /// <summary>Starts the frames on their own thread.</summary>
         public void Run() => _loop.Start();

@@ -54,7 +54,8 @@ public sealed class Game : IDisposable
         _process.Start();
         new Thread(() => Pump(_process.StandardOutput, _out, true)) { IsBackground = true }.Start();
         new Thread(() => Pump(_process.StandardError, _log, false)) { IsBackground = true }.Start();
-        Wait(() => _prompts > 0, TimeSpan.FromSeconds(30), "the first prompt");
+        try { Wait(() => _prompts > 0, TimeSpan.FromSeconds(30), "the first prompt"); }
+        catch (TimeoutException) { Assert.Fail("no prompt; stdout:\n" + _out + "\nlog:\n" + Log); }
         return this;
     }
 
