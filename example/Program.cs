@@ -3,14 +3,17 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using StandIn;
 
-// example [BEPINEX_FOLDER] [--product NAME]
-var product = Array.IndexOf(args, "--product") is var p and >= 0 ? args[p + 1] : "VRising";
+// example [BEPINEX_FOLDER] [--product NAME] [--state FILE] [--hello token|silent|missing]
+string Option(string name, string fallback) => Array.IndexOf(args, name) is var i and >= 0 ? args[i + 1] : fallback;
 var root = Path.GetFullPath(args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Path.Combine("run", "BepInEx"));
-var server = new GameServer();
-var client = new GameClient(root, product);
+var server = new GameServer(Option("--state", Path.Combine(AppContext.BaseDirectory, "character.json")),
+    Enum.Parse<GameServer.Hello>(Option("--hello", "token"), true));
+var client = new GameClient(root, Option("--product", "VRising"));
+PointLinkAtGate(Path.Combine(root, "config", "TorneLix.PrivaFen.cfg"), server.Gate.Address);
 server.Attach(client);
 client.Load(typeof(PrivaFen.Plugin).Assembly);
 client.Run();
@@ -38,14 +41,35 @@ while (Prompt() && (line = Console.ReadLine()) != null)
         case "drop": client.DisposeWorld(); break;
         case "join": client.JoinSession(); break;
         case "unload": client.Unload(); break;
+        case "gate":
+            switch (parts.Length > 1 ? parts[1] : "")
+            {
+                case "drop": server.Gate.Drop(); break;
+                case "restart": server.Gate.Restart(); break;
+                case "refuse": server.Gate.Refusing = true; server.Gate.Drop(); break;
+                case "mute": server.Gate.Muted = true; break;
+                case "unmute": server.Gate.Muted = false; break;
+                default: Console.WriteLine("gate drop|restart|refuse|mute|unmute"); break;
+            }
+            break;
         case "quit": client.Quit(); return;
         case "help":
-            Console.WriteLine("screen | click N | type N TEXT | unfocus | mouse X Y | press | release | wait SECONDS | menu | leave | drop | join | unload | quit");
+            Console.WriteLine("screen | click N | type N TEXT | unfocus | mouse X Y | press | release | wait SECONDS | menu | leave | drop | join | unload | gate drop|restart|refuse|mute|unmute | quit");
             break;
         default: Console.WriteLine("unknown command; type help"); break;
     }
 }
 client.Quit();
+
+// The user's part: the link's address setting points at this machine's gate.
+static void PointLinkAtGate(string cfg, string address)
+{
+    var text = File.Exists(cfg) ? File.ReadAllText(cfg) : "";
+    var line = "LinkAddress = " + address;
+    text = Regex.IsMatch(text, @"(?m)^LinkAddress = .*$") ? Regex.Replace(text, @"(?m)^LinkAddress = .*$", line) : text + "\n[Connection]\n" + line + "\n";
+    Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+    File.WriteAllText(cfg, text);
+}
 
 static bool Prompt()
 {

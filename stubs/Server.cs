@@ -11,6 +11,30 @@ namespace StandIn
 {
     public sealed class GameServer
     {
+        /// <summary>How the server answers the link's hello: with a token, not at all, or as a server without the command.</summary>
+        public enum Hello { Token, Silent, Missing }
+
+        /// <summary>The character the server keeps, and the link's gate that serves it; null without a state file.</summary>
+        public CharacterState State { get; }
+        public Gate Gate { get; }
+
+        public GameServer(string stateFile = null, Hello hello = Hello.Token)
+        {
+            if (stateFile != null)
+            {
+                State = new CharacterState(stateFile);
+                Gate = new Gate(State);
+            }
+            if (hello != Hello.Missing) Commands[".qualenia"] = (client, line) => Qualenia(client, line, hello);
+        }
+
+        void Qualenia(GameClient client, string line, Hello hello)
+        {
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length > 1 && words[1] == "hello" && hello == Hello.Token && Gate != null)
+                Say(client, "qualenia:token " + Gate.Token);
+        }
+
         /// <summary>The chat commands the server knows, by their first word; each gets the whole line.</summary>
         public readonly Dictionary<string, Action<GameClient, string>> Commands = new(StringComparer.OrdinalIgnoreCase);
 

@@ -1,0 +1,351 @@
+// Stand-in for the game server's record of one character: the sections the link serves, read from a
+// JSON file at start (stubs/character.json is a sample), each with its revision. Every act, pref and
+// chat command is applied to it with its plainest effect; a state that does not allow it is refused
+// with the wire's refusal code.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace StandIn
+{
+    public sealed class CharacterState
+    {
+        readonly JsonObject _sections;
+        readonly Dictionary<string, int> _revs = new();
+
+        /// <summary>Raised with the names of the sections an act, pref or command changed.</summary>
+        public event Action<IReadOnlyList<string>> Changed;
+
+        public CharacterState(string file)
+        {
+            _sections = JsonNode.Parse(File.ReadAllText(file)).AsObject();
+            foreach (var name in _sections.Select(kv => kv.Key)) _revs[name] = 1;
+        }
+
+        public IEnumerable<string> Names => _sections.Select(kv => kv.Key);
+        public JsonObject this[string section] => _sections[section] as JsonObject;
+        public int Rev(string section) => _revs.TryGetValue(section, out var r) ? r : 0;
+
+        /// <summary>The section's content revision: a hash of its data.</summary>
+        public string Crev(string section) =>
+            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(this[section]?.ToJsonString() ?? ""))).Substring(0, 12).ToLowerInvariant();
+
+        void Touch(List<string> changed, params string[] sections)
+        {
+            foreach (var s in sections)
+            {
+                _revs[s] = Rev(s) + 1;
+                if (!changed.Contains(s)) changed.Add(s);
+            }
+        }
+
+        /// <summary>A pref write: ok, or the refusal code.</summary>
+        public string SetPref(string key, JsonNode value)
+        {
+            lock (this)
+            {
+                var prefs = this["prefs"];
+                if (prefs == null || !prefs.ContainsKey(key)) return "invalid_args";
+                if (key == "shiftLock" && this["char"]?["cls"] == null) return "no_class_yet";
+                prefs[key] = value?.DeepClone();
+                var changed = new List<string>();
+                Touch(changed, "prefs");
+                Changed?.Invoke(changed);
+                return null;
+            }
+        }
+
+        /// <summary>Applies an act: null and the result's data when done, or the refusal code.</summary>
+        public (string Refusal, JsonObject Data) Act(string action, JsonObject args)
+        {
+            lock (this)
+            {
+                var changed = new List<string>();
+                JsonObject data = null;
+                var refusal = Apply(action, args ?? new JsonObject(), changed, ref data);
+                if (refusal == null && changed.Count > 0) Changed?.Invoke(changed);
+                return (refusal, data);
+            }
+        }
+
+        static int Int(JsonNode n, int fallback = 0) => n is JsonValue v && v.TryGetValue<double>(out var d) ? (int)d : fallback;
+        static string Str(JsonNode n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+
+        JsonObject Obj(JsonObject parent, string key)
+        {
+            if (parent[key] is JsonObject o) return o;
+            var made = new JsonObject();
+            parent[key] = made;
+            return made;
+        }
+
+        JsonArray Boxes => this["boxes"]?["list"] as JsonArray ?? new JsonArray();
+
+        (JsonObject Box, JsonObject Fam) FindFamiliar(int guid)
+        {
+            foreach (var box in Boxes.OfType<JsonObject>())
+                foreach (var fam in (box["f"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    if (Int(fam["g"]) == guid) return (box, fam);
+            return (null, null);
+        }
+
+        JsonObject FindBox(string name) => Boxes.OfType<JsonObject>().FirstOrDefault(b => Str(b["n"]) == name);
+
+        string Apply(string action, JsonObject args, List<string> changed, ref JsonObject data)
+        {
+            var ch = this["char"];
+            var fam = this["fam"];
+            var config = this["config"];
+            switch (action)
+            {
+                case "class.select":
+                case "class.change":
+                    if (ch == null) return "no_character";
+                    var cls = Str(args["class"]);
+                    if (config?["classes"] is JsonArray classes && !classes.Any(c => Str(c?["k"]) == cls)) return "invalid_args";
+                    if (action == "class.select" && ch["cls"] != null) return "class_already_selected";
+                    if (action == "class.change" && ch["cls"] == null) return "no_class_yet";
+                    ch["cls"] = cls;
+                    ch.Remove("sft");
+                    Touch(changed, "char");
+                    return null;
+                case "class.spell":
+                    if (ch?["cls"] == null) return "no_class_yet";
+                    var spell = Int(args["spell"]);
+                    var def = (config?["classes"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(c => Str(c["k"]) == Str(ch["cls"]));
+                    var known = (def?["spells"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(s => Int(s["g"]) == spell);
+                    if (known == null) return "not_configured";
+                    if (Int(known["prestige"]) > Int(ch["pr"])) return "prestige_too_low";
+                    ch["sft"] = new JsonObject { ["g"] = spell, ["n"] = Str(known["n"]) };
+                    Touch(changed, "char");
+                    return null;
+                case "stats.choose":
+                case "stats.reset":
+                {
+                    var track = Str(args["track"]);
+                    var type = Str(args["type"]);
+                    if (this["tracks"]?[track]?[type] is not JsonObject t) return "invalid_args";
+                    var st = t["st"] as JsonArray ?? new JsonArray();
+                    t["st"] = st;
+                    if (action == "stats.reset")
+                    {
+                        if (st.Count == 0) return "no_track_data";
+                        st.Clear();
+                    }
+                    else
+                    {
+                        var stat = Str(args["stat"]);
+                        var slots = Int(config?["slots"]?[track], 3);
+                        if (st.OfType<JsonArray>().Any(p => Str(p[0]) == stat)) return "stat_already_chosen";
+                        if (st.Count >= slots) return "stat_limit";
+                        var cap = (config?["stats"]?[track] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(s => Str(s["k"]) == stat);
+                        if (cap == null) return "invalid_args";
+                        st.Add(new JsonArray(stat, (double)cap["cap"] * Int(t["lv"]) / Math.Max(1, Int(config?["max"]?[track], 100))));
+                    }
+                    Touch(changed, "tracks");
+                    if (ch?[track] is JsonObject held && Str(held["k"]) == type) { ch[track] = t.DeepClone(); Touch(changed, "char"); }
+                    return null;
+                }
+                case "fam.call":
+                    if (fam?["g"] == null) return "no_familiar_bound";
+                    fam["live"] = args["out"]?.GetValue<bool>() ?? true;
+                    Touch(changed, "fam");
+                    return null;
+                case "fam.combat":
+                    if (fam?["g"] == null) return "no_familiar_bound";
+                    if (fam["live"]?.GetValue<bool>() == false) return "familiar_dismissed";
+                    fam["cb"] = args["on"]?.GetValue<bool>() ?? true;
+                    Touch(changed, "fam");
+                    return null;
+                case "fam.unbind":
+                    if (fam?["g"] == null) return "no_familiar_bound";
+                    _sections["fam"] = new JsonObject();
+                    Touch(changed, "fam", "boxes");
+                    this["boxes"]?.Remove("bound");
+                    return null;
+                case "fam.bind":
+                {
+                    var g = Int(args["g"]);
+                    if (fam?["g"] != null) return "familiar_bound";
+                    var (_, f) = FindFamiliar(g);
+                    if (f == null) return "not_owned";
+                    _sections["fam"] = new JsonObject
+                    {
+                        ["g"] = g, ["n"] = Str(f["n"]) ?? "Familiar " + g, ["lv"] = Int(f["lv"], 1), ["pr"] = Int(f["pr"]),
+                        ["xp"] = 0, ["nx"] = 100, ["live"] = true, ["cb"] = true, ["sh"] = Str(f["sh"]),
+                    };
+                    if (this["boxes"] is JsonObject bx) bx["bound"] = g;
+                    Touch(changed, "fam", "boxes");
+                    return null;
+                }
+                case "fam.prestige":
+                    if (fam?["g"] == null) return "no_familiar_bound";
+                    if (Int(fam["lv"]) < Int(config?["max"]?["fam"], 90)) return "not_max_level";
+                    if (Int(fam["pr"]) >= Int(config?["max"]?["famPr"], 10)) return "max_prestige";
+                    fam["pr"] = Int(fam["pr"]) + 1;
+                    fam["lv"] = 1;
+                    Touch(changed, "fam", "boxes");
+                    return null;
+                case "fam.shiny":
+                {
+                    var (_, f) = FindFamiliar(Int(args["g"]));
+                    if (f == null) return "not_owned";
+                    var school = Str(args["school"]);
+                    if (Str(f["sh"]) == school) return "same_school";
+                    f["sh"] = school;
+                    if (fam != null && Int(fam["g"]) == Int(args["g"])) { fam["sh"] = school; Touch(changed, "fam"); }
+                    Touch(changed, "boxes");
+                    return null;
+                }
+                case "fam.move":
+                {
+                    var (from, f) = FindFamiliar(Int(args["g"]));
+                    if (f == null) return "not_owned";
+                    var to = FindBox(Str(args["box"]));
+                    if (to == null) return "no_such_box";
+                    var list = to["f"] as JsonArray ?? new JsonArray();
+                    to["f"] = list;
+                    if (list.Count >= Int(this["boxes"]?["max"]?["perBox"], 10)) return "box_full";
+                    ((JsonArray)from["f"]).Remove(f);
+                    list.Add(f);
+                    Touch(changed, "boxes");
+                    return null;
+                }
+                case "fam.delete":
+                {
+                    var (from, f) = FindFamiliar(Int(args["g"]));
+                    if (f == null) return "not_owned";
+                    if (fam != null && Int(fam["g"]) == Int(args["g"])) return "familiar_bound";
+                    ((JsonArray)from["f"]).Remove(f);
+                    Touch(changed, "boxes");
+                    return null;
+                }
+                case "box.add":
+                {
+                    var name = Str(args["name"]);
+                    if (string.IsNullOrWhiteSpace(name)) return "invalid_args";
+                    if (FindBox(name) != null) return "box_exists";
+                    if (Boxes.Count >= Int(this["boxes"]?["max"]?["boxes"], 10)) return "box_limit";
+                    Boxes.Add(new JsonObject { ["n"] = name, ["f"] = new JsonArray() });
+                    Touch(changed, "boxes");
+                    return null;
+                }
+                case "box.rename":
+                {
+                    var box = FindBox(Str(args["from"]));
+                    if (box == null) return "no_such_box";
+                    if (FindBox(Str(args["to"])) != null) return "box_exists";
+                    box["n"] = Str(args["to"]);
+                    Touch(changed, "boxes");
+                    return null;
+                }
+                case "box.delete":
+                {
+                    var box = FindBox(Str(args["name"]));
+                    if (box == null) return "no_such_box";
+                    if ((box["f"] as JsonArray)?.Count > 0) return "box_not_empty";
+                    Boxes.Remove(box);
+                    Touch(changed, "boxes");
+                    return null;
+                }
+                case "fam.echoes":
+                case "fam.claim":
+                {
+                    var echoes = this["echoes"];
+                    var g = Int(args["g"]);
+                    var item = (echoes?["cat"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(i => Int(i["g"]) == g);
+                    if (item == null) return "unavailable";
+                    if (FindFamiliar(g).Fam != null) return "owned";
+                    if (action == "fam.echoes")
+                    {
+                        if (echoes["buy"]?.GetValue<bool>() != true) return "purchases_disabled";
+                        if (Int(args["cost"]) != Int(item["cost"])) return "price_changed";
+                        if (Int(echoes["bal"]) < Int(item["cost"])) return "insufficient_items";
+                        echoes["bal"] = Int(echoes["bal"]) - Int(item["cost"]);
+                    }
+                    else
+                    {
+                        if (Int(echoes["tok"]) <= 0) return "no_token";
+                        echoes["tok"] = Int(echoes["tok"]) - 1;
+                    }
+                    var box = Boxes.OfType<JsonObject>().FirstOrDefault(b => (b["f"] as JsonArray)?.Count < Int(this["boxes"]?["max"]?["perBox"], 10));
+                    if (box == null) return "box_full";
+                    ((JsonArray)box["f"]).Add(new JsonObject { ["g"] = g, ["lv"] = Int(item["lvl"], 1), ["pr"] = 0 });
+                    (echoes["own"] as JsonArray)?.Add(g);
+                    item["st"] = "own";
+                    Touch(changed, "echoes", "boxes");
+                    return null;
+                }
+                case "quest.track":
+                {
+                    var quest = this["quests"]?[Str(args["type"]) == "weekly" ? "w" : "d"];
+                    if (quest == null) return "no_quests";
+                    if (quest["vb"]?.GetValue<bool>() == true) return "track_boss";
+                    if (Str(quest["ty"]) != "Kill") return "not_kill_quest";
+                    data = new JsonObject { ["dist"] = 40 + (Str(quest["tg"]?["n"])?.Length ?? 0) * 10, ["dir"] = "NE" };
+                    return null;
+                }
+                case "prestige":
+                {
+                    var type = Str(args["type"]);
+                    if (ch == null) return "no_character";
+                    if (type == "exp")
+                    {
+                        if (Int(ch["lv"]) < Int(config?["max"]?["lv"], 90)) return "not_max_level";
+                        if (Int(ch["pr"]) >= Int(config?["max"]?["pr"]?["xp"], 10)) return "max_prestige";
+                        ch["pr"] = Int(ch["pr"]) + 1;
+                        ch["lv"] = 1;
+                        Touch(changed, "char");
+                        return null;
+                    }
+                    var key = this["tracks"]?["wep"]?[type] != null ? "wep" : this["tracks"]?["bld"]?[type] != null ? "bld" : null;
+                    if (key == null) return "invalid_args";
+                    var t = (JsonObject)this["tracks"][key][type];
+                    if (Int(t["lv"]) < Int(config?["max"]?[key], 100)) return "not_max_level";
+                    t["pr"] = Int(t["pr"]) + 1;
+                    t["lv"] = 0;
+                    Touch(changed, "tracks");
+                    return null;
+                }
+                case "exo.form":
+                {
+                    var exo = this["exo"];
+                    var form = Str(args["form"]);
+                    if (exo?["forms"]?[form] == null) return "invalid_args";
+                    if (exo["forms"][form].GetValue<bool>() != true) return "exo_locked";
+                    exo["sel"] = form;
+                    Touch(changed, "exo");
+                    return null;
+                }
+                case "exo.stat":
+                {
+                    var exo = this["exo"];
+                    if (exo == null) return "feature_disabled";
+                    var picks = exo["picks"] as JsonArray ?? new JsonArray();
+                    exo["picks"] = picks;
+                    var stat = Str(args["stat"]);
+                    var has = picks.Any(p => Str(p) == stat);
+                    if (Str(args["op"]) == "pick")
+                    {
+                        if (has) return "exo_pick_dup";
+                        if (picks.Count >= Int(exo["pickMax"])) return "exo_picks_full";
+                        picks.Add(stat);
+                    }
+                    else
+                    {
+                        if (!has) return "exo_pick_missing";
+                        picks.Remove(picks.First(p => Str(p) == stat));
+                    }
+                    Touch(changed, "exo");
+                    return null;
+                }
+                default:
+                    return "invalid_args";
+            }
+        }
+    }
+}
