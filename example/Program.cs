@@ -13,7 +13,7 @@ var root = Path.GetFullPath(args.Length > 0 && !args[0].StartsWith("--") ? args[
 var server = new GameServer(Option("--state", Path.Combine(AppContext.BaseDirectory, "character.json")),
     Enum.Parse<GameServer.Hello>(Option("--hello", "token"), true));
 var client = new GameClient(root, Option("--product", "VRising"));
-PointLinkAtGate(Path.Combine(root, "config", "TorneLix.PrivaFen.cfg"), server.Gate.Address);
+PointLinkAtGate(Path.Combine(root, "config"), server.Gate.Address);
 server.Attach(client);
 client.Load(typeof(PrivaFen.Plugin).Assembly);
 client.Run();
@@ -49,21 +49,35 @@ while (Prompt() && (line = Console.ReadLine()) != null)
                 case "refuse": server.Gate.Refusing = true; server.Gate.Drop(); break;
                 case "mute": server.Gate.Muted = true; break;
                 case "unmute": server.Gate.Muted = false; break;
-                default: Console.WriteLine("gate drop|restart|refuse|mute|unmute"); break;
+                case "status": Console.WriteLine(server.Gate.Status); break;
+                case "state": Console.WriteLine(server.State[parts[2]]?.ToJsonString() ?? "no such section"); break;
+                default: Console.WriteLine("gate drop|restart|refuse|mute|unmute|status|state SECTION"); break;
             }
             break;
-        case "quit": client.Quit(); return;
+        case "quit": Quit(); return;
         case "help":
-            Console.WriteLine("screen | click N | type N TEXT | unfocus | mouse X Y | press | release | wait SECONDS | menu | leave | drop | join | unload | gate drop|restart|refuse|mute|unmute | quit");
+            Console.WriteLine("screen | click N | type N TEXT | unfocus | mouse X Y | press | release | wait SECONDS | menu | leave | drop | join | unload | gate drop|restart|refuse|mute|unmute|status|state SECTION | quit");
             break;
         default: Console.WriteLine("unknown command; type help"); break;
     }
 }
-client.Quit();
+Quit();
 
-// The user's part: the link's address setting points at this machine's gate.
-static void PointLinkAtGate(string cfg, string address)
+// The game quits; the server side tells how the link ended.
+void Quit()
 {
+    client.Quit();
+    for (var i = 0; i < 20 && server.Gate.Closes < server.Gate.Connects; i++) Thread.Sleep(50);
+    Console.WriteLine(server.Gate.Status);
+}
+
+// The user's part: the link's address setting points at this machine's gate, in the config file the
+// plug-in will read (the old name's, while that one still waits to be moved).
+static void PointLinkAtGate(string folder, string address)
+{
+    var cfg = Path.Combine(folder, "TorneLix.PrivaFen.cfg");
+    var old = Path.Combine(folder, "zalvilia.PrivaFen.cfg");
+    if (!File.Exists(cfg) && File.Exists(old)) cfg = old;
     var text = File.Exists(cfg) ? File.ReadAllText(cfg) : "";
     var line = "LinkAddress = " + address;
     text = Regex.IsMatch(text, @"(?m)^LinkAddress = .*$") ? Regex.Replace(text, @"(?m)^LinkAddress = .*$", line) : text + "\n[Connection]\n" + line + "\n";

@@ -51,6 +51,7 @@ namespace StandIn
                 var prefs = this["prefs"];
                 if (prefs == null || !prefs.ContainsKey(key)) return "invalid_args";
                 if (key == "shiftLock" && this["char"]?["cls"] == null) return "no_class_yet";
+                if (key == "exoTaunt" && !(this["exo"]?["forms"] as JsonObject ?? new JsonObject()).Any(f => f.Value?.GetValue<bool>() == true)) return "exo_locked";
                 prefs[key] = value?.DeepClone();
                 var changed = new List<string>();
                 Touch(changed, "prefs");

@@ -38,8 +38,11 @@ namespace StandIn
         public bool Muted { get; set; }
 
         /// <summary>Connections made so far, and the lines each client sent, for the host to read.</summary>
-        public int Connects;
+        public int Connects, Closes;
         public readonly ConcurrentQueue<string> Received = new();
+
+        public string Status => $"gate: {Connects} connection(s), {_sessions.Count} open, {Closes} closed by the client; received "
+            + string.Join(", ", Received.Select(r => JsonNode.Parse(r)?["t"]?.GetValue<string>()).GroupBy(t => t).OrderBy(g => g.Key).Select(g => $"{g.Key} {g.Count()}"));
 
         public Gate(CharacterState state)
         {
@@ -82,7 +85,7 @@ namespace StandIn
             }
             var ws = (await context.AcceptWebSocketAsync(null)).WebSocket;
             Interlocked.Increment(ref Connects);
-            var session = new Session(this, ws);
+            var session = new Session(this, ws, context);
             _sessions[session] = 0;
             try { await session.Run(_stop.Token); }
             catch (Exception) { }
@@ -114,12 +117,18 @@ namespace StandIn
         {
             readonly Gate _gate;
             readonly WebSocket _ws;
+            readonly HttpListenerContext _context;
             readonly SemaphoreSlim _sending = new(1, 1);
             readonly HashSet<string> _subs = new();
 
-            public Session(Gate gate, WebSocket ws) { _gate = gate; _ws = ws; }
+            public Session(Gate gate, WebSocket ws, HttpListenerContext context) { _gate = gate; _ws = ws; _context = context; }
 
-            public void Abort() => _ws.Abort();
+            /// <summary>Cuts the connection under the socket.</summary>
+            public void Abort()
+            {
+                _context.Response.Abort();
+                _ws.Abort();
+            }
 
             public async Task Run(CancellationToken ct)
             {
@@ -130,7 +139,7 @@ namespace StandIn
                     var r = await _ws.ReceiveAsync(buffer, ct);
                     if (r.MessageType == WebSocketMessageType.Close)
                     {
-                        _gate.Received.Enqueue("close");
+                        Interlocked.Increment(ref _gate.Closes);
                         await _ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", ct);
                         return;
                     }

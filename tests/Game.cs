@@ -101,6 +101,8 @@ public sealed class Game : IDisposable
 
     public string Log { get { lock (_log) return _log.ToString(); } }
 
+    public string Output { get { lock (_out) return _out.ToString(); } }
+
     /// <summary>Polls the screen until it matches; returns that screen.</summary>
     public string WaitScreen(string pattern, double seconds = 15)
     {
@@ -117,14 +119,38 @@ public sealed class Game : IDisposable
     }
 
     /// <summary>The index the screen gives the first control whose line matches.</summary>
-    public int Control(string screen, string pattern)
+    public int Control(string screen, string pattern, bool last = false)
     {
-        var m = Regex.Match(screen, @"\[(\d+)\] " + pattern);
-        Assert.True(m.Success, $"no control {pattern} on the screen:\n{screen}");
-        return int.Parse(m.Groups[1].Value);
+        var all = Regex.Matches(screen, @"(?m)\[(\d+)\] " + pattern);
+        Assert.True(all.Count > 0, $"no control {pattern} on the screen:\n{screen}");
+        return int.Parse(all[last ? all.Count - 1 : 0].Groups[1].Value);
+    }
+
+    /// <summary>Opens a section from the window's rail, below the top bar's buttons of the same name.</summary>
+    public string Nav(string section)
+    {
+        Send("click " + Control(Screen(), section + "$", last: true));
+        return Screen();
     }
 
     public string Click(string pattern) => Send("click " + Control(Screen(), pattern));
+
+    /// <summary>Clicks through controls in turn, each found on the screen the last click left.</summary>
+    public string Open(params string[] patterns)
+    {
+        foreach (var p in patterns) Click(p);
+        return Screen();
+    }
+
+    /// <summary>A copy of the sample character with some fields changed, for --state.</summary>
+    public string State(Action<System.Text.Json.Nodes.JsonObject> change)
+    {
+        var state = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "character.json"))).AsObject();
+        change(state);
+        var path = Path.Combine(Root, "character.json");
+        File.WriteAllText(path, state.ToJsonString());
+        return path;
+    }
 
     /// <summary>Ends the process as the player does, with quit; true when it exited by itself.</summary>
     public bool Quit()

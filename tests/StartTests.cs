@@ -23,7 +23,7 @@ public class StartTests
         using var game = new Game().Prepare("config/TorneLix.PrivaFen.cfg", PerfLog).Start();
         game.WaitScreen(@"== QualeniaKit");
         game.WaitLog(@"\[InputLock\] InputActionSystem captured");
-        game.WaitLog(@"this server has no link; using chat");
+        game.WaitLog(@"\[QualeniaLink\] live");
         Assert.Contains("Plugin TorneLix.PrivaFen v1.0.1 is loaded", game.Log);
         Assert.DoesNotContain("[Compat]", game.Log);
         var cfg = File.ReadAllText(game.ConfigFile);
@@ -38,7 +38,7 @@ public class StartTests
         using var game = new Game().Start("--product", "VRisingServer");
         Assert.DoesNotContain("QualeniaKit", game.Screen());
         Assert.Contains("only runs on the game client, so it stays idle in VRisingServer", game.Log);
-        Assert.False(File.Exists(game.ConfigFile));
+        Assert.DoesNotContain("[HUDs]", File.ReadAllText(game.ConfigFile));
     }
 
     [Fact]

@@ -30,7 +30,7 @@ internal enum QualeniaLinkState
 internal static class QualeniaLink
 {
     const string TokenPrefix = "qualenia:token ";
-    static readonly TimeSpan HelloWait = TimeSpan.FromSeconds(10);
+    static readonly TimeSpan HelloWait = TimeSpan.FromSeconds(5);
 
     static QualeniaSocket _socket;
     static readonly ConcurrentQueue<string> _posted = new();
