@@ -292,9 +292,9 @@ namespace StandIn
                 }
                 case "prestige":
                 {
-                    var type = Str(args["type"]);
+                    var type = Str(args["type"]) ?? "";
                     if (ch == null) return "no_character";
-                    if (type == "exp")
+                    if (type == "Experience")
                     {
                         if (Int(ch["lv"]) < Int(config?["max"]?["lv"], 90)) return "not_max_level";
                         if (Int(ch["pr"]) >= Int(config?["max"]?["pr"]?["xp"], 10)) return "max_prestige";
@@ -303,10 +303,19 @@ namespace StandIn
                         Touch(changed, "char");
                         return null;
                     }
-                    var key = this["tracks"]?["wep"]?[type] != null ? "wep" : this["tracks"]?["bld"]?[type] != null ? "bld" : null;
-                    if (key == null) return "invalid_args";
-                    var t = (JsonObject)this["tracks"][key][type];
+                    if (type == "Exo")
+                    {
+                        if (Int(ch["pr"]) < Int(config?["max"]?["pr"]?["xp"], 10)) return "exo_needs_max_experience_prestige";
+                        if (this["exo"] is not JsonObject exo) return "feature_disabled";
+                        exo["rank"] = Int(exo["rank"]) + 1;
+                        Touch(changed, "exo");
+                        return null;
+                    }
+                    var key = type.EndsWith("Expertise") ? "wep" : type.EndsWith("Legacy") ? "bld" : null;
+                    var name = key == null ? null : type[..^(key == "wep" ? "Expertise".Length : "Legacy".Length)];
+                    if (key == null || this["tracks"]?[key]?[name] is not JsonObject t) return "invalid_args";
                     if (Int(t["lv"]) < Int(config?["max"]?[key], 100)) return "not_max_level";
+                    if (Int(t["pr"]) >= Int(config?["max"]?["pr"]?[key], 10)) return "max_prestige";
                     t["pr"] = Int(t["pr"]) + 1;
                     t["lv"] = 0;
                     Touch(changed, "tracks");

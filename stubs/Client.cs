@@ -168,6 +168,9 @@ namespace StandIn
             _gameMenu = null;
         }
 
+        /// <summary>The chat box's lines this session.</summary>
+        public string[] Chat() => Do(() => World?.GetExistingSystemManaged<ClientChatSystem>()?.Shown.ToArray() ?? Array.Empty<string>());
+
         /// <summary>The loader unloads the plug-ins.</summary>
         public void Unload() => Do(() => { foreach (var p in Plugins.Values) p.Unload(); });
 

@@ -223,8 +223,22 @@ namespace ProjectM.UI
 
         public EntityQuery _ReceiveChatMessagesQuery => World.EntityManager.CreateEntityQuery(ComponentType.Of<ChatMessageServerEvent>());
 
+        /// <summary>The chat box: every server message this system received, oldest first.</summary>
+        public readonly List<string> Shown = new();
+
+        /// <summary>The messages received this frame go into the chat box.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnUpdate() { }
+        public unsafe void OnUpdate()
+        {
+            var em = World.EntityManager;
+            var entities = _ReceiveChatMessagesQuery.ToEntityArray(Allocator.Temp);
+            for (var i = 0; i < entities.Length; i++)
+            {
+                var message = *(ChatMessageServerEvent*)em.GetComponentDataRawRO(entities[i], ComponentType.Of<ChatMessageServerEvent>().TypeIndex);
+                Shown.Add(message.MessageText.Value);
+                em.DestroyEntity(entities[i]);
+            }
+        }
     }
 
     public class UICanvasBase : MonoBehaviour

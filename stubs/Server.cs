@@ -17,13 +17,21 @@ namespace StandIn
         /// <summary>The character the server keeps, and the link's gate that serves it; null without a state file.</summary>
         public CharacterState State { get; }
         public Gate Gate { get; }
+        public ChatFeed Feed { get; }
 
-        public GameServer(string stateFile = null, Hello hello = Hello.Token)
+        /// <param name="secretsFile">The chat feed's key, the plug-in's secrets.json.</param>
+        public GameServer(string stateFile = null, Hello hello = Hello.Token, string secretsFile = null)
         {
             if (stateFile != null)
             {
                 State = new CharacterState(stateFile);
                 Gate = new Gate(State);
+            }
+            if (State != null && secretsFile != null)
+            {
+                Feed = new ChatFeed(State, secretsFile);
+                Feed.AddCommands(this);
+                Chat += Feed.OnChat;
             }
             if (hello != Hello.Missing) Commands[".qualenia"] = (client, line) => Qualenia(client, line, hello);
         }
@@ -33,15 +41,17 @@ namespace StandIn
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length > 1 && words[1] == "hello" && hello == Hello.Token && Gate != null)
                 Say(client, "qualenia:token " + Gate.Token);
+            else if (words.Length > 1 && words[1] == "exostat" && Feed != null)
+                Feed.ExoStat(client, line);
         }
 
         /// <summary>The chat commands the server knows, by their first word; each gets the whole line.</summary>
         public readonly Dictionary<string, Action<GameClient, string>> Commands = new(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Every chat line the client sent, with its type, oldest first.</summary>
+        /// <summary>Every chat line the client sent, with its type, oldest first (lock it to read).</summary>
         public readonly List<(ChatMessageType Type, string Text)> Received = new();
 
-        /// <summary>Lines that are not commands (a signed registration, say), by their sender's platform id.</summary>
+        /// <summary>Lines that are not commands (a signed registration, say).</summary>
         public event Action<GameClient, ChatMessageType, string> Chat;
 
         public void Attach(GameClient client) => client.AfterFrame += Serve;
@@ -49,6 +59,7 @@ namespace StandIn
         void Serve(GameClient client)
         {
             if (client.World is not { IsCreated: true } world) return;
+            Feed?.Tick(client);
             var em = world.EntityManager;
             var events = em.CreateEntityQuery(new ComponentType(typeof(ChatMessageEvent))).ToEntityArray(Allocator.Temp);
             for (var i = 0; i < events.Length; i++)
