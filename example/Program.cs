@@ -12,7 +12,7 @@ string Option(string name, string fallback) => Array.IndexOf(args, name) is var 
 var root = Path.GetFullPath(args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Path.Combine("run", "BepInEx"));
 var server = new GameServer(Option("--state", Path.Combine(AppContext.BaseDirectory, "character.json")),
     Enum.Parse<GameServer.Hello>(Option("--hello", "token"), true), Path.Combine(AppContext.BaseDirectory, "secrets.json"));
-var client = new GameClient(root, Option("--product", "VRising"));
+var client = new GameClient(root, Option("--product", "VRising"), gameDataFile: Path.Combine(AppContext.BaseDirectory, "gamedata.json"));
 PointLinkAtGate(Path.Combine(root, "config"), server.Gate.Address);
 server.Attach(client);
 client.Load(typeof(PrivaFen.Plugin).Assembly);
@@ -31,6 +31,9 @@ while (Prompt() && (line = Console.ReadLine()) != null)
         case "screen": Console.Write(client.Screen()); break;
         case "chat": foreach (var said in client.Chat()) Console.WriteLine(said); break;
         case "say": client.Do(() => GameServer.Say(client, line.Trim()[4..])); break;
+        case "shift": client.UseAbility(3); break;
+        case "input": Console.WriteLine(client.InputState()); break;
+        case "recipes": Console.Write(client.Recipes()); break;
         case "feed": server.Feed.Paused = parts[1] == "pause"; break;
         case "heard": lock (server.Received) foreach (var (type, text) in server.Received) Console.WriteLine($"{type}: {text}"); break;
         case "click": Console.WriteLine(client.Click(int.Parse(parts[1])) ? "clicked" : "no such control"); break;
@@ -60,7 +63,7 @@ while (Prompt() && (line = Console.ReadLine()) != null)
             break;
         case "quit": Quit(); return;
         case "help":
-            Console.WriteLine("screen | click N | type N TEXT | unfocus | mouse X Y | press | release | wait SECONDS | menu | leave | drop | join | unload | chat | say TEXT | heard | feed pause|resume | gate drop|restart|refuse|mute|unmute|status|state SECTION | quit");
+            Console.WriteLine("screen | click N | type N TEXT | unfocus | mouse X Y | press | release | wait SECONDS | menu | leave | drop | join | unload | shift | input | recipes | chat | say TEXT | heard | feed pause|resume | gate drop|restart|refuse|mute|unmute|status|state SECTION | quit");
             break;
         default: Console.WriteLine("unknown command; type help"); break;
     }

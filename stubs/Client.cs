@@ -56,10 +56,14 @@ namespace StandIn
         EscapeMenuView _escape;
         readonly List<GameObject> _sessionObjects = new();
 
+        readonly System.Text.Json.Nodes.JsonObject _gameData;
+
         /// <param name="bepInExRoot">The loader's folder: config/ and plugins/ go under it.</param>
         /// <param name="productName">The executable's name: VRising for the client, VRisingServer for a server.</param>
-        public GameClient(string bepInExRoot, string productName = "VRising", ulong platformId = 76561198000000001)
+        /// <param name="gameDataFile">The game's data: names of units, items and abilities, and recipes (stubs/gamedata.json).</param>
+        public GameClient(string bepInExRoot, string productName = "VRising", ulong platformId = 76561198000000001, string gameDataFile = null)
         {
+            _gameData = gameDataFile == null ? new() : System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(gameDataFile)).AsObject();
             Paths.SetRoot(bepInExRoot);
             Application.productName = productName;
             Mouse.current = new Mouse();
@@ -120,6 +124,11 @@ namespace StandIn
             em.SetComponentData(User, new NetworkId { Normal = User.Index });
             Character = em.CreateEntity(new ComponentType(typeof(LocalCharacter)), new ComponentType(typeof(Equipment)), new ComponentType(typeof(Health)));
             em.SetComponentData(Character, new Health { Value = 500, MaxHealth = new ModifiableFloat(500) });
+            LoadGameData(em);
+            var actions = World.GetExistingSystemManaged<InputActionSystem>();
+            var map = new InputActionMap();
+            actions._ButtonInputActions[new InputAction("Primary", map, "<Mouse>/leftButton")] = ButtonInputAction.Primary;
+            actions._ButtonInputActions[new InputAction("Ability4", map, "<Keyboard>/shift", "<Gamepad>/leftShoulder")] = ButtonInputAction.Ability4;
             SessionStarting?.Invoke(this);
 
             var canvas = new GameObject("HUDCanvas");
@@ -131,6 +140,79 @@ namespace StandIn
             var entry = new GameObject("CharacterHUDEntry").AddComponent<CharacterHUDEntry>();
             entry.transform.SetParent(canvas.transform, false);
             entry.Awake();
+        });
+
+        /// <summary>The game's data: names and icons in the data registry and text table, recipes as prefab entities.</summary>
+        void LoadGameData(EntityManager em)
+        {
+            var registry = World.GetExistingSystemManaged<GameDataSystem>().ManagedDataRegistry;
+            foreach (var (kind, table) in _gameData.Where(kv => kv.Value is System.Text.Json.Nodes.JsonObject).Select(kv => (kv.Key, (System.Text.Json.Nodes.JsonObject)kv.Value)))
+                foreach (var (key, value) in table)
+                {
+                    var guid = new PrefabGUID(int.Parse(key));
+                    var text = new Stunlock.Localization.LocalizationKey(kind + ":" + key);
+                    switch (kind)
+                    {
+                        case "units":
+                            Stunlock.Localization.Localization.Table[kind + ":" + key] = value.GetValue<string>();
+                            registry.Register(guid, new ManagedCharacterHUD { Name = text });
+                            break;
+                        case "items":
+                        case "abilities":
+                            Stunlock.Localization.Localization.Table[kind + ":" + key] = value.GetValue<string>();
+                            registry.Register(guid, new ManagedItemData { Name = text, Icon = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f), 100f) });
+                            break;
+                        case "recipes":
+                            var recipe = em.CreateEntity(new ComponentType(typeof(PrefabGUID)));
+                            em.SetComponentData(recipe, guid);
+                            em.AddBuffer<RecipeRequirementBuffer>(recipe).Add(new RecipeRequirementBuffer
+                            {
+                                Guid = new PrefabGUID(int.Parse(value["item"].GetValue<string>())), Amount = value["amount"].GetValue<int>(),
+                            });
+                            break;
+                    }
+                }
+        }
+
+        /// <summary>The recipes' requirements, as the crafting station lists them.</summary>
+        public string Recipes() => Do(() =>
+        {
+            if (World == null) return "";
+            var em = World.EntityManager;
+            var lines = new StringBuilder();
+            var recipes = em.CreateEntityQuery(new ComponentType(typeof(PrefabGUID))).ToEntityArray(Unity.Collections.Allocator.Temp);
+            for (var i = 0; i < recipes.Length; i++)
+                if (em.TryGetBuffer<RecipeRequirementBuffer>(recipes[i], out var needs))
+                    for (var n = 0; n < needs.Length; n++)
+                        lines.AppendLine($"recipe {em.GetComponentData<PrefabGUID>(recipes[i]).GuidHash}: {needs[n].Amount} x {needs[n].Guid.GuidHash}");
+            return lines.ToString();
+        });
+
+        /// <summary>The player uses the ability of a bar slot: a charge goes, and its cooldown starts.</summary>
+        public void UseAbility(int slot) => Do(() =>
+        {
+            var em = World.EntityManager;
+            if (!em.TryGetBuffer<AbilityGroupSlotBuffer>(Character, out var slots) || slots.Length <= slot) return;
+            var group = em.GetComponentData<AbilityGroupSlot>(slots[slot].GroupSlotEntity._Entity).StateEntity._Entity;
+            var charges = em.GetComponentData<AbilityChargesState>(group);
+            if (charges.CurrentCharges <= 0) return;
+            charges.CurrentCharges--;
+            em.SetComponentData(group, charges);
+            var state = em.GetBuffer<AbilityStateBuffer>(group)[0].StateEntity._Entity;
+            var cooldown = em.GetComponentData<AbilityCooldownState>(state);
+            cooldown.CooldownEndTime = ServerSeconds + cooldown.CurrentCooldown;
+            em.SetComponentData(state, cooldown);
+        });
+
+        double ServerSeconds => (DateTime.UtcNow - _started).TotalSeconds;
+
+        /// <summary>Whether gameplay input is blocked, and the Shift spell's bindings.</summary>
+        public string InputState() => Do(() =>
+        {
+            var actions = World?.GetExistingSystemManaged<InputActionSystem>();
+            if (actions == null) return "no session";
+            var shift = actions._ButtonInputActions.First(kv => kv.Value == ButtonInputAction.Ability4).Key;
+            return $"gameplay input: {(actions.Blocked ? "blocked" : "free")}; Ability4: {string.Join(", ", shift.bindings.Select(b => b.path))}";
         });
 
         /// <summary>Opens or closes a game menu under the HUD's menu parent (the inventory, the map...).</summary>
@@ -210,12 +292,39 @@ namespace StandIn
                 behaviour.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, System.Type.EmptyTypes)?.Invoke(behaviour, null);
             if (World is { IsCreated: true } world)
             {
+                var time = world.GetExistingSystemManaged<ClientScriptMapper>()?._ClientGameManager;
+                if (time != null) time.ServerTime = new ServerTime { TimeOnServer = ServerSeconds };
+                RechargeAbilities(world.EntityManager);
                 world.GetExistingSystemManaged<CommonClientDataSystem>()?.OnUpdate();
                 world.GetExistingSystemManaged<GameplayInputSystem>()?.OnUpdate();
                 if (World != null && _hud != null) world.GetExistingSystemManaged<UICanvasSystem>()?.UpdateHideIfDisabled(_hud);
                 if (World != null) world.GetExistingSystemManaged<ClientChatSystem>()?.OnUpdate();
             }
             AfterFrame?.Invoke(this);
+        }
+
+        /// <summary>A spent charge comes back once its cooldown has run out.</summary>
+        void RechargeAbilities(EntityManager em)
+        {
+            if (!em.TryGetBuffer<AbilityGroupSlotBuffer>(Character, out var slots)) return;
+            for (var i = 0; i < slots.Length; i++)
+            {
+                var slot = slots[i].GroupSlotEntity._Entity;
+                if (!em.Exists(slot)) continue;
+                var group = em.GetComponentData<AbilityGroupSlot>(slot).StateEntity._Entity;
+                if (!em.Exists(group) || !em.TryGetBuffer<AbilityStateBuffer>(group, out var states) || states.Length == 0) continue;
+                var charges = em.GetComponentData<AbilityChargesState>(group);
+                var max = em.GetComponentData<AbilityChargesData>(group).MaxCharges;
+                var cooldown = em.GetComponentData<AbilityCooldownState>(states[0].StateEntity._Entity);
+                if (charges.CurrentCharges >= max || ServerSeconds < cooldown.CooldownEndTime) continue;
+                charges.CurrentCharges++;
+                em.SetComponentData(group, charges);
+                if (charges.CurrentCharges < max)
+                {
+                    cooldown.CooldownEndTime = ServerSeconds + cooldown.CurrentCooldown;
+                    em.SetComponentData(states[0].StateEntity._Entity, cooldown);
+                }
+            }
         }
 
         // ---- the player's input

@@ -126,6 +126,9 @@ namespace Unity.Entities
         public unsafe void SetComponentDataRaw(Entity e, int typeIndex, void* data, int size) =>
             Buffer.MemoryCopy(data, Store.Pointer(e, typeIndex), size, size);
 
+        public unsafe T GetComponentData<T>(Entity e) where T : struct =>
+            Marshal.PtrToStructure<T>((IntPtr)Store.Pointer(e, ComponentType.Of<T>().TypeIndex));
+
         public unsafe void SetComponentData<T>(Entity e, T value) where T : struct =>
             Marshal.StructureToPtr(value, (IntPtr)Store.Pointer(e, ComponentType.Of<T>().TypeIndex), false);
 

@@ -54,7 +54,48 @@ namespace StandIn
         /// <summary>Lines that are not commands (a signed registration, say).</summary>
         public event Action<GameClient, ChatMessageType, string> Chat;
 
-        public void Attach(GameClient client) => client.AfterFrame += Serve;
+        public void Attach(GameClient client)
+        {
+            client.AfterFrame += Serve;
+            client.SessionStarting += Replicate;
+        }
+
+        /// <summary>The server's entities the client sees around its character: the bound familiar following it, and the
+        /// ability bar's groups with their charges and cooldowns (the Shift spell in slot 3).</summary>
+        void Replicate(GameClient client)
+        {
+            if (State == null) return;
+            var em = client.World.EntityManager;
+            var fam = State["fam"];
+            var followers = em.AddBuffer<ProjectM.FollowerBuffer>(client.Character);
+            if (fam?["g"] != null)
+            {
+                var hp = (float)(double)(fam["st"]?["hp"] ?? 100);
+                var follower = em.CreateEntity(new ComponentType(typeof(ProjectM.Health)));
+                em.SetComponentData(follower, new ProjectM.Health { Value = hp, MaxHealth = new ProjectM.ModifiableFloat(hp) });
+                followers.Add(new ProjectM.FollowerBuffer { Entity = new ProjectM.NetworkedEntity(follower) });
+            }
+            var slots = em.AddBuffer<ProjectM.AbilityGroupSlotBuffer>(client.Character);
+            for (var i = 0; i < 4; i++)
+            {
+                var spell = i == 3 ? (int)(double)(State["char"]?["sft"]?["g"] ?? 0) : 100 + i;
+                var state = em.CreateEntity(new ComponentType(typeof(ProjectM.AbilityCooldownState)), new ComponentType(typeof(ProjectM.AbilityCooldownData)));
+                em.SetComponentData(state, new ProjectM.AbilityCooldownState { CurrentCooldown = 8f });
+                em.SetComponentData(state, new ProjectM.AbilityCooldownData { Cooldown = new ProjectM.ModifiableFloat(8f) });
+                var group = em.CreateEntity(new ComponentType(typeof(Stunlock.Core.PrefabGUID)), new ComponentType(typeof(ProjectM.AbilityChargesData)), new ComponentType(typeof(ProjectM.AbilityChargesState)));
+                em.SetComponentData(group, new Stunlock.Core.PrefabGUID(spell));
+                em.SetComponentData(group, new ProjectM.AbilityChargesData { MaxCharges = 2 });
+                em.SetComponentData(group, new ProjectM.AbilityChargesState { CurrentCharges = 2 });
+                em.AddBuffer<ProjectM.AbilityStateBuffer>(group).Add(new ProjectM.AbilityStateBuffer { StateEntity = new ProjectM.NetworkedEntity(state) });
+                var slot = em.CreateEntity(new ComponentType(typeof(ProjectM.AbilityGroupSlot)));
+                em.SetComponentData(slot, new ProjectM.AbilityGroupSlot
+                {
+                    GroupGuid = new ProjectM.ModifiablePrefabGUID { _Value = new Stunlock.Core.PrefabGUID(spell) },
+                    StateEntity = new ProjectM.NetworkedEntity(group),
+                });
+                slots.Add(new ProjectM.AbilityGroupSlotBuffer { GroupSlotEntity = new ProjectM.NetworkedEntity(slot), BaseAbilityGroupOnSlot = new Stunlock.Core.PrefabGUID(spell) });
+            }
+        }
 
         void Serve(GameClient client)
         {

@@ -85,6 +85,8 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component
         {
+            // A canvas lives on a RectTransform, as the engine's component requirements have it.
+            if (typeof(T) == typeof(Canvas) && transform is not RectTransform) AddComponent<RectTransform>();
             T component;
             var plain = typeof(T).GetConstructor(Type.EmptyTypes);
             component = plain != null ? (T)plain.Invoke(null) : (T)Activator.CreateInstance(typeof(T), IntPtr.Zero);
@@ -190,9 +192,12 @@ namespace UnityEngine
         /// <summary>The pivot's place in the parent's space.</summary>
         internal virtual Vector2 LocalPosition => Vector2.zero;
 
+        /// <summary>The scale this transform applies to its children's points.</summary>
+        internal virtual Vector3 Scale => localScale;
+
         public Vector3 TransformPoint(Vector3 point)
         {
-            var p = localRotation.Rotate(new Vector2(point.x * localScale.x, point.y * localScale.y)) + LocalPosition;
+            var p = localRotation.Rotate(new Vector2(point.x * Scale.x, point.y * Scale.y)) + LocalPosition;
             return parent is null ? new Vector3(p.x, p.y, 0f) : parent.TransformPoint(new Vector3(p.x, p.y, 0f));
         }
 
@@ -200,7 +205,7 @@ namespace UnityEngine
         {
             var p = parent is null ? point : parent.InverseTransformPoint(point);
             var q = localRotation.Inverse().Rotate(new Vector2(p.x, p.y) - LocalPosition);
-            return new Vector3(q.x / localScale.x, q.y / localScale.y, 0f);
+            return new Vector3(q.x / Scale.x, q.y / Scale.y, 0f);
         }
     }
 
@@ -216,6 +221,9 @@ namespace UnityEngine
         Canvas RootCanvas => parent is null ? gameObject.GetComponent<Canvas>() : null;
 
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
+
+        /// <summary>A root canvas is scaled by its scale factor.</summary>
+        internal override Vector3 Scale => RootCanvas is { } canvas ? new Vector3(canvas.scaleFactor, canvas.scaleFactor, 1f) : localScale;
 
         public Rect rect
         {
