@@ -126,6 +126,14 @@ public sealed class Game : IDisposable
         return int.Parse(all[last ? all.Count - 1 : 0].Groups[1].Value);
     }
 
+    /// <summary>The first control matching the pattern after the line that holds the anchor text.</summary>
+    public int After(string screen, string anchor, string pattern)
+    {
+        var at = screen.IndexOf(anchor, StringComparison.Ordinal);
+        Assert.True(at >= 0, $"no {anchor} on the screen:\n{screen}");
+        return Control(screen.Substring(at), pattern);
+    }
+
     /// <summary>Opens a section from the window's rail, below the top bar's buttons of the same name.</summary>
     public string Nav(string section)
     {

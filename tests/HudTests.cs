@@ -1,0 +1,207 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace PrivaFen.Tests;
+
+/// <summary>The HUDs, the top bar, the frames and the in-game services, through the start.</summary>
+public class HudTests
+{
+    const string PerfLog = "[Debug]\nPerfLog = true\n";
+
+    static Game Live(Game game)
+    {
+        game.Start();
+        game.WaitLog(@"\[QualeniaLink\] live");
+        return game;
+    }
+
+    /// <summary>Opens a HUD from its top bar menu.</summary>
+    static string ShowHud(Game game, string menu, string hud)
+    {
+        game.Click(menu + "$");
+        game.Click(hud + "$");
+        return game.Screen();
+    }
+
+    [Fact]
+    public void TheCharacterHudShowsClassLevelRestedWeaponAndBlood()
+    {
+        using var game = Live(new Game());
+        var screen = game.WaitScreen("Sword · lv 45");
+        Assert.Matches(@"Blood Knight\s+lv 62  \+1\s+Level 62  · rested ×2\s+1,200 / 4,000\s+Sword · lv 45\s+300 / 1,000\s+Rogue · lv 30\s+50 / 800", screen);
+    }
+
+    [Fact]
+    public void TheFamiliarHudShowsTheFollowersHealthAndItsControlsAct()
+    {
+        using var game = Live(new Game());
+        game.WaitScreen(@"\] Combat");
+        var screen = ShowHud(game, "Familiars", "Familiar HUD");
+        Assert.Matches(@"Alpha Wolf\s+lv 40  \+1\s+Health\s+850\s+Experience\s+200 / 900", screen);
+        var controls = Regex.Match(screen, @"200 / 900\s+\[(\d+)\] IconButton\s+\[(\d+)\] IconButton\s+\[(\d+)\] IconButton");
+        game.Send("click " + controls.Groups[2].Value);
+        game.WaitScreen(".");
+        for (var i = 0; i < 30 && !game.Send("gate state fam").Contains("\"live\":false"); i++) game.Send("wait 0.1");
+        Assert.Contains("\"live\":false", game.Send("gate state fam"));
+        game.Send("click " + controls.Groups[3].Value);
+        for (var i = 0; i < 30 && game.Send("gate status").Contains("act 1,"); i++) game.Send("wait 0.1");
+        Assert.Contains("act 2", game.Send("gate status"));
+    }
+
+    [Fact]
+    public void TheQuestHudTracksTheDailyTarget()
+    {
+        using var game = Live(new Game());
+        game.WaitScreen(@"\] Combat");
+        var screen = ShowHud(game, "Quests", "Quest HUD");
+        Assert.Matches(@"DAILY  Kill  Bandit Thug\s+3/10\s+\[\d+\] TRACK\s+resets in \d+d \d+h\s+WEEKLY  Gather  Copper Ore\s+40/200\s+resets", screen);
+        game.Click("TRACK");
+        game.WaitScreen("Nearest was 150 away to the NE");
+    }
+
+    [Fact]
+    public void TheCompactHudsOpenFromSettings()
+    {
+        using var game = Live(new Game());
+        game.Click("QUALENIAUI$");
+        var settings = game.Nav("Settings");
+        game.Send("click " + game.After(settings, "Corner Compact", "Shown"));
+        game.Send("click " + game.After(game.Screen(), "Line Compact", "Shown"));
+        game.Click("QUALENIAUI$");
+        var cfg = File.ReadAllText(game.ConfigFile);
+        Assert.Contains("CornerCompactOpen = true", cfg);
+        Assert.Contains("LineCompactOpen = true", cfg);
+        Assert.Contains("Alpha Wolf", game.Screen());
+    }
+
+    [Fact]
+    public void TheShiftSlotShowsCooldownAndChargesWhileItsSettingIsOn()
+    {
+        using var game = Live(new Game());
+        Assert.Matches(@"Blood Knight Spell 2\s+Ready\s+2/2", game.WaitScreen("Ready"));
+        game.Send("shift");
+        Assert.Matches(@"Blood Knight Spell 2\s+\d\.\d s\s+1/2", game.WaitScreen(@"1/2"));
+        game.Click("QUALENIAUI$");
+        var settings = game.Nav("Settings");
+        game.Send("click " + game.After(settings, "Shift spell on the ability bar", "On"));
+        game.Click("QUALENIAUI$");
+        Assert.DoesNotContain("Blood Knight Spell 2", game.Screen());
+    }
+
+    [Fact]
+    public void TheShiftSpellGetsTheChosenControllerButton()
+    {
+        using var game = new Game().Prepare("config/TorneLix.PrivaFen.cfg", "[Input]\nShiftSpellPadButton = R3\n").Start();
+        game.WaitLog(@"\[ShiftPad\] Shift spell \(Ability4\) bound to R3 \(<Gamepad>/rightStickPress\)", 10);
+        Assert.EndsWith("<Gamepad>/rightStickPress", game.Send("input").Trim());
+    }
+
+    [Fact]
+    public void GameInputIsBlockedWhileTypingAndOverAPanelWhenThatIsOn()
+    {
+        using var game = Live(new Game());
+        game.Click("QUALENIAUI$");
+        var screen = game.Nav("Character");
+        game.Send("mouse 5 5");
+        game.Send($"type {game.Control(screen, @"\[Find a weapon")} Sw");
+        game.Send("wait 0.3");
+        Assert.StartsWith("gameplay input: blocked", game.Send("input"));
+        game.Send("unfocus");
+        game.Send("wait 0.3");
+        Assert.StartsWith("gameplay input: free", game.Send("input"));
+
+        game.Send("mouse 960 540");
+        game.Send("wait 0.3");
+        Assert.StartsWith("gameplay input: blocked", game.Send("input"));
+        var settings = game.Nav("Settings");
+        game.Send("click " + game.After(settings, "Block game input over", "On"));
+        game.Send("wait 0.3");
+        Assert.StartsWith("gameplay input: free", game.Send("input"));
+    }
+
+    [Fact]
+    public void TheTopBarOpensTheWindowItsPagesAndHudsAndChangesItsLayout()
+    {
+        using var game = Live(new Game());
+        game.WaitScreen(@"\] Combat");
+        game.Click("QUALENIAUI$");
+        Assert.Contains("Your chronicle", game.Screen());
+        game.Click("QUALENIAUI$");
+        Assert.DoesNotContain("Your chronicle", game.Screen());
+
+        game.Click("Prestige$");
+        game.Send("click " + game.Control(game.Screen(), "Prestige$", last: true));
+        Assert.Contains("Begin again, stronger", game.Screen());
+        game.Click("QUALENIAUI$");
+
+        game.Click("Combat$");
+        for (var i = 0; i < 30 && !game.Send("gate state fam").Contains("\"cb\":false"); i++) game.Send("wait 0.1");
+        Assert.Contains("\"cb\":false", game.Send("gate state fam"));
+        game.Click("100%$");
+        Assert.Contains("] 125%", game.Screen());
+        Assert.Contains("UIScale = 125%", File.ReadAllText(game.ConfigFile));
+
+        game.Click("Collapse$");
+        Assert.DoesNotContain("] Quests", game.Screen());
+        Assert.Contains("AcrossCollapsed = true", File.ReadAllText(game.ConfigFile));
+        game.Click("Collapse$");
+
+        game.Click("QUALENIAUI$");
+        game.Send("click " + game.After(game.Nav("Settings"), "Top bar layout", "Stacked"));
+        Assert.Contains("Layout = Stacked", File.ReadAllText(game.ConfigFile));
+        Assert.Equal(2, Regex.Matches(game.Screen(), @"\] Settings\n").Count);
+    }
+
+    [Fact]
+    public void AFrameIsDraggedLockedFadedSavedRestoredAndReset()
+    {
+        using var game = Live(new Game().Prepare("config/TorneLix.PrivaFen.cfg", PerfLog));
+        game.WaitScreen("Blood Knight");
+        void Drag(int x0, int y0, int x1, int y1)
+        {
+            foreach (var line in new[] { $"mouse {x0} {y0}", "wait 0.2", "press", "wait 0.2", $"mouse {(x0 + x1) / 2} {(y0 + y1) / 2}", "wait 0.2", $"mouse {x1} {y1}", "wait 0.2", "release", "wait 0.3" })
+                game.Send(line);
+        }
+        Drag(100, 700, 300, 600);
+        Assert.Contains("CharacterHud = 300,128|224,-420|false", File.ReadAllText(game.ConfigFile));
+
+        game.Send("mouse 300 600");
+        game.Send("wait 0.3");
+        var screen = game.Screen();
+        game.Send("click " + game.After(screen, "Rogue · lv 30", "IconButton"));
+        var tray = game.Screen();
+        Assert.True(tray.Contains("Frame opacity"), screen + "\n----\n" + tray);
+        game.Send("click " + (game.After(tray, "90%", "IconButton") + 1));
+        game.Send("click " + game.After(tray, "Frame opacity", "Unlocked"));
+        var cfg = File.ReadAllText(game.ConfigFile);
+        Assert.Contains("CharacterHudOpacity = 95", cfg);
+        Assert.Contains("CharacterHud = 300,128|224,-420|true", cfg);
+        Drag(300, 600, 500, 500);
+        Assert.Contains("CharacterHud = 300,128|224,-420|true", File.ReadAllText(game.ConfigFile));
+        Assert.True(game.Quit());
+
+        using var again = new Game(game.Root).Start();
+        again.WaitLog(@"CharacterHud: active True/True, screen \(224,532\)-\(524,660\)");
+        again.Click("QUALENIAUI$");
+        var settings = again.Nav("Settings");
+        var reset = again.After(settings, "Reset sizes and positions", "Reset positions");
+        again.Send("click " + reset);
+        again.Send("click " + reset);
+        var after = File.ReadAllText(again.ConfigFile);
+        Assert.Contains("CharacterHud = 300,128|24,-320|false", after);
+        Assert.Contains("CharacterHudOpacity = 95", after);
+    }
+
+    [Fact]
+    public void NamesComeFromTheGameDataRecipesFollowTheConfigAndPerfLogs()
+    {
+        using var game = Live(new Game().Prepare("config/TorneLix.PrivaFen.cfg", PerfLog));
+        game.WaitLog(@"\[ExtraRecipes\] primal jewel takes 250 x Primal Stygian Shard");
+        Assert.Contains("recipe 1320120339: 250 x 2103989354", game.Send("recipes"));
+        Assert.Contains("[perf]", game.Log);
+        game.Click("QUALENIAUI$");
+        game.Nav("Familiars");
+        game.WaitScreen(@"Forest Bear Lv 22");
+    }
+}
