@@ -73,8 +73,8 @@ namespace StandIn
             }
         }
 
-        static int Int(JsonNode n, int fallback = 0) => n is JsonValue v && v.TryGetValue<double>(out var d) ? (int)d : fallback;
-        static string Str(JsonNode n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+        internal static int Int(JsonNode n, int fallback = 0) => n is JsonValue v && v.TryGetValue<double>(out var d) ? (int)d : fallback;
+        internal static string Str(JsonNode n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
         JsonObject Obj(JsonObject parent, string key)
         {

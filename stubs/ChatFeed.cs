@@ -73,8 +73,8 @@ namespace StandIn
             GameServer.Say(client, Sign(Progress, ProgressPayload()));
         }
 
-        static int Int(JsonNode n) => n is JsonValue v && v.TryGetValue<double>(out var d) ? (int)d : 0;
-        static string Str(JsonNode n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+        static int Int(JsonNode n) => CharacterState.Int(n);
+        static string Str(JsonNode n) => CharacterState.Str(n);
         static int Percent(JsonNode t) => Int(t?["nx"]) > 0 ? Int(t["xp"]) * 100 / Int(t["nx"]) : 0;
         static string Text(string s) => Uri.EscapeDataString(s ?? "");
 

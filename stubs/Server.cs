@@ -70,7 +70,7 @@ namespace StandIn
             var followers = em.AddBuffer<ProjectM.FollowerBuffer>(client.Character);
             if (fam?["g"] != null)
             {
-                var hp = (float)(double)(fam["st"]?["hp"] ?? 100);
+                float hp = CharacterState.Int(fam["st"]?["hp"], 100);
                 var follower = em.CreateEntity(new ComponentType(typeof(ProjectM.Health)));
                 em.SetComponentData(follower, new ProjectM.Health { Value = hp, MaxHealth = new ProjectM.ModifiableFloat(hp) });
                 followers.Add(new ProjectM.FollowerBuffer { Entity = new ProjectM.NetworkedEntity(follower) });
@@ -78,7 +78,7 @@ namespace StandIn
             var slots = em.AddBuffer<ProjectM.AbilityGroupSlotBuffer>(client.Character);
             for (var i = 0; i < 4; i++)
             {
-                var spell = i == 3 ? (int)(double)(State["char"]?["sft"]?["g"] ?? 0) : 100 + i;
+                var spell = i == 3 ? CharacterState.Int(State["char"]?["sft"]?["g"]) : 100 + i;
                 var state = em.CreateEntity(new ComponentType(typeof(ProjectM.AbilityCooldownState)), new ComponentType(typeof(ProjectM.AbilityCooldownData)));
                 em.SetComponentData(state, new ProjectM.AbilityCooldownState { CurrentCooldown = 8f });
                 em.SetComponentData(state, new ProjectM.AbilityCooldownData { Cooldown = new ProjectM.ModifiableFloat(8f) });

@@ -69,7 +69,7 @@ public class ChatFeedTests
         game.Open(@"Class$", "Demon Hunter", "Change to Demon Hunter", "Click again to become Demon Hunter");
         game.WaitScreen(@"Sent \.class c DemonHunter · waiting for update…");
         game.WaitScreen(@"Updated\.");
-        Assert.Contains("\"cls\":\"DemonHunter\"", game.Send("gate state char"));
+        game.GateHas("char", "\"cls\":\"DemonHunter\"");
 
         game.Click(@"Combat$");
         game.Click(@"Combat$");

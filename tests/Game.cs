@@ -121,7 +121,7 @@ public sealed class Game : IDisposable
     /// <summary>The index the screen gives the first control whose line matches.</summary>
     public int Control(string screen, string pattern, bool last = false)
     {
-        var all = Regex.Matches(screen, @"(?m)\[(\d+)\] " + pattern);
+        var all = Regex.Matches(screen, @"(?m)\[(\d+)\] (?:" + pattern + ")");
         Assert.True(all.Count > 0, $"no control {pattern} on the screen:\n{screen}");
         return int.Parse(all[last ? all.Count - 1 : 0].Groups[1].Value);
     }
@@ -148,6 +148,14 @@ public sealed class Game : IDisposable
     {
         foreach (var p in patterns) Click(p);
         return Screen();
+    }
+
+    /// <summary>Waits until the gate's record of a section holds the text, then lets the answer reach the client.</summary>
+    public void GateHas(string section, string text)
+    {
+        for (var i = 0; i < 100 && !Send("gate state " + section).Contains(text); i++) Send("wait 0.1");
+        Assert.Contains(text, Send("gate state " + section));
+        Send("wait 0.3");
     }
 
     /// <summary>A copy of the sample character with some fields changed, for --state.</summary>

@@ -42,8 +42,7 @@ public class HudTests
         var controls = Regex.Match(screen, @"200 / 900\s+\[(\d+)\] IconButton\s+\[(\d+)\] IconButton\s+\[(\d+)\] IconButton");
         game.Send("click " + controls.Groups[2].Value);
         game.WaitScreen(".");
-        for (var i = 0; i < 30 && !game.Send("gate state fam").Contains("\"live\":false"); i++) game.Send("wait 0.1");
-        Assert.Contains("\"live\":false", game.Send("gate state fam"));
+        game.GateHas("fam", "\"live\":false");
         game.Send("click " + controls.Groups[3].Value);
         for (var i = 0; i < 30 && game.Send("gate status").Contains("act 1,"); i++) game.Send("wait 0.1");
         Assert.Contains("act 2", game.Send("gate status"));
@@ -136,8 +135,7 @@ public class HudTests
         game.Click("QUALENIAUI$");
 
         game.Click("Combat$");
-        for (var i = 0; i < 30 && !game.Send("gate state fam").Contains("\"cb\":false"); i++) game.Send("wait 0.1");
-        Assert.Contains("\"cb\":false", game.Send("gate state fam"));
+        game.GateHas("fam", "\"cb\":false");
         game.Click("100%$");
         Assert.Contains("] 125%", game.Screen());
         Assert.Contains("UIScale = 125%", File.ReadAllText(game.ConfigFile));

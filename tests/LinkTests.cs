@@ -78,19 +78,20 @@ public class LinkTests
     public void APreferenceIsSetPendingWhileUnansweredAndRestoredWhenRefused()
     {
         using var game = new Game();
-        Live(game, "--state", game.State(s => { s["exo"]["forms"]["Dracula"] = false; s["exo"].AsObject().Remove("sel"); }));
+        Live(game, "--state", game.State(s => s["exo"]["forms"]["EvolvedVampire"] = false));
         game.Open(Window);
         var settings = game.Nav("Settings");
         var xpLog = game.Control(settings, @"Row$");
         game.Send("click " + xpLog);
-        Assert.Contains("\"xpLog\":false", game.Send("gate state prefs"));
+        game.GateHas("prefs", "\"xpLog\":false");
+        game.WaitScreen($@"\[{xpLog}\] Row");
 
         game.Send("gate mute");
         game.Send("click " + xpLog);
         Assert.Matches($@"\[{xpLog}\] …", game.Screen());
         game.Send("gate unmute");
+        game.GateHas("prefs", "\"xpLog\":true");
         game.WaitScreen($@"\[{xpLog}\] Row");
-        Assert.Contains("\"xpLog\":true", game.Send("gate state prefs"));
 
         game.Nav("Prestige");
         game.Open("Exo", "Taunt enters Exo form");
@@ -122,8 +123,7 @@ public class LinkTests
         using var game = Live(new Game());
         game.WaitScreen(@"\] Combat");
         game.Click(@"Combat$");
-        for (var i = 0; i < 50 && !game.Send("gate state fam").Contains("\"cb\":false"); i++) System.Threading.Thread.Sleep(100);
-        Assert.Contains("\"cb\":false", game.Send("gate state fam"));
+        game.GateHas("fam", "\"cb\":false");
 
         game.Open(Window);
         game.Nav("Familiars");
