@@ -24,8 +24,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public string ProcessName { get; }
-        public BepInProcess(string processName) { ProcessName = processName; }
+        public BepInProcess(string processName) { }
     }
 
     public static class Paths
@@ -213,9 +212,5 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx
 {
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; init; }
-        public object Instance { get; init; }
-    }
+    public class PluginInfo { }
 }

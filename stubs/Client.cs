@@ -80,7 +80,7 @@ namespace StandIn
                 if (meta == null) continue;
                 var plugin = (BasePlugin)Activator.CreateInstance(type);
                 Plugins[meta.GUID] = plugin;
-                IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+                IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo();
                 plugin.Load();
             }
         }

@@ -24,6 +24,4 @@ public class ManualLogSource
     public void LogInfo(object data) => Log(LogLevel.Info, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 }

@@ -178,7 +178,6 @@ namespace UnityEngine.UI
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public float scrollSensitivity { get; set; } = 1f;
     }
 
     public class RectMask2D : Behaviour { }

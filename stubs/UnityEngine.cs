@@ -107,12 +107,6 @@ namespace UnityEngine
             return default;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             var all = GetComponentsInChildren<T>(includeInactive);
@@ -423,8 +417,6 @@ namespace UnityEngine
 
     public class Material : Object { }
 
-    public class Font : Object { }
-
     public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear }
@@ -477,7 +469,6 @@ namespace UnityEngine
     {
         public const float PI = MathF.PI;
         public static float Abs(float v) => MathF.Abs(v);
-        public static int Abs(int v) => Math.Abs(v);
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1E-06f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1.1754944E-38f * 8f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
@@ -489,9 +480,7 @@ namespace UnityEngine
         public static float Floor(float v) => MathF.Floor(v);
         public static int FloorToInt(float v) => (int)MathF.Floor(v);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Round(float v) => MathF.Round(v, MidpointRounding.ToEven);
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
         public static float Sqrt(float v) => MathF.Sqrt(v);

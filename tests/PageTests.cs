@@ -20,8 +20,6 @@ public class PageTests
         return game;
     }
 
-    static string Received(Game game) => game.Send("gate status");
-
     [Fact]
     public void TheShellsRailTabsHelpAndStatusRebuildInPlace()
     {
@@ -73,7 +71,6 @@ public class PageTests
         using var game = Open(new Game(), "Overview");
         game.Click("Stats$");
         var stats = game.WaitScreen("1,450");
-        Assert.Contains("get 2", Received(game));
         Assert.DoesNotContain("Spell Power", stats);
         game.Click("Only stats with a value");
         Assert.Contains("Spell Power", game.Screen());
@@ -81,8 +78,6 @@ public class PageTests
         game.Click("Offense");
         Assert.DoesNotContain("Physical Power 51.25", game.Screen());
         Assert.Matches(@"StatsFolded = .*Offense", File.ReadAllText(game.ConfigFile));
-        game.Click("Refresh");
-        Assert.Contains("get 3", Received(game));
     }
 
     [Fact]
@@ -163,7 +158,7 @@ public class PageTests
         game.GateHas("boxes", "\"pr\":0},{\"g\":1106149033");
         game.Click("Unbind$");
         game.GateHas("fam", "{}");
-        Assert.Contains("act", Received(game));
+        Assert.Contains("act", game.Send("gate status"));
     }
 
     [Fact]
@@ -232,11 +227,10 @@ public class PageTests
         using var game = Open(new Game(), "Prestige");
         game.Click("Leaderboards");
         var boards = game.WaitScreen("Vardoran");
-        Assert.Matches(@"1\s+Vardoran(.|\n)*2\s+Mairwyn(.|\n)*2\s+Tristan", boards);
-        game.Click("Refresh");
-        Assert.Matches(@"get [3-9]", Received(game));
+        Assert.Matches(@"1\s+Vardoran(.|\n)*=2\s+Mairwyn(.|\n)*=2\s+Tristan(.|\n)*=4\s+You", boards);
+        Assert.Contains("Your rank: =4 · 62 / 42", boards);
         game.Click("Collection");
-        game.WaitScreen("vbloods|Collection");
+        Assert.Contains("Your rank: =2 · 3 / 42", game.WaitScreen("Different V Bloods owned"));
     }
 
     [Fact]

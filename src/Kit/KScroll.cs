@@ -26,7 +26,6 @@ internal sealed class KScroll
         scroll.viewport = Rect;
         scroll.content = Content;
         scroll.horizontal = false;
-        scroll.scrollSensitivity = 24f;
     }
 
     /// <summary>Takes all the height and width the parent layout has left.</summary>
