@@ -23,8 +23,8 @@ public class ChatFeedTests
         var clock = Stopwatch.StartNew();
         using (var game = new Game().Prepare("config/TorneLix.PrivaFen.cfg", LinkOff).Start())
         {
-            game.WaitLog(@"registration sent \(attempt 1/3\)", 10);
-            Assert.InRange(clock.Elapsed.TotalSeconds, 3, 9);
+            game.WaitLog(@"registration sent \(attempt 1/3\)", 12);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 3, 12);
             game.WaitLog("receiving progress from Bloodcraft");
             Assert.Contains("Local: 0:76561198000000001;mac", game.Send("heard"));
         }

@@ -118,6 +118,15 @@ public sealed class Game : IDisposable
         catch (TimeoutException) { Assert.Fail($"the log never matched {pattern}:\n{Log}"); }
     }
 
+    /// <summary>Types a line again and again until what it prints holds the text; returns that.</summary>
+    public string Until(string line, string text, double seconds = 10)
+    {
+        var output = "";
+        try { Wait(() => (output = Send(line)).Contains(text), TimeSpan.FromSeconds(seconds), line + " to print " + text); }
+        catch (TimeoutException) { Assert.Fail($"{line} never printed {text}; last:\n{output}"); }
+        return output;
+    }
+
     /// <summary>The index the screen gives the first control whose line matches.</summary>
     public int Control(string screen, string pattern, bool last = false)
     {

@@ -37,8 +37,8 @@ public class HudTests
     {
         using var game = Live(new Game());
         game.WaitScreen(@"\] Combat");
-        var screen = ShowHud(game, "Familiars", "Familiar HUD");
-        Assert.Matches(@"Alpha Wolf\s+lv 40  \+1\s+Health\s+850\s+Experience\s+200 / 900", screen);
+        ShowHud(game, "Familiars", "Familiar HUD");
+        var screen = game.WaitScreen(@"Alpha Wolf\s+lv 40  \+1\s+Health\s+850\s+Experience\s+200 / 900");
         var controls = Regex.Match(screen, @"200 / 900\s+\[(\d+)\] IconButton\s+\[(\d+)\] IconButton\s+\[(\d+)\] IconButton");
         game.Send("click " + controls.Groups[2].Value);
         game.WaitScreen(".");
@@ -53,8 +53,8 @@ public class HudTests
     {
         using var game = Live(new Game());
         game.WaitScreen(@"\] Combat");
-        var screen = ShowHud(game, "Quests", "Quest HUD");
-        Assert.Matches(@"DAILY  Kill  Bandit Thug\s+3/10\s+\[\d+\] TRACK\s+resets in \d+d \d+h\s+WEEKLY  Gather  Copper Ore\s+40/200\s+resets", screen);
+        ShowHud(game, "Quests", "Quest HUD");
+        game.WaitScreen(@"DAILY  Kill  Bandit Thug\s+3/10\s+\[\d+\] TRACK\s+resets in \d+d \d+h\s+WEEKLY  Gather  Copper Ore\s+40/200\s+resets");
         game.Click("TRACK");
         game.WaitScreen("Nearest was 150 away to the NE");
     }
@@ -71,7 +71,7 @@ public class HudTests
         var cfg = File.ReadAllText(game.ConfigFile);
         Assert.Contains("CornerCompactOpen = true", cfg);
         Assert.Contains("LineCompactOpen = true", cfg);
-        Assert.Contains("Alpha Wolf", game.Screen());
+        game.WaitScreen("Alpha Wolf");
     }
 
     [Fact]
@@ -85,7 +85,7 @@ public class HudTests
         var settings = game.Nav("Settings");
         game.Send("click " + game.After(settings, "Shift spell on the ability bar", "On"));
         game.Click("QUALENIAUI$");
-        Assert.DoesNotContain("Blood Knight Spell 2", game.Screen());
+        game.WaitScreen(@"^(?![\s\S]*Blood Knight Spell 2)");
     }
 
     [Fact]
@@ -93,7 +93,7 @@ public class HudTests
     {
         using var game = new Game().Prepare("config/TorneLix.PrivaFen.cfg", "[Input]\nShiftSpellPadButton = R3\n").Start();
         game.WaitLog(@"\[ShiftPad\] Shift spell \(Ability4\) bound to R3 \(<Gamepad>/rightStickPress\)", 10);
-        Assert.EndsWith("<Gamepad>/rightStickPress", game.Send("input").Trim());
+        game.Until("input", "<Gamepad>/rightStickPress");
     }
 
     [Fact]
@@ -104,19 +104,15 @@ public class HudTests
         var screen = game.Nav("Character");
         game.Send("mouse 5 5");
         game.Send($"type {game.Control(screen, @"\[Find a weapon")} Sw");
-        game.Send("wait 0.3");
-        Assert.StartsWith("gameplay input: blocked", game.Send("input"));
+        game.Until("input", "gameplay input: blocked");
         game.Send("unfocus");
-        game.Send("wait 0.3");
-        Assert.StartsWith("gameplay input: free", game.Send("input"));
+        game.Until("input", "gameplay input: free");
 
         game.Send("mouse 960 540");
-        game.Send("wait 0.3");
-        Assert.StartsWith("gameplay input: blocked", game.Send("input"));
+        game.Until("input", "gameplay input: blocked");
         var settings = game.Nav("Settings");
         game.Send("click " + game.After(settings, "Block game input over", "On"));
-        game.Send("wait 0.3");
-        Assert.StartsWith("gameplay input: free", game.Send("input"));
+        game.Until("input", "gameplay input: free");
     }
 
     [Fact]
@@ -137,7 +133,7 @@ public class HudTests
         game.Click("Combat$");
         game.GateHas("fam", "\"cb\":false");
         game.Click("100%$");
-        Assert.Contains("] 125%", game.Screen());
+        game.WaitScreen(@"\] 125%");
         Assert.Contains("UIScale = 125%", File.ReadAllText(game.ConfigFile));
 
         game.Click("Collapse$");

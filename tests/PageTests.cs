@@ -55,7 +55,7 @@ public class PageTests
     public void TheOverviewShowsTheHeroTilesThingsToDoQuestsAndProfessions()
     {
         using var game = Open(new Game(), "Overview");
-        var screen = game.Screen();
+        var screen = game.WaitScreen(@"THINGS TO DO\s+\[\d+\] Rogue blood: 2 stat slots free BLOOD");
         Assert.Matches(@"Blood Knight\s+Level 62 · gear 0 · Prestige 1", screen);
         Assert.Matches(@"Weapon\s+Sword\s+LV 45(.|\n)*2 of 3 stats chosen\s+\[\d+\] Open Weapon", screen);
         Assert.Matches(@"THINGS TO DO\s+\[\d+\] Rogue blood: 2 stat slots free BLOOD", screen);
@@ -107,6 +107,7 @@ public class PageTests
         Assert.Contains("] Spear", found);
         Assert.DoesNotContain("] Axe", found);
         game.Send($"type {game.Control(found, @"\[Sp")} ");
+        game.WaitScreen(@"\] Sword Lv 45");
         game.Click(@"Sword Lv 45");
         var stats = game.Screen();
         var choose = game.After(stats, "Movement Speed", "Choose");
@@ -130,7 +131,7 @@ public class PageTests
     {
         using var game = Open(new Game(), "Character");
         game.Click("Professions$");
-        var screen = game.Screen();
+        var screen = game.WaitScreen(@"Mining\s+Level 44");
         Assert.Matches(@"Highest\s+Woodcutting", screen);
         Assert.Matches(@"Mining\s+Level 44 / 100\s+70% to level 45\s+70 / 100 XP", screen);
     }
@@ -190,6 +191,7 @@ public class PageTests
     public void TheQuestsPageTracksAndSetsTheHudAndLogPrefs()
     {
         using var game = Open(new Game(), "Quests");
+        game.WaitScreen(@"\] Track target");
         game.Click("Track target");
         game.WaitScreen("150");
         game.Click("Quest HUD: daily");
@@ -202,6 +204,7 @@ public class PageTests
     public void ThePrestigePageSendsItsEntriesFormsStatsAndPrefs()
     {
         using var game = Open(new Game(), "Prestige");
+        game.WaitScreen(@"\] Axe 2/10");
         game.Click("Axe ");
         game.Click("Reach prestige 3");
         game.Click("Reach prestige 3|Click again");
