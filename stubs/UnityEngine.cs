@@ -30,7 +30,6 @@ namespace UnityEngine
                     go.transform.SetParent(null, false);
                     go.DestroyTree();
                     GameObject.Live.RemoveAll(g => g.Destroyed);
-                    Kept.Remove(go);
                     break;
                 case Component c:
                     c.gameObject.Components.Remove(c);
@@ -38,13 +37,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Objects kept across scene loads: the roots the player's screen shows.</summary>
-        internal static readonly List<GameObject> Kept = new();
-
-        public static void DontDestroyOnLoad(Object o)
-        {
-            if (o is GameObject go && !Kept.Contains(go)) Kept.Add(go);
-        }
+        /// <summary>No scene loads here: every object stays until it is destroyed.</summary>
+        public static void DontDestroyOnLoad(Object o) { }
     }
 
     public sealed class GameObject : Object
