@@ -74,7 +74,7 @@ Quit();
 void Quit()
 {
     client.Quit();
-    for (var i = 0; i < 20 && server.Gate.Closes < server.Gate.Connects; i++) Thread.Sleep(50);
+    for (var i = 0; i < 100 && server.Gate.Closes < server.Gate.Connects; i++) Thread.Sleep(50);
     Console.WriteLine(server.Gate.Status);
 }
 

@@ -48,7 +48,7 @@ public class ChatFeedTests
         game.Send("wait 0.3");
         var chat = game.Send("chat");
         Assert.Contains("1:5,0;macZm9yZ2Vk", chat);
-        Assert.Single(chat.Split('\n').Where(l => l.Contains(";mac")));
+        Assert.Single(chat.Split('\n'), l => l.Contains(";mac"));
     }
 
     [Fact]

@@ -118,11 +118,11 @@ public sealed class Game : IDisposable
         catch (TimeoutException) { Assert.Fail($"the log never matched {pattern}:\n{Log}"); }
     }
 
-    /// <summary>Types a line again and again until what it prints holds the text; returns that.</summary>
+    /// <summary>Types a line again and again until what it prints matches the pattern; returns that.</summary>
     public string Until(string line, string text, double seconds = 10)
     {
         var output = "";
-        try { Wait(() => (output = Send(line)).Contains(text), TimeSpan.FromSeconds(seconds), line + " to print " + text); }
+        try { Wait(() => Regex.IsMatch(output = Send(line), text), TimeSpan.FromSeconds(seconds), line + " to print " + text); }
         catch (TimeoutException) { Assert.Fail($"{line} never printed {text}; last:\n{output}"); }
         return output;
     }
@@ -165,6 +165,14 @@ public sealed class Game : IDisposable
         for (var i = 0; i < 100 && !Send("gate state " + section).Contains(text); i++) Send("wait 0.1");
         Assert.Contains(text, Send("gate state " + section));
         Send("wait 0.3");
+    }
+
+    /// <summary>Waits until the plug-in's config file holds the text (the game may be writing it just then).</summary>
+    public void ConfigHas(string text)
+    {
+        string cfg = "";
+        try { Wait(() => { try { cfg = File.ReadAllText(ConfigFile); } catch (IOException) { } return cfg.Contains(text); }, TimeSpan.FromSeconds(5), text); }
+        catch (TimeoutException) { Assert.Fail($"the config never held {text}:\n{cfg}"); }
     }
 
     /// <summary>A copy of the sample character with some fields changed, for --state.</summary>

@@ -68,9 +68,8 @@ public class HudTests
         game.Send("click " + game.After(settings, "Corner Compact", "Shown"));
         game.Send("click " + game.After(game.Screen(), "Line Compact", "Shown"));
         game.Click("QUALENIAUI$");
-        var cfg = File.ReadAllText(game.ConfigFile);
-        Assert.Contains("CornerCompactOpen = true", cfg);
-        Assert.Contains("LineCompactOpen = true", cfg);
+        game.ConfigHas("CornerCompactOpen = true");
+        game.ConfigHas("LineCompactOpen = true");
         game.WaitScreen("Alpha Wolf");
     }
 
@@ -93,7 +92,7 @@ public class HudTests
     {
         using var game = new Game().Prepare("config/TorneLix.PrivaFen.cfg", "[Input]\nShiftSpellPadButton = R3\n").Start();
         game.WaitLog(@"\[ShiftPad\] Shift spell \(Ability4\) bound to R3 \(<Gamepad>/rightStickPress\)", 10);
-        game.Until("input", "<Gamepad>/rightStickPress");
+        game.Until("input", "<Gamepad>/rightStickPress$");
     }
 
     [Fact]
@@ -134,16 +133,16 @@ public class HudTests
         game.GateHas("fam", "\"cb\":false");
         game.Click("100%$");
         game.WaitScreen(@"\] 125%");
-        Assert.Contains("UIScale = 125%", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("UIScale = 125%");
 
         game.Click("Collapse$");
         Assert.DoesNotContain("] Quests", game.Screen());
-        Assert.Contains("AcrossCollapsed = true", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("AcrossCollapsed = true");
         game.Click("Collapse$");
 
         game.Click("QUALENIAUI$");
         game.Send("click " + game.After(game.Nav("Settings"), "Top bar layout", "Stacked"));
-        Assert.Contains("Layout = Stacked", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("Layout = Stacked");
         Assert.Equal(2, Regex.Matches(game.Screen(), @"\] Settings\n").Count);
     }
 
@@ -158,7 +157,7 @@ public class HudTests
                 game.Send(line);
         }
         Drag(100, 700, 300, 600);
-        Assert.Contains("CharacterHud = 300,128|224,-420|false", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("CharacterHud = 300,128|224,-420|false");
 
         game.Send("mouse 300 600");
         game.Send("wait 0.3");
@@ -168,11 +167,10 @@ public class HudTests
         Assert.True(tray.Contains("Frame opacity"), screen + "\n----\n" + tray);
         game.Send("click " + (game.After(tray, "90%", "IconButton") + 1));
         game.Send("click " + game.After(tray, "Frame opacity", "Unlocked"));
-        var cfg = File.ReadAllText(game.ConfigFile);
-        Assert.Contains("CharacterHudOpacity = 95", cfg);
-        Assert.Contains("CharacterHud = 300,128|224,-420|true", cfg);
+        game.ConfigHas("CharacterHudOpacity = 95");
+        game.ConfigHas("CharacterHud = 300,128|224,-420|true");
         Drag(300, 600, 500, 500);
-        Assert.Contains("CharacterHud = 300,128|224,-420|true", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("CharacterHud = 300,128|224,-420|true");
         Assert.True(game.Quit());
 
         using var again = new Game(game.Root).Start();
@@ -182,9 +180,8 @@ public class HudTests
         var reset = again.After(settings, "Reset sizes and positions", "Reset positions");
         again.Send("click " + reset);
         again.Send("click " + reset);
-        var after = File.ReadAllText(again.ConfigFile);
-        Assert.Contains("CharacterHud = 300,128|24,-320|false", after);
-        Assert.Contains("CharacterHudOpacity = 95", after);
+        again.ConfigHas("CharacterHud = 300,128|24,-320|false");
+        again.ConfigHas("CharacterHudOpacity = 95");
     }
 
     [Fact]

@@ -53,7 +53,7 @@ public class LinkTests
         game.WaitLog(@"reconnecting in \d+ s");
         Assert.Contains("Actions: paused", game.Screen());
         game.WaitLog(@"live(.|\n)*live", 40);
-        Assert.Matches(@"2 connection\(s\).*hello 2.*sub [2-9]", game.Send("gate status"));
+        game.Until("gate status", @"2 connection\(s\).*hello 2.*sub [2-9]");
         Assert.Contains("Actions: sent directly", game.Screen());
 
         game.Send("gate refuse");
@@ -107,7 +107,7 @@ public class LinkTests
         game.WaitScreen("1,450");
         Assert.Matches(@"get 2", game.Send("gate status"));
         game.Click("Refresh");
-        Assert.Matches(@"get 3", game.Send("gate status"));
+        game.Until("gate status", "get 3");
 
         game.Nav("Prestige");
         game.Open("Leaderboards");
@@ -146,12 +146,12 @@ public class LinkTests
         var settings = game.Open(Window, "Settings$");
         game.Send("click " + game.Control(settings, @"On\n\s+Link status"));
         game.WaitScreen(@"Link status\s+off");
-        Assert.Contains("1 closed by the client", game.Send("gate status"));
+        game.Until("gate status", "1 closed by the client");
 
         game.Click(@"Off\n\s+Link status");
         game.WaitLog(@"live(.|\n)*live");
         game.Send("leave");
-        Assert.Contains("2 closed by the client", game.Send("gate status"));
+        game.Until("gate status", "2 closed by the client");
 
         game.Send("join");
         game.WaitLog(@"live(.|\n)*live(.|\n)*live");

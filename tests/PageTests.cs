@@ -45,7 +45,7 @@ public class PageTests
         game.Click("Compact$");
         game.Click("Spacious$");
         game.Send("wait 0.3");
-        Assert.Contains("Density = Spacious", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("Density = Spacious");
         Assert.Contains("Window density", game.Screen());
         game.Send("gate drop");
         game.WaitScreen("Reconnecting · showing last known progress");
@@ -74,7 +74,7 @@ public class PageTests
         Assert.DoesNotContain("Spell Power", stats);
         game.Click("Only stats with a value");
         Assert.Contains("Spell Power", game.Screen());
-        Assert.Contains("StatsOnlyWithValue = false", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("StatsOnlyWithValue = false");
         game.Click("Offense");
         Assert.DoesNotContain("Physical Power 51.25", game.Screen());
         Assert.Matches(@"StatsFolded = .*Offense", File.ReadAllText(game.ConfigFile));
@@ -195,7 +195,7 @@ public class PageTests
         game.Click("Track target");
         game.WaitScreen("150");
         game.Click("Quest HUD: daily");
-        Assert.Contains("QuestHudOpen = true", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("QuestHudOpen = true");
         game.Click("Quest progress in chat");
         game.GateHas("prefs", "\"questLog\":false");
     }
@@ -248,10 +248,9 @@ public class PageTests
         Assert.True(game.Quit());
 
         using var again = Open(new Game(game.Root), "Settings");
-        var cfg = File.ReadAllText(again.ConfigFile);
-        Assert.Contains("UIScale = 80%", cfg);
-        Assert.Contains("ShiftSpellPadButton = R3", cfg);
-        Assert.Contains("FallbackActions = ReadOnly", cfg);
+        again.ConfigHas("UIScale = 80%");
+        again.ConfigHas("ShiftSpellPadButton = R3");
+        again.ConfigHas("FallbackActions = ReadOnly");
         Assert.Matches(@"Lock the top bar in place\s+Stops accidental dragging\.\s+\[\d+\] On", again.Screen());
     }
 }

@@ -26,10 +26,9 @@ public class StartTests
         game.WaitLog(@"\[QualeniaLink\] live");
         Assert.Contains("Plugin TorneLix.PrivaFen v1.0.1 is loaded", game.Log);
         Assert.DoesNotContain("[Compat]", game.Log);
-        var cfg = File.ReadAllText(game.ConfigFile);
-        Assert.Contains("[HUDs]", cfg);
-        Assert.Contains("CharacterHudOpen = true", cfg);
-        Assert.Contains("PerfLog = true", cfg);
+        game.ConfigHas("[HUDs]");
+        game.ConfigHas("CharacterHudOpen = true");
+        game.ConfigHas("PerfLog = true");
     }
 
     [Fact]
@@ -81,7 +80,7 @@ public class StartTests
         game.Send("leave");
         game.WaitLog("Client session ended: escape menu destroyed");
         Assert.DoesNotContain("QualeniaKit", game.Screen());
-        Assert.Contains("CharacterHudOpen = true", File.ReadAllText(game.ConfigFile));
+        game.ConfigHas("CharacterHudOpen = true");
 
         game.Send("join");
         Assert.Contains("No data yet", game.WaitScreen("QualeniaKit"));
