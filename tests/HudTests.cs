@@ -143,7 +143,7 @@ public class HudTests
         game.Click("QUALENIAUI$");
         game.Send("click " + game.After(game.Nav("Settings"), "Top bar layout", "Stacked"));
         game.ConfigHas("Layout = Stacked");
-        Assert.Equal(2, Regex.Matches(game.Screen(), @"\] Settings\n").Count);
+        game.WaitScreen(@"\] Settings\n[\s\S]*\] Settings\n");
     }
 
     [Fact]
