@@ -67,7 +67,6 @@ namespace Unity.Entities
         internal static Type TypeOf(int index) => Types[index];
 
         public int TypeIndex;
-        public AccessMode AccessModeType;
 
         public ComponentType(Type type, AccessMode accessMode = AccessMode.ReadWrite)
         {
@@ -76,7 +75,6 @@ namespace Unity.Entities
                 TypeIndex = Types.IndexOf(type);
                 if (TypeIndex < 0) { Types.Add(type); TypeIndex = Types.Count - 1; }
             }
-            AccessModeType = accessMode;
         }
 
         internal static ComponentType Of<T>() => new ComponentType(typeof(T));

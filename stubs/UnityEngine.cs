@@ -399,14 +399,11 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
+    /// <summary>A cell of a texture; with no renderer nothing reads its pixels.</summary>
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit,
-            uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
-            new Sprite { texture = texture, rect = rect };
+            uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) => new Sprite();
     }
 
     public class Material : Object { }
