@@ -77,9 +77,14 @@ public class HudTests
     public void TheShiftSlotShowsCooldownAndChargesWhileItsSettingIsOn()
     {
         using var game = Live(new Game());
+        game.WaitScreen("Ready");
+        game.Send("leave");
+        game.Send("join");
         Assert.Matches(@"Blood Knight Spell 2\s+Ready\s+2/2", game.WaitScreen("Ready"));
         game.Send("shift");
-        Assert.Matches(@"Blood Knight Spell 2\s+\d\.\d s\s+1/2", game.WaitScreen(@"1/2"));
+        var screen = game.WaitScreen(@"1/2");
+        Assert.Matches(@"Blood Knight Spell 2\s+\d\.\d s\s+1/2", screen);
+        Assert.Single(Regex.Matches(screen, "Blood Knight Spell 2"));
         game.Click("QUALENIAUI$");
         var settings = game.Nav("Settings");
         game.Send("click " + game.After(settings, "Shift spell on the ability bar", "On"));

@@ -29,6 +29,7 @@ internal static class ShiftSlotHud
 
     internal static void ResetSession()
     {
+        if (_slot != null) Object.Destroy(_slot.gameObject);
         _slot = null;
         _drawn = -1;
     }
