@@ -61,6 +61,17 @@ public class ChatFeedTests
     }
 
     [Fact]
+    public void InChatModeTheFamiliarsPageDismissesAndUnbinds()
+    {
+        using var game = Feeding();
+        game.Open(Window);
+        Assert.Matches(@"\] Dismiss\n\s+\[\d+\] Unbind\n", game.Nav("Familiars"));
+        game.Click(@"Unbind$");
+        game.WaitScreen(@"Bound familiar\s+Nothing bound");
+        Assert.Contains("Whisper: .fam ub", game.Send("heard"));
+    }
+
+    [Fact]
     public void ChatModeButtonsQueueTheirPacedCommandAndReadOnlyHidesThem()
     {
         using var game = Feeding(LinkOff + "CommandDelayInMilliseconds = 2000\n");

@@ -392,9 +392,9 @@ internal sealed class FamiliarsPage : IWindowPage
         QuickSummon.Prune(boxes);
         var fam = HudData.Fam;
         var mode = CharacterActions.Mode;
-        // Actions are enabled in Normal and Paused modes, but not while another action is busy.
+        // Actions are enabled in Act, Chat and Paused modes, but not while another action is busy.
         // DrawManage uses a stricter rule.
-        bool go = (mode == ActionMode.Act || mode == ActionMode.Paused) && !CharacterActions.Busy;
+        bool go = (mode == ActionMode.Act || mode == ActionMode.Chat || mode == ActionMode.Paused) && !CharacterActions.Busy;
 
         DrawCurrent(fam, boxes, mode, go);
         DrawQuick(fam, mode, go);
