@@ -37,6 +37,7 @@ public class EclipseProtocolTests
         Assert.False(p.Weekly.IsActive);
         Assert.False(EclipseProtocol.TryParseProgress(Progress + ",1", out _));
         Assert.False(EclipseProtocol.TryParseProgress(Progress.Replace("62,", "x,"), out _));
+        Assert.False(EclipseProtocol.TryParseProgress(Progress.Replace("Kill", "Hunt"), out _));
 
         Assert.True(EclipseProtocol.TryParseConfig("90,100,100,90,100,1.5,0.1,25|0.1,0.1|0.2,1/0.6/1;2//", out var c));
         Assert.Equal(new[] { 25f, 0.1f }, c.WeaponStatCaps);

@@ -91,6 +91,7 @@ internal static class EclipseProtocol
         }
         catch (FormatException) { return false; }
         catch (OverflowException) { return false; }
+        catch (ArgumentException) { return false; }
     }
 
     internal static bool TryParseConfig(string payload, out EclipseConfig config)
