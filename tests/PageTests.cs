@@ -220,6 +220,7 @@ public class PageTests
         game.GateHas("exo", "\"picks\":[\"MaxHealth\",\"PhysicalPower\"]");
         game.Click("Taunt enters Exo form");
         game.GateHas("prefs", "\"exoTaunt\":true");
+        game.WaitScreen("Evolved Vampire selected. The Taunt emote transforms you", 5);
         game.Click("Open the Echoes shop");
         game.WaitScreen("Claim token");
     }

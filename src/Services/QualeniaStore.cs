@@ -97,6 +97,8 @@ internal static class QualeniaStore
             case "stats": Stats = ParseStats(sec?.Data); break;
             case "leaderboard": Leaderboard = ParseBoards(sec?.Data); break;
             case "collection": Collection = ParseBoards(sec?.Data); break;
+            // Prefs are read from the protocol client's section; the store only raises them.
+            case "prefs": break;
             // Unknown sections raise nothing.
             default: return;
         }
