@@ -154,18 +154,19 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            foreach (var group in _entries.GroupBy(e => e.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+            // Each section once: its bound entries, then the values read from the file that nothing bound yet.
+            foreach (var section in _entries.Select(e => e.Section).Concat(_orphans.Keys.Select(k => k.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal))
             {
-                sb.Append('[').Append(group.Key).AppendLine("]").AppendLine();
-                foreach (var e in group)
+                sb.Append('[').Append(section).AppendLine("]").AppendLine();
+                foreach (var e in _entries.Where(e => e.Section == section))
                 {
                     sb.Append("## ").AppendLine(e.Description);
                     sb.Append("# Default value: ").AppendLine(e.DefaultText);
                     sb.Append(e.Key).Append(" = ").AppendLine(e.Text).AppendLine();
                 }
+                foreach (var o in _orphans.Where(o => o.Key.Item1 == section))
+                    sb.Append(o.Key.Item2).Append(" = ").AppendLine(o.Value).AppendLine();
             }
-            foreach (var o in _orphans)
-                sb.Append('[').Append(o.Key.Item1).AppendLine("]").Append(o.Key.Item2).Append(" = ").AppendLine(o.Value).AppendLine();
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             System.IO.File.WriteAllText(ConfigFilePath, sb.ToString());
         }

@@ -4,10 +4,12 @@
 // with the wire's refusal code.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace StandIn
@@ -73,7 +75,8 @@ namespace StandIn
             }
         }
 
-        internal static int Int(JsonNode n, int fallback = 0) => n is JsonValue v && v.TryGetValue<double>(out var d) ? (int)d : fallback;
+        internal static int Int(JsonNode n, int fallback = 0) =>
+            n is JsonValue v && v.GetValueKind() == JsonValueKind.Number ? (int)double.Parse(v.ToJsonString(), CultureInfo.InvariantCulture) : fallback;
         internal static string Str(JsonNode n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
         JsonObject Obj(JsonObject parent, string key)
@@ -83,6 +86,8 @@ namespace StandIn
             parent[key] = made;
             return made;
         }
+
+        static readonly string[] Compass = { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
 
         JsonArray Boxes => this["boxes"]?["list"] as JsonArray ?? new JsonArray();
 
@@ -148,7 +153,7 @@ namespace StandIn
                         st.Add(new JsonArray(stat, (double)cap["cap"] * Int(t["lv"]) / Math.Max(1, Int(config?["max"]?[track], 100))));
                     }
                     Touch(changed, "tracks");
-                    if (ch?[track] is JsonObject held && Str(held["k"]) == type) { ch[track] = t.DeepClone(); Touch(changed, "char"); }
+                    if (ch?[track] is JsonObject held && Str(held["k"]) == type) { ch[track] = t.DeepClone(); ch[track]["k"] = type; Touch(changed, "char"); }
                     return null;
                 }
                 case "fam.call":
@@ -164,20 +169,22 @@ namespace StandIn
                     return null;
                 case "fam.unbind":
                     if (fam?["g"] == null) return "no_familiar_bound";
-                    _sections["fam"] = new JsonObject();
+                    _sections["fam"] = new JsonObject { ["dust"] = fam["dust"]?.DeepClone() };
                     Touch(changed, "fam", "boxes");
                     this["boxes"]?.Remove("bound");
                     return null;
                 case "fam.bind":
                 {
                     var g = Int(args["g"]);
-                    if (fam?["g"] != null) return "familiar_bound";
+                    // Binding another familiar swaps it for the bound one; the bound one itself is refused.
+                    if (fam?["g"] != null && Int(fam["g"]) == g) return "familiar_bound";
                     var (_, f) = FindFamiliar(g);
                     if (f == null) return "not_owned";
                     _sections["fam"] = new JsonObject
                     {
                         ["g"] = g, ["n"] = Str(f["n"]) ?? "Familiar " + g, ["lv"] = Int(f["lv"], 1), ["pr"] = Int(f["pr"]),
                         ["xp"] = 0, ["nx"] = 100, ["live"] = true, ["cb"] = true, ["sh"] = Str(f["sh"]),
+                        ["st"] = f["st"]?.DeepClone(), ["dust"] = fam?["dust"]?.DeepClone(),
                     };
                     if (this["boxes"] is JsonObject bx) bx["bound"] = g;
                     Touch(changed, "fam", "boxes");
@@ -197,6 +204,10 @@ namespace StandIn
                     if (f == null) return "not_owned";
                     var school = Str(args["school"]);
                     if (Str(f["sh"]) == school) return "same_school";
+                    // A first school costs the shiny price, a change the shinyChange price, paid from the bound familiar's dust.
+                    var price = Int(config?["cost"]?[f["sh"] == null ? "shiny" : "shinyChange"]?["q"]);
+                    if (Int(fam?["dust"]) < price) return "insufficient_items";
+                    if (price > 0) { fam["dust"] = Int(fam["dust"]) - price; Touch(changed, "fam"); }
                     f["sh"] = school;
                     if (fam != null && Int(fam["g"]) == Int(args["g"])) { fam["sh"] = school; Touch(changed, "fam"); }
                     Touch(changed, "boxes");
@@ -261,6 +272,13 @@ namespace StandIn
                     var item = (echoes?["cat"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(i => Int(i["g"]) == g);
                     if (item == null) return "unavailable";
                     if (FindFamiliar(g).Fam != null) return "owned";
+                    // It goes to the last box, or a new box when that one is full.
+                    var box = Boxes.OfType<JsonObject>().LastOrDefault();
+                    if (box == null || (box["f"] as JsonArray)?.Count >= Int(this["boxes"]?["max"]?["perBox"], 10))
+                    {
+                        if (Boxes.Count >= Int(this["boxes"]?["max"]?["boxes"], 10)) return "box_full";
+                        box = new JsonObject { ["n"] = Enumerable.Range(Boxes.Count + 1, 100).Select(i => "box" + i).First(b => FindBox(b) == null), ["f"] = new JsonArray() };
+                    }
                     if (action == "fam.echoes")
                     {
                         if (echoes["buy"]?.GetValue<bool>() != true) return "purchases_disabled";
@@ -271,10 +289,16 @@ namespace StandIn
                     else
                     {
                         if (Int(echoes["tok"]) <= 0) return "no_token";
+                        // The lowest held tier whose cap is above the V Blood's level pays.
+                        if (echoes["tk"] is JsonObject tiers)
+                        {
+                            var tier = new[] { "bronze", "silver", "gold" }.FirstOrDefault(t => Int(tiers[t]) > 0 && (echoes["tkc"]?[t] == null || Int(item["lvl"], 1) < Int(echoes["tkc"][t])));
+                            if (tier == null) return "token_tier";
+                            tiers[tier] = Int(tiers[tier]) - 1;
+                        }
                         echoes["tok"] = Int(echoes["tok"]) - 1;
                     }
-                    var box = Boxes.OfType<JsonObject>().FirstOrDefault(b => (b["f"] as JsonArray)?.Count < Int(this["boxes"]?["max"]?["perBox"], 10));
-                    if (box == null) return "box_full";
+                    if (box.Parent == null) Boxes.Add(box);
                     ((JsonArray)box["f"]).Add(new JsonObject { ["g"] = g, ["lv"] = Int(item["lvl"], 1), ["pr"] = 0 });
                     (echoes["own"] as JsonArray)?.Add(g);
                     item["st"] = "own";
@@ -287,7 +311,14 @@ namespace StandIn
                     if (quest == null) return "no_quests";
                     if (quest["vb"]?.GetValue<bool>() == true) return "track_boss";
                     if (Str(quest["ty"]) != "Kill") return "not_kill_quest";
-                    data = new JsonObject { ["dist"] = 40 + (Str(quest["tg"]?["n"])?.Length ?? 0) * 10, ["dir"] = "NE" };
+                    // The nearest of the target's spawn points from the character's position, with its compass heading.
+                    var nearest = (quest["tg"]?["at"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                        .Select(p => (X: (double)Int(p["x"]) - Int(ch?["pos"]?["x"]), Z: (double)Int(p["z"]) - Int(ch?["pos"]?["z"])))
+                        .OrderBy(d => d.X * d.X + d.Z * d.Z).ToList();
+                    if (nearest.Count == 0) return "targets_respawning";
+                    var (dx, dz) = nearest[0];
+                    var heading = (Math.Atan2(dx, dz) * 180 / Math.PI + 360) % 360;
+                    data = new JsonObject { ["dist"] = (int)Math.Round(Math.Sqrt(dx * dx + dz * dz)), ["dir"] = Compass[(int)Math.Round(heading / 45) % 8] };
                     return null;
                 }
                 case "prestige":
@@ -307,8 +338,13 @@ namespace StandIn
                     {
                         if (Int(ch["pr"]) < Int(config?["max"]?["pr"]?["xp"], 10)) return "exo_needs_max_experience_prestige";
                         if (this["exo"] is not JsonObject exo) return "feature_disabled";
-                        exo["rank"] = Int(exo["rank"]) + 1;
-                        Touch(changed, "exo");
+                        // The character level starts over, and 500 Primal Stygian Shards are awarded.
+                        var rank = Int(exo["rank"]) + 1;
+                        exo["rank"] = rank;
+                        ch["exo"] = rank;
+                        ch["lv"] = 1;
+                        Touch(changed, "exo", "char");
+                        if (this["echoes"] is JsonObject shards) { shards["bal"] = Int(shards["bal"]) + 500; Touch(changed, "echoes"); }
                         return null;
                     }
                     var key = type.EndsWith("Expertise") ? "wep" : type.EndsWith("Legacy") ? "bld" : null;

@@ -31,7 +31,7 @@ namespace StandIn
         DateTime _next = DateTime.MaxValue;
         bool _dirty;
 
-        /// <summary>Pushes stop while paused, as on a server whose feed went quiet.</summary>
+        /// <summary>Pushes and answers stop while paused, as on a server whose feed went quiet.</summary>
         public bool Paused { get; set; }
 
         public ChatFeed(CharacterState state, string secretsFile)
@@ -52,7 +52,7 @@ namespace StandIn
         public void OnChat(GameClient client, ChatMessageType type, string text)
         {
             var at = text.LastIndexOf(";mac", StringComparison.Ordinal);
-            if (type != ChatMessageType.Local || at < 0) return;
+            if (Paused || type != ChatMessageType.Local || at < 0) return;
             if (Sign(Register, text[..at][2..]) != text || !text.StartsWith(Register + ":")) return;
             _registered.Add(ulong.Parse(text[2..at], CultureInfo.InvariantCulture));
             GameServer.Say(client, Sign(Configs, ConfigPayload()));

@@ -406,6 +406,15 @@ namespace StandIn
 
         static string Plain(string text) => Markup.Replace(text ?? "", "").Replace('\n', ' ').Trim();
 
+        /// <summary>Whether the player sees a text: neither its colour nor a canvas group over it is fully transparent.</summary>
+        static bool Seen(TMP_Text text)
+        {
+            if (text.color.a <= 0f) return false;
+            for (var t = text.transform; t != null; t = t.parent)
+                if (t.gameObject.GetComponent<CanvasGroup>() is { alpha: <= 0f }) return false;
+            return true;
+        }
+
         static void Walk(GameObject go, int depth, StringBuilder sb, List<Selectable> controls)
         {
             if (!go.activeSelf) return;
@@ -421,7 +430,7 @@ namespace StandIn
             if (button != null)
             {
                 controls.Add(button);
-                var label = string.Join(" ", go.GetComponentsInChildren<TMP_Text>().Select(t => Plain(t.text)).Where(t => t.Length > 0));
+                var label = string.Join(" ", go.GetComponentsInChildren<TMP_Text>().Where(Seen).Select(t => Plain(t.text)).Where(t => t.Length > 0));
                 sb?.Append(' ', depth * 2).Append('[').Append(controls.Count - 1).Append("] ").Append(label.Length > 0 ? label : go.name)
                     .AppendLine(button.interactable ? "" : " (disabled)");
                 depth++;
@@ -430,7 +439,7 @@ namespace StandIn
                 return;
             }
             var text = go.GetComponent<TMP_Text>();
-            if (text != null && Plain(text.text).Length > 0)
+            if (text != null && Plain(text.text).Length > 0 && Seen(text))
             {
                 sb?.Append(' ', depth * 2).AppendLine(Plain(text.text));
                 depth++;

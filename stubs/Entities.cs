@@ -88,6 +88,7 @@ namespace Unity.Entities
         public int Length => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
+        public void Clear() => _items.Clear();
     }
 
     public struct EntityQuery

@@ -3,6 +3,7 @@
 // command with no handler is answered as the server's command framework answers it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ProjectM.Network;
 using Unity.Collections;
 using Unity.Entities;
@@ -26,6 +27,7 @@ namespace StandIn
             {
                 State = new CharacterState(stateFile);
                 Gate = new Gate(State);
+                State.Changed += sections => _famChanged |= sections.Contains("fam");
             }
             if (State != null && secretsFile != null)
             {
@@ -60,21 +62,35 @@ namespace StandIn
             client.SessionStarting += Replicate;
         }
 
+        volatile bool _famChanged;
+
+        /// <summary>The bound familiar following the character while it is out, with its health from the state; redone
+        /// whenever the fam section changes.</summary>
+        void Follow(GameClient client)
+        {
+            var em = client.World.EntityManager;
+            var followers = em.AddBuffer<ProjectM.FollowerBuffer>(client.Character);
+            for (var i = 0; i < followers.Length; i++) em.DestroyEntity(followers[i].Entity._Entity);
+            followers.Clear();
+            float hp;
+            lock (State)
+            {
+                var fam = State["fam"];
+                if (fam?["g"] == null || fam["live"]?.GetValue<bool>() == false) return;
+                hp = CharacterState.Int(fam["st"]?["hp"], 100);
+            }
+            var follower = em.CreateEntity(new ComponentType(typeof(ProjectM.Health)));
+            em.SetComponentData(follower, new ProjectM.Health { Value = hp, MaxHealth = new ProjectM.ModifiableFloat(hp) });
+            followers.Add(new ProjectM.FollowerBuffer { Entity = new ProjectM.NetworkedEntity(follower) });
+        }
+
         /// <summary>The server's entities the client sees around its character: the bound familiar following it, and the
         /// ability bar's groups with their charges and cooldowns (the Shift spell in slot 3).</summary>
         void Replicate(GameClient client)
         {
             if (State == null) return;
             var em = client.World.EntityManager;
-            var fam = State["fam"];
-            var followers = em.AddBuffer<ProjectM.FollowerBuffer>(client.Character);
-            if (fam?["g"] != null)
-            {
-                float hp = CharacterState.Int(fam["st"]?["hp"], 100);
-                var follower = em.CreateEntity(new ComponentType(typeof(ProjectM.Health)));
-                em.SetComponentData(follower, new ProjectM.Health { Value = hp, MaxHealth = new ProjectM.ModifiableFloat(hp) });
-                followers.Add(new ProjectM.FollowerBuffer { Entity = new ProjectM.NetworkedEntity(follower) });
-            }
+            Follow(client);
             var slots = em.AddBuffer<ProjectM.AbilityGroupSlotBuffer>(client.Character);
             for (var i = 0; i < 4; i++)
             {
@@ -100,6 +116,7 @@ namespace StandIn
         void Serve(GameClient client)
         {
             if (client.World is not { IsCreated: true } world) return;
+            if (_famChanged) { _famChanged = false; Follow(client); }
             Feed?.Tick(client);
             var em = world.EntityManager;
             var events = em.CreateEntityQuery(new ComponentType(typeof(ChatMessageEvent))).ToEntityArray(Allocator.Temp);

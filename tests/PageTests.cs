@@ -156,9 +156,9 @@ public class PageTests
         game.Click("Move to box");
         game.Click(@"box2 \(");
         game.Click("Move$");
-        game.GateHas("boxes", "\"pr\":0},{\"g\":1106149033");
+        game.GateHas("boxes", "\"sp\":5}},{\"g\":1106149033");
         game.Click("Unbind$");
-        game.GateHas("fam", "{}");
+        game.GateHas("fam", "{\"dust\":600}");
         Assert.Contains("act", game.Send("gate status"));
     }
 
@@ -231,10 +231,10 @@ public class PageTests
         using var game = Open(new Game(), "Prestige");
         game.Click("Leaderboards");
         var boards = game.WaitScreen("Vardoran");
-        Assert.Matches(@"1\s+Vardoran(.|\n)*=2\s+Mairwyn(.|\n)*=2\s+Tristan(.|\n)*=4\s+You", boards);
-        Assert.Contains("Your rank: =4 · 62 / 42", boards);
+        Assert.Matches(@"1\s+Vardoran(.|\n)*=2\s+Mairwyn(.|\n)*=2\s+Tristan(.|\n)*\n\s+4\s+You", boards);
+        Assert.Contains("Your rank: #4 · 62 / 42", boards);
         game.Click("Collection");
-        Assert.Contains("Your rank: =2 · 3 / 42", game.WaitScreen("Different V Bloods owned"));
+        Assert.Contains("Your rank: #2 · 3 / 42", game.WaitScreen("Different V Bloods owned"));
     }
 
     [Fact]
