@@ -27,7 +27,7 @@ namespace StandIn
             {
                 State = new CharacterState(stateFile);
                 Gate = new Gate(State);
-                State.Changed += sections => _famChanged |= sections.Contains("fam");
+                State.Changed += sections => { if (sections.Contains("fam")) _famChanged = true; };
             }
             if (State != null && secretsFile != null)
             {
