@@ -200,4 +200,20 @@ public class HudTests
         game.Nav("Familiars");
         game.WaitScreen(@"Forest Bear Lv 22");
     }
+
+    [Fact]
+    public void ATickMarksShortStrokeFallsToTheVertexAndItsLongStrokeRisesInsideTheMark()
+    {
+        var mark = new UnityEngine.GameObject("Mark").AddComponent<UnityEngine.RectTransform>();
+        mark.sizeDelta = new UnityEngine.Vector2(10f, 10f);
+        _ = new PrivaFen.Kit.KTick(mark, 10f, UnityEngine.Color.white);
+        UnityEngine.Vector3 At(int stroke, float along)
+        {
+            var s = (UnityEngine.RectTransform)mark.GetChild(stroke);
+            return mark.InverseTransformPoint(s.TransformPoint(new UnityEngine.Vector3(along * s.rect.xMax, 0f, 0f)));
+        }
+        Assert.True(At(0, 1f).y < At(0, 0f).y, "the short stroke falls");
+        Assert.True(At(1, 1f).y > At(1, 0f).y, "the long stroke rises");
+        Assert.True(mark.rect.Contains(At(1, 1f)), "the long stroke ends inside the mark");
+    }
 }

@@ -61,4 +61,14 @@ public class SectionParserTests
         var box = Assert.Single(boxes.List);
         Assert.Equal("Ash", Assert.Single(box.Familiars).Shiny);
     }
+
+    [Fact]
+    public void UnlimitedEchoTokensTakeTheFirstHeldTierThatCoversTheLevel()
+    {
+        Dictionary<string, object> Wallet(double tok) => Obj(("tok", tok), ("tk", Obj(("bronze", 1.0), ("silver", 0.0))), ("tkc", Obj(("bronze", 30.0))));
+        var unlimited = QualeniaSections.ParseEchoes(Wallet(-1));
+        Assert.Equal("bronze", unlimited.TierFor(20));
+        Assert.Null(unlimited.TierFor(30));
+        Assert.Null(QualeniaSections.ParseEchoes(Wallet(0)).TierFor(20));
+    }
 }

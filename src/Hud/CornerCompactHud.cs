@@ -183,9 +183,11 @@ internal sealed class CornerCompactHud
         internal readonly KDot Dot;
         internal readonly KBar Bar;
         internal readonly KTick Tick;
+        private readonly string _title;
 
         internal Block(Transform parent, string title, Color fill, out Transform extraSlot)
         {
+            _title = title;
             var root = Ui.Column(parent, 3, fill: false);
 
             // header row — title, max tick, link dot, extra text and a spare slot
@@ -216,6 +218,7 @@ internal sealed class CornerCompactHud
 
         internal void Clear()
         {
+            Title.Set(_title);
             Badge.Set("-");
             Extra.Set("");
             Bar.Set(0);

@@ -263,7 +263,7 @@ internal static class Frames
 
     internal static void ClampAll()
     {
-        foreach (var f in _all) Clamp(f);
+        foreach (var f in _all) if (f.Alive) Clamp(f);
     }
 
     /// <summary>Clamps again any visible frame whose size changed since it

@@ -66,7 +66,7 @@ internal sealed class KDropdown
                 _rows[i].row.gameObject.SetActive(true);
             }
             for (int i = _options.Length; i < _rows.Count; i++) _rows[i].row.gameObject.SetActive(false);
-            var keep = _selected; _selected = -1; Selected = keep;
+            var keep = _selected; _selected = int.MinValue; Selected = keep;
         }
     }
 

@@ -31,8 +31,8 @@ namespace PrivaFen.Kit
             // 7.8 long and both 1.5 thick.
             rt.sizeDelta = new Vector2(length, Mathf.Max(1.5f, length * 0.18f));
             rt.anchoredPosition = Vector2.zero;
-            // The angle is negated, so a positive angle turns clockwise.
-            rt.localRotation = Quaternion.Euler(0f, 0f, -angle);
+            // A positive angle turns counterclockwise, so the stroke rises; a negative one falls.
+            rt.localRotation = Quaternion.Euler(0f, 0f, angle);
             var img = rt.gameObject.AddComponent<Image>();
             img.sprite = KitSprites.Pill;
             img.type = Image.Type.Sliced;

@@ -88,7 +88,9 @@ namespace PrivaFen.Kit
             if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path), true))
             {
                 KitLog.Warn("atlas " + file + " did not load");
-                // A failed load is not cached: the next call reads the file and warns again.
+                // A failed load is not cached: the next call reads the file and warns again. Its
+                // texture is destroyed, so retries leave none behind.
+                UnityEngine.Object.Destroy(t);
                 return null;
             }
             t.filterMode = FilterMode.Bilinear;

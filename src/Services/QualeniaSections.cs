@@ -909,7 +909,7 @@ internal sealed class Named
         // never promises what the server will refuse.
         public string TierFor(int level)
         {
-            if (Tokens.GetValueOrDefault() <= 0) { return null; }
+            if (Tokens is null or 0) { return null; }
             // An empty map means the server sent no tiers, which is told apart from null so the
             // tile is not gated.
             if (TokenTiers.Count == 0) { return ""; }

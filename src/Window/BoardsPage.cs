@@ -103,6 +103,8 @@ internal sealed class BoardsPage : IWindowPage
         Root.gameObject.SetActive(shown);
         if (shown)
         {
+            // Removed first, so a repeated show leaves one handler.
+            QualeniaStore.Changed -= OnStore;
             QualeniaStore.Changed += OnStore;
             // This guard keeps Tick subscribed at most once across repeated shows.
             if (!_ticking)

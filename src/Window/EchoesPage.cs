@@ -252,12 +252,13 @@ internal sealed class EchoesPage : IWindowPage
 
     private void Sort(Echoes e)
     {
-        // Order-sensitive signature over the count and guids. For guids 5 then 7 it is 2, then
-        // 2*31+5=67, then 67*31+7=2084. Overflow wraps, which is fine for a comparison.
-        int sig = e.Catalogue.Count; foreach (EchoItem i in e.Catalogue) sig = sig * 31 + i.Guid;
+        // Order-sensitive signature over the count, guids and levels. For guids 5 then 7 at level 0
+        // it is 2, then (2*31+5)*31=2077, then (2077*31+7)*31=1996214. Overflow wraps, which is
+        // fine for a comparison.
+        int sig = e.Catalogue.Count; foreach (EchoItem i in e.Catalogue) sig = (sig * 31 + i.Guid) * 31 + i.Level;
         // Sorting again only when the catalogue changes keeps a redraw from reordering on every
-        // event.
-        if (sig == _catSig && _sorted.Count == e.Catalogue.Count) return;
+        // event. The resent items still take their places, so cost and state are current.
+        if (sig == _catSig && _sorted.Count == e.Catalogue.Count) { for (int k = 0; k < _sorted.Count; k++) _sorted[k] = e.Find(_sorted[k].Guid); return; }
         _catSig = sig; _sorted.Clear(); _sorted.AddRange(e.Catalogue);
         // Sorted by level, then by name with ordinal comparison. Unnamed entries all fall back to
         // "V Blood" and tie on name.

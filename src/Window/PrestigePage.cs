@@ -715,7 +715,7 @@ namespace PrivaFen.Window
             bool chosen = x.Picks.Contains(key);
             Services.QualeniaSections.StatDef def = WindowData.Config?.Stat(weapon, key);
             cell.Set(key, WindowIcons.Stat(weapon, key), StatLabel(key), chosen,
-                chosen ? Bonus(x, def, x.Milestones) : "+" + Bonus(x, def, 1).TrimStart('+'),
+                chosen ? Bonus(x, def, x.Milestones) : Bonus(x, def, 1),
                 chosen ? "now" : "per milestone", "", false);
             cell.Choose.Visible = !chosen && !full;
             cell.Choose.Interactable = go;

@@ -130,7 +130,7 @@ internal sealed class QuestsPage : IWindowPage {
             var direction = QualeniaJson.Str(data, "dir");
             // Number returns -1 for a missing or invalid "dist", so this also covers malformed
             // replies.
-            if (dist < 0 || string.IsNullOrEmpty(direction)) { card.SetResult(null, null); return; }
+            if (dist < 0 || string.IsNullOrEmpty(direction)) { card.SetResult(null, null); Draw(); return; }
             // An age of -1 means the reply had no usable age, and the age suffix is left out.
             card.SetResult(direction, $"Nearest <b>{card.TargetName}</b>: <b>{dist:N0} m {direction}</b>"
                 + (age >= 0 ? $" · target list {age} s old" : ""));

@@ -126,7 +126,7 @@ internal static class QuickSummon {
 
     /// <summary>Binds the target familiar through the dashboard. True = tried.</summary>
     internal static bool TrySummon() {
-        if (Target == 0) return false;
+        if (!HasTarget) return false;
         return QualeniaLink.Act("fam.bind", new() { ["g"] = Target });
     }
 

@@ -254,6 +254,9 @@ namespace PrivaFen.Window
 
             if (shown)
             {
+                // Removed first, so a repeated show leaves one handler each.
+                QualeniaStore.Changed -= OnStore;
+                QualeniaLink.ActOutcome -= OnAct;
                 QualeniaStore.Changed += OnStore;
                 QualeniaLink.ActOutcome += OnAct;
                 // The _ticking flag keeps Tick from being subscribed twice.
