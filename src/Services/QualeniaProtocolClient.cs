@@ -70,7 +70,7 @@ namespace PrivaFen.Services
         readonly Dictionary<string, DateTime> _getSentAt = new Dictionary<string, DateTime>(StringComparer.Ordinal);
 
         /// <summary>Jitter for the retry delay after a rejected get; replaceable so a test can pin it.</summary>
-        public static Func<double> Random01 = () => System.Random.Shared.NextDouble();
+        public static Func<double> Random01 = () => Random.Shared.NextDouble();
 
         /// <summary>A get the server never answers is asked again: it restarted between the hello and the answer, it dropped the id, or the reply was lost.  Without this the section never resyncs and its gate stays shut for the whole session.</summary>
         public static readonly TimeSpan GetTimeout = TimeSpan.FromSeconds(10);
@@ -126,10 +126,10 @@ namespace PrivaFen.Services
         public event Action<string, string, string> SetOutcome;
 
         /// <summary>A result's own data, for actions whose reply is not a resync.</summary>
-        public event Action<string, System.Collections.Generic.Dictionary<string, object>> ResultData;
+        public event Action<string, Dictionary<string, object>> ResultData;
 
         /// <summary>The verb's id - what Act returned and result.act names - then its verdict.</summary>
-        public event Action<string, string, string, string, System.Collections.Generic.Dictionary<string, object>> ActOutcome;
+        public event Action<string, string, string, string, Dictionary<string, object>> ActOutcome;
 
         /// <summary>
         /// Whether the server carries a section.
@@ -325,18 +325,18 @@ namespace PrivaFen.Services
         {
             if (_retryAt.Count == 0) return;
             // Iterates a copy, since due entries are removed while walking.
-            foreach (var name in new List<KeyValuePair<string, (DateTime At, bool Resubscribe)>>(_retryAt))
+            foreach (var retry in new List<KeyValuePair<string, (DateTime At, bool Resubscribe)>>(_retryAt))
             {
-                if (now < name.Value.At) continue;
+                if (now < retry.Value.At) continue;
                 // Removed before Resync for the same reason: Resync refuses a name that still has
                 // a retry scheduled.
-                _retryAt.Remove(name.Key);
+                _retryAt.Remove(retry.Key);
                 if (!Ready) continue;       // one disconnect clears the lot; a later reply must not bring a name back
                 // A resubscribe is only worth sending while the section is still subscribed and someone holds it.
-                if (name.Value.Resubscribe && (!_subscribed.Contains(name.Key) || !_subRefs.TryGetValue(name.Key, out var refs) || refs <= 0))
+                if (retry.Value.Resubscribe && (!_subscribed.Contains(retry.Key) || !_subRefs.TryGetValue(retry.Key, out var refs) || refs <= 0))
                     continue;
                 // The gap seen is recorded as rev 0 because a retry has no delta behind it.
-                Resync(name.Key, Sections.TryGetValue(name.Key, out var sec) ? sec.Rev : 0, 0, outgoing, name.Value.Resubscribe);
+                Resync(retry.Key, Sections.TryGetValue(retry.Key, out var sec) ? sec.Rev : 0, 0, outgoing, retry.Value.Resubscribe);
             }
         }
 
@@ -445,7 +445,7 @@ namespace PrivaFen.Services
             QualeniaJson.Write(new Dictionary<string, object>
             {
                 ["t"] = "hello",
-                ["v"] = new List<object> { (object)1 },
+                ["v"] = new List<object> { Version },
                 ["caps"] = new List<object>(),
                 ["client"] = _client,
                 ["game"] = _game,
@@ -713,8 +713,7 @@ namespace PrivaFen.Services
                     // Only a snapshot carrying a crev can be answered unchanged later, so only
                     // those are stored.
                     if (crev != null) SaveCached?.Invoke(kv.Key, crev, data);
-                    var wire = QualeniaJson.Write(data);
-                    if (LogSnapshots()) Notes.Add($"snapshot {kv.Key} rev {rev}: {wire.Length} bytes");
+                    if (LogSnapshots()) Notes.Add($"snapshot {kv.Key} rev {rev}: {QualeniaJson.Write(data).Length} bytes");
                 }
 
                 // The held section is replaced wholesale rather than merged.
