@@ -72,7 +72,7 @@ internal static class EclipseProtocol
         if (f == null || f.Length != 20 + 2 * QuestFields) return false;
         try
         {
-            var p = new EclipseProgress
+            progress = new EclipseProgress
             {
                 ReceivedAt = DateTime.Now,
                 Level = Int(f[0]), Prestige = Int(f[1]), ExpPercent = Int(f[2]), ClassIndex = Int(f[3]),
@@ -86,7 +86,6 @@ internal static class EclipseProtocol
                 Daily = Quest(f, 20),
                 Weekly = Quest(f, 20 + QuestFields),
             };
-            progress = p;
             return true;
         }
         catch (FormatException) { return false; }

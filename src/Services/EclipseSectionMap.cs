@@ -193,16 +193,15 @@ internal static class EclipseSectionMap
     {
         // Ordinal comparison because keys are the exact table names.
         var prof = new Dictionary<string, QualeniaSections.Track>(StringComparer.Ordinal);
-        string[] names = ProfessionNames;
         if (p.Professions == null)
             return prof;
         // Even slots hold percent and odd slots hold level. An unpaired trailing value is ignored:
         // 5 values fill two professions.
-        for (int i = 0; i < names.Length && i * 2 + 1 < p.Professions.Length; i++)
+        for (int i = 0; i < ProfessionNames.Length && i * 2 + 1 < p.Professions.Length; i++)
         {
-            prof[names[i]] = new QualeniaSections.Track
+            prof[ProfessionNames[i]] = new QualeniaSections.Track
             {
-                Key = names[i],
+                Key = ProfessionNames[i],
                 Level = p.Professions[i * 2 + 1],
                 PercentOnly = Percent(p.Professions[i * 2])
             };

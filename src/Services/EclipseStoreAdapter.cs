@@ -106,6 +106,6 @@ internal static class EclipseStoreAdapter
         if (!config.Classes.TryGetValue(classIndex, out var synergies))
             return false;
         int[] list = weapon ? synergies.WeaponSynergies : synergies.BloodSynergies;
-        return list != null && System.Array.IndexOf(list, statIndex) >= 0;
+        return list != null && Array.IndexOf(list, statIndex) >= 0;
     }
 }
