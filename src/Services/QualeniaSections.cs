@@ -683,9 +683,9 @@ internal static class QualeniaSections
         public float Fraction => PercentOnly ?? (Next <= 0 ? 0f : Math.Clamp((float)Xp / Next, 0f, 1f));
         public readonly List<(string k, double v)> Stats = new List<(string, double)>();
     }
-    
+
     // A shift or spell reference carries the guid for the icon and the name beside it.
-internal sealed class Named
+    internal sealed class Named
     {
         public int Guid;
         public string Name;
@@ -1109,10 +1109,10 @@ internal sealed class Named
 
         public readonly List<StatDef> WeaponStats = new List<StatDef>();
         public readonly List<StatDef> BloodStats = new List<StatDef>();
-    /// <summary>
-    /// Linear scan that returns the first matching key, or null when the config has none.
-    /// </summary>
-    public StatDef Stat(bool weapon, string key)
+        /// <summary>
+        /// Linear scan that returns the first matching key, or null when the config has none.
+        /// </summary>
+        public StatDef Stat(bool weapon, string key)
         {
             foreach (StatDef s in weapon ? WeaponStats : BloodStats)
             {

@@ -262,9 +262,9 @@ internal static class QualeniaStore
         });
     }
 
-/// <summary>
-/// The sections kept for the Eclipse side, with their own Changed event, raised per section.
-/// </summary>
+    /// <summary>
+    /// The sections kept for the Eclipse side, with their own Changed event, raised per section.
+    /// </summary>
     internal static class Eclipse
     {
         internal static QualeniaSections.Char Char;
