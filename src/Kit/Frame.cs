@@ -11,8 +11,8 @@ using UnityEngine.UI;
 internal sealed class Frame
 {
     /// <summary>
-    /// Frames.Classify and the pending-drag test use these same sizes as literals (6, 14, and 16 as
-    /// 4 squared), so change them together.
+    /// The edge band and corner grip Frames.Classify resizes from, and the distance a press moves
+    /// before the pending-drag test makes it a drag.
     /// </summary>
     internal const float EdgeBand = 6f;
     internal const float GripSize = 14f;

@@ -19,9 +19,9 @@ internal static class Frames
 
     private enum Gesture { None, Pending, Drag, ResizeRight, ResizeBottom, ResizeCorner }
     private static Gesture _gesture;
-    // A press that would drag stays Pending until the pointer has moved four
-    // pixels (the 16f squared test below), so a tap is not taken as a
-    // one-pixel drag.
+    // A press that would drag stays Pending until the pointer has moved
+    // Frame.DragThreshold pixels (the squared test below), so a tap is not
+    // taken as a one-pixel drag.
     private static Gesture _pendingKind;
     private static Vector2 _pressAt;
     private static Vector2 _last;
@@ -109,7 +109,7 @@ internal static class Frames
             if (_gesture == Gesture.Pending)
             {
                 // The threshold is in screen pixels, not UI units.
-                if ((p - _pressAt).sqrMagnitude < 16f) return;
+                if ((p - _pressAt).sqrMagnitude < Frame.DragThreshold * Frame.DragThreshold) return;
                 _gesture = Gesture.Drag;
             }
             // _last is still the press point when Pending turns into Drag, so the first step
@@ -185,8 +185,8 @@ internal static class Frames
         if (!f.Spec.Resizable || !ScreenRect(f.Rect, 0f, out var r)) return kind;
         // Edge band and corner grip are in UI pixels, scaled to the screen by
         // the active HUD zoom.
-        float band = 6f * KitHost.PixelsPerUnit;
-        float grip = 14f * KitHost.PixelsPerUnit;
+        float band = Frame.EdgeBand * KitHost.PixelsPerUnit;
+        float grip = Frame.GripSize * KitHost.PixelsPerUnit;
         bool right = p.x >= r.xMax - band;
         // Screen y points up, so the bottom edge is yMin.
         bool bottom = p.y <= r.yMin + band;
