@@ -59,12 +59,12 @@ internal sealed class KIconButton
         for (var i = 0; i < 4; i++)
         {
             var edge = Ui.Node(Rect, "Edge");
-            var horizontal = i >= 2;
+            var vertical = i >= 2;
             // 0 = bottom, 1 = top, 2 = left, 3 = right. For example, i = 2 anchors x 0..0 and y
             // 0..1 with sizeDelta (1, 0), giving a 1 px full-height line on the left.
             edge.anchorMin = new Vector2(i == 3 ? 1 : 0, i == 1 ? 1 : 0);
             edge.anchorMax = new Vector2(i == 2 ? 0 : 1, i != 0 ? 1 : 0);
-            edge.sizeDelta = horizontal ? new Vector2(1, 0) : new Vector2(0, 1);
+            edge.sizeDelta = vertical ? new Vector2(1, 0) : new Vector2(0, 1);
             edge.anchoredPosition = Vector2.zero;
             _edges[i] = edge.gameObject.AddComponent<Image>();
             _edges[i].raycastTarget = false;
@@ -286,10 +286,10 @@ internal sealed class KButton
     private int _shownSeconds = -1;
     private bool _ticking;
 
-    internal KButton(Transform parent, float height, KButtonStyle style, bool armed, Action onClick)
+    internal KButton(Transform parent, float height, KButtonStyle style, bool armable, Action onClick)
     {
         _onClick = onClick;
-        _armable = armed;
+        _armable = armable;
         Rect = Ui.Size(Ui.Node(parent, "Button"), -1, height);
         _bg = Rect.gameObject.AddComponent<Image>();
         _bg.sprite = KitSprites.Rounded;
@@ -572,10 +572,10 @@ internal sealed class KSwitch
         _onRequest = onRequest;
         Rect = Ui.Row(parent, 7, 20);
 
-        var button = Rect.gameObject.AddComponent<Image>();
-        button.color = KTheme.Clear;   // whole row is the hit target
+        var target = Rect.gameObject.AddComponent<Image>();
+        target.color = KTheme.Clear;   // whole row is the hit target
         _button = Rect.gameObject.AddComponent<Button>();
-        _button.targetGraphic = button;
+        _button.targetGraphic = target;
         _button.transition = Selectable.Transition.None;   // labels carry the state
         // Passes the wanted state and leaves _on alone. While Pending is true the click is
         // dropped.
