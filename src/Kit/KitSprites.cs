@@ -15,7 +15,7 @@ namespace PrivaFen.Kit
         /// <summary>
         /// Empty until set, so every atlas reports not found.
         /// </summary>
-        internal static string[] Directories = System.Array.Empty<string>(); // searched in order for atlas files
+        internal static string[] Directories = Array.Empty<string>(); // searched in order for atlas files
         private static readonly Dictionary<string, Texture2D> _atlases = new Dictionary<string, Texture2D>();
         /// <summary>
         /// Cell size is not part of the key, so a later call with another cell size gets the cached
@@ -164,13 +164,12 @@ namespace PrivaFen.Kit
 
         private static Texture2D NewTexture(int size)
         {
-            var t = new Texture2D(size, size, TextureFormat.RGBA32, false)
+            return new Texture2D(size, size, TextureFormat.RGBA32, false)
             {
                 filterMode = FilterMode.Bilinear,
                 wrapMode = TextureWrapMode.Clamp,
                 hideFlags = HideFlags.DontUnloadUnusedAsset,
             };
-            return t;
         }
     }
 }

@@ -18,7 +18,7 @@ namespace PrivaFen.Kit
     /// </summary>
     internal static class Ui
     {
-        // ---- anchor-based builders (Phase 2) ----
+        // ---- anchor-based builders ----
         internal static RectTransform Node(Transform parent, string name)
         {
             // Unity's built-in UI layer.
@@ -127,8 +127,7 @@ namespace PrivaFen.Kit
         {
             var rt = Node(parent, "Bar");
             // A negative height means KTheme.BarHeight as read at build time.
-            var bar = new KBar(rt, fill, height < 0f ? KTheme.BarHeight : height);
-            return bar;
+            return new KBar(rt, fill, height < 0f ? KTheme.BarHeight : height);
         }
 
         /// <summary>A filled two-state circle: online/offline, connected/not.</summary>
@@ -167,7 +166,7 @@ namespace PrivaFen.Kit
         {
             // Returns the label, not the pill. The pill is the parent of the label's Rect, for
             // callers that need to reach it.
-            var pill = Ui.Size(Node(parent, "Badge"), width, height);
+            var pill = Size(Node(parent, "Badge"), width, height);
             var img = pill.gameObject.AddComponent<Image>();
             img.sprite = KitSprites.Pill;
             img.type = Image.Type.Sliced;
@@ -175,8 +174,7 @@ namespace PrivaFen.Kit
             img.raycastTarget = false;
             // The value node is stretched over the whole pill, so centered text centers on the
             // pill.
-            var text = new KText(Stretch(Node(pill, "Value")), KTheme.FontSmall, KTheme.Bone, TextAlignmentOptions.Center);
-            return text;
+            return new KText(Stretch(Node(pill, "Value")), KTheme.FontSmall, KTheme.Bone, TextAlignmentOptions.Center);
         }
 
         /// <summary>
