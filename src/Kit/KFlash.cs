@@ -5,14 +5,12 @@ namespace PrivaFen.Kit
     /// <summary>
     /// A one-line, self-expiring confirmation.
     ///
-    /// Deliberately not a stack: the only producer in Phase 2 is `/ui layout` opening
-    /// the window, which is spaced seconds after anything else on screen. A new Show
-    /// while one is still fading simply restarts it.
+    /// Deliberately not a stack: a new Show while one is still fading simply
+    /// restarts it.
     /// </summary>
     internal sealed class KFlash
     {
-        // v1.0.0 Phase 5, carried over from QualeniaWatch v2.1.4 Banner: 1.2s hold then 0.8s
-        // fade.
+        // Carried over from QualeniaWatch v2.1.4 Banner: 1.2s hold then 0.8s fade.
         private const float Hold = 1.2f;
         private const float Fade = 0.8f;
 

@@ -43,7 +43,7 @@ namespace PrivaFen.Kit
         {
             Rect = rt;
             _tmp = rt.gameObject.AddComponent<TextMeshProUGUI>();
-            // KitHost.Font is null until the native-font adapter has run (Phase 3.3); the
+            // KitHost.Font is null until the native-font adapter has run; the
             // first Node built sees null, everything built after sees the real asset.
             // ApplyFont falls back to the TMP default font while it is still null.
             ApplyFont();
@@ -71,7 +71,7 @@ namespace PrivaFen.Kit
         /// Bind the live game TMP font and material -- but only once KitHost.Font is
         /// actually non-null. Called once from the constructor; if the font is not in yet,
         /// subscribes to KitHost.FontChanged and runs once more when the native-font
-        /// adapter lands (Kit spec 3.3).
+        /// adapter lands.
         /// </summary>
         private void ApplyFont()
         {
@@ -219,7 +219,7 @@ namespace PrivaFen.Kit
 
         /// <summary>
         /// The italic dim gap text shown when a value is genuinely unavailable (the Kit
-        /// idiom, Kit spec 8.6). Distinct from any number, so "no exercise gains yet" never
+        /// idiom). Distinct from any number, so "no exercise gains yet" never
         /// reads as a 0.
         /// </summary>
         internal void SetGap()

@@ -56,12 +56,11 @@ namespace PrivaFen.Kit
         /// <summary>Rested-bonus tint; the color of a bar's overlay band.</summary>
         internal static readonly Color Rested   = Hex(0x9B7BD6);
 
-        // Tone colors added in v1.0.0 Phase 2. Carried from QualeniaWatch v2.1.4
-        // ChromeTheme.
+        // Tone colors carried from QualeniaWatch v2.1.4 ChromeTheme.
         internal static readonly Color StatLabel = Hex(0x8FB8C9);   // stat row labels
         internal static readonly Color QuestKind = Hex(0xC29A6A);   // quest kind labels
 
-        // ---- chrome window tokens -- added in v1.0.0 Phase 2 ----
+        // ---- chrome window tokens ----
         // Window body surfaces. No site equivalent exists (the site has no
         // window chrome).
         internal static readonly Color WindowBg   = new Color(0.067f, 0.082f, 0.086f, 0.97f);
@@ -72,7 +71,7 @@ namespace PrivaFen.Kit
         internal static readonly Color CardEdge   = Hex(0x44413B);  // content group card border
         internal static readonly Color Slate      = Hex(0x1B3544);  // rich-text div backing
         internal static readonly Color SlateEdge  = Hex(0x4E6D78);
-        // reserved for destructive tiles introduced in later phases (danger/confirm states)
+        // destructive buttons (danger/confirm states)
         internal static readonly Color DangerEdge = Hex(0xBE4744);
         internal static readonly Color TabOn      = new Color(0.39f, 0.16f, 0.17f, 0.25f);
         internal static readonly Color ArmedBg    = Hex(0xB8481D);

@@ -317,7 +317,7 @@ namespace PrivaFen.Kit
             // menus, tooltips: their layout work lands after the pointer stage
             Stage("tick", RunTick);
         }
-        }
+    }
 
     // drives KitHost.RunFrame once per frame from its own persistent object
     internal sealed class KitTicker : MonoBehaviour

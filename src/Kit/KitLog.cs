@@ -8,7 +8,7 @@ namespace PrivaFen.Kit
     /// </summary>
     internal static class KitLog
     {
-        // wired by main.cs at load; the kit never references BepInEx
+        // wired by Huds at load; the kit never references BepInEx
         internal static Action<string> Sink;
         // informational notes: routed to their own sink when one is set,
         // otherwise to the main sink
