@@ -32,7 +32,7 @@ internal sealed class FamControls
     internal void Draw(QualeniaSections.Fam? f)
     {
         bool bound = f != null && f.Bound;
-        bool open = !HudData.OnEclipseFor("fam");
+        bool linked = !HudData.OnEclipseFor("fam");
         bool starred = QuickSummon.HasTarget;
 
         // amber while a star is set – with no star the button must not claim a target it doesn't have
@@ -49,17 +49,17 @@ internal sealed class FamControls
             : "Quick summon: star a familiar on the Familiars page first";
 
         // sun while out, moon while stabled
-        _out = !open || (f?.Live ?? true);
+        _out = !linked || (f?.Live ?? true);
         // During an eclipse, or before any Live report, the familiar counts as out.
-        _call.Set(_out ? KGlyph.Sun : KGlyph.Moon, !bound ? KTheme.Dim : !open ? KTheme.Silver : _out ? KTheme.Good : KTheme.Ember, bound && !_out ? KTheme.Ember : KTheme.Iron);
+        _call.Set(_out ? KGlyph.Sun : KGlyph.Moon, !bound ? KTheme.Dim : !linked ? KTheme.Silver : _out ? KTheme.Good : KTheme.Ember, bound && !_out ? KTheme.Ember : KTheme.Iron);
         _call.Interactable = bound;
         _call.Tip = !bound ? "No familiar bound"
-            : !open ? "Call or dismiss (stays bound)"
+            : !linked ? "Call or dismiss (stays bound)"
             : _out ? "Dismiss (stays bound)"
             : "Call your familiar back";
 
         // until the first report the state is unknown rather than off – a lit button reads as already on
-        _combatOn = open ? f?.Combat : null;
+        _combatOn = linked ? f?.Combat : null;
         _combat.Set(KGlyph.Swords,
             bound ? (_combatOn == true ? KTheme.Good : _combatOn == false ? KTheme.Muted : KTheme.Silver) : KTheme.Dim,
             KTheme.Iron);

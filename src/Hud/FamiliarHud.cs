@@ -3,7 +3,6 @@ using PrivaFen.Kit;
 using PrivaFen.Services;
 using PrivaFen.Utils;
 using UnityEngine;
-using H = PrivaFen.Hud.HudData;
 
 namespace PrivaFen.Hud;
 
@@ -78,7 +77,7 @@ internal sealed class FamiliarHud
     private void Draw()
     {
         _head.SetLink();
-        QualeniaSections.Fam f = H.Fam;
+        QualeniaSections.Fam f = HudData.Fam;
         _controls.Draw(f);
 
         // Null means nothing has arrived yet, and not Bound means there is no familiar. Every
@@ -94,22 +93,22 @@ internal sealed class FamiliarHud
             return;
         }
 
-        bool inJar = f.Live;
+        bool summoned = f.Live;
         // This logs only when the server reports the familiar out on a live fam section and the
         // client has no entity.
-        if (inJar && !H.OnEclipseFor("fam") && !FamiliarStateService.IsBound)
+        if (summoned && !HudData.OnEclipseFor("fam") && !FamiliarStateService.IsBound)
             LogUnseen();
         else
             _unseenLogged = false;
 
         // "dismissed" is added only on a live fam section; the eclipse snapshot never marks the
         // familiar dismissed.
-        _head.Title.Set(inJar || H.OnEclipseFor("fam")
+        _head.Title.Set(summoned || HudData.OnEclipseFor("fam")
             ? f.Name
             : f.Name + "  <color=" + KTheme.HexOf(KTheme.Warn) + ">dismissed</color>");
         _head.Note.Set(f.Prestige > 0 ? $"lv {f.Level}  <color=#5FA36A>+{f.Prestige}</color>" : $"lv {f.Level}");
 
-        QualeniaSections.Config config = H.Config;
+        QualeniaSections.Config config = HudData.Config;
         // A missing config or a MaxFamiliar of 0 means no cap, so atMax stays false.
         bool atMax = config is { MaxFamiliar: > 0 } && f.Level >= config.MaxFamiliar;
         _xp.SetProgress(f.Exact, f.Xp, f.Next, f.Fraction, atMax);
@@ -132,7 +131,7 @@ internal sealed class FamiliarHud
         if (!Frame.Visible || Time.unscaledTime < _nextHealth) return;
         _nextHealth = Time.unscaledTime + 0.25f;
 
-        QualeniaSections.Fam f = H.Fam;
+        QualeniaSections.Fam f = HudData.Fam;
         if (f is { Bound: true }) DrawHealth(f);
     }
 

@@ -140,10 +140,10 @@ namespace PrivaFen.Hud
                 _fam.Bar.Set(0f);
             }
 
-            var query = HudData.Quests;
-            _quests.Value.Set("daily " + Quest(query?.Daily) + " · weekly " + Quest(query?.Weekly));
+            var quests = HudData.Quests;
+            _quests.Value.Set("daily " + Quest(quests?.Daily) + " · weekly " + Quest(quests?.Weekly));
             // This bar tracks weekly progress only.
-            _quests.Bar.Set(query?.Weekly?.Fraction ?? 0f);
+            _quests.Bar.Set(quests?.Weekly?.Fraction ?? 0f);
         }
 
         private static string Quest(QualeniaSections.Quest q)

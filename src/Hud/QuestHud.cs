@@ -179,9 +179,9 @@ namespace PrivaFen.Hud
                     _note.Set("");
                     return;
                 }
-                var kindHex = q.VBlood ? "<color=" + KTheme.HexOf(KTheme.Ember) + ">V Blood</color>"
+                var kind = q.VBlood ? "<color=" + KTheme.HexOf(KTheme.Ember) + ">V Blood</color>"
                               : "<color=" + KTheme.HexOf(KTheme.QuestKind) + ">" + q.Kind + "</color>";
-                _title.Set($"<color=#B6B0A8>{_label}</color>  {kindHex}  {q.Target?.Name}");
+                _title.Set($"<color=#B6B0A8>{_label}</color>  {kind}  {q.Target?.Name}");
                 var reset = HudData.ResetIn(q, out var past);
                 // A finished quest shows a full bar with no track button, and its note gives the
                 // time until the next quest.
