@@ -90,7 +90,7 @@ internal sealed class CharacterHud
         // A stale link wins over the eclipse note, so only one status shows at a time.
         _status.Set(HudData.Stale
             ? $"<color={KTheme.HexOf(KTheme.Warn)}>reconnecting · last known progress</color>"
-            : HudData.OnEclipse ? $"rested XP <i><color={KTheme.HexOf(KTheme.Dim)}>{"unavailable"}</color></i>" : "");
+            : HudData.OnEclipse ? $"rested XP <i><color={KTheme.HexOf(KTheme.Dim)}>{KText.GapText}</color></i>" : "");
     }
 
     private static void Track(HudMeter m, QualeniaSections.Track? t, bool weapon, string empty)

@@ -17,7 +17,7 @@ internal sealed class CornerCompactHud
     private readonly Block _xp, _blood, _weapon, _fam;
     private readonly KText _class;
     private readonly KFlash _gain;
-    private readonly Prof[] _profs = new Prof[8];
+    private readonly Prof[] _profs = new Prof[HudData.Professions.Length];
     private readonly QuestBand _weekly, _daily;
     private int _lastXp = -1, _lastLevel = -1;
     /// <summary>
@@ -60,8 +60,8 @@ internal sealed class CornerCompactHud
 
         // one row of 8 profession cells
         var grid = Ui.Row(col, 0, 96);
-        ((HorizontalOrVerticalLayoutGroup)grid.GetComponent<HorizontalLayoutGroup>()).childForceExpandWidth = true;
-        for (var i = 0; i < 8; i++) _profs[i] = new Prof(grid, i);
+        grid.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = true;
+        for (var i = 0; i < _profs.Length; i++) _profs[i] = new Prof(grid, i);
 
         // weekly in ember, daily in silver
         _weekly = new QuestBand(col, "Weekly", KTheme.Ember);
@@ -149,7 +149,7 @@ internal sealed class CornerCompactHud
     private void DrawProf()
     {
         var p = HudData.Prof;
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < _profs.Length; i++)
         {
             QualeniaSections.Track? t = null;
             // When the section is null the lookup is skipped and t stays null, so every cell shows
@@ -200,8 +200,7 @@ internal sealed class CornerCompactHud
             Extra = Ui.Text(head, KTheme.FontSmall, KTheme.Silver, TMPro.TextAlignmentOptions.MidlineLeft);
             Ui.Size(Extra.Rect, 28, 18);
             // spare slot takes the remaining width
-            var slot = Ui.Size(Ui.Node(head, "Spare"), -1, 18, flex: 1);
-            extraSlot = slot;
+            extraSlot = Ui.Size(Ui.Node(head, "Spare"), -1, 18, flex: 1);
 
             // bar + badge
             var row = Ui.Row(root, 8, 18);
@@ -349,10 +348,10 @@ internal sealed class CornerCompactHud
             if (q.Done)
             {
                 // done: say when the next one comes
-                string? when = HudData.ResetIn(q, out bool open);
-                // With no reset time only the name shows. An open reset reads "refresh due"
+                string? when = HudData.ResetIn(q, out bool due);
+                // With no reset time only the name shows. A due reset reads "refresh due"
                 // instead of a countdown.
-                _line.Set(when == null ? name : $"{name}  <color=#7C7770>· {(open ? "refresh due" : $"new in {when}")}</color>");
+                _line.Set(when == null ? name : $"{name}  <color=#7C7770>· {(due ? "refresh due" : $"new in {when}")}</color>");
                 _done.Visible = true; return;
             }
             _line.Set($"{name}: <color={KTheme.HexOf(KTheme.Xp)}>{q.Progress}/{q.Goal}</color>");

@@ -148,7 +148,7 @@ internal static class Huds
             => _cfg.TryGetEntry<string>("Panels", key, out ConfigEntry<string> e)
                 ? e
                 : _cfg.Bind("Panels", key, "",
-                    key.EndsWith("Opacity", StringComparison.Ordinal)
+                    key.EndsWith(Frames.OpacitySuffix, StringComparison.Ordinal)
                         ? "HUD frame opacity, whole percent (empty = the default)."
                         : "HUD size and place (w,h|x,y|pinned).");
     }
