@@ -58,7 +58,7 @@ public sealed class Plugin : BasePlugin
   }
 
   /// <summary>The Harmony instance of the font patch; null when that patch failed.</summary>
-  internal static HarmonyLib.Harmony FontCapturePatchHarmony => _fontHarmony;
+  internal static Harmony FontCapturePatchHarmony => _fontHarmony;
 
   /// <summary>
   /// True while the session holds a live client world. Entity calls throw once
@@ -116,21 +116,20 @@ public sealed class Plugin : BasePlugin
 
   public override void Load()
   {
-    string executableName = Application.productName;
-    _clientBuild = !string.Equals(executableName, "VRisingServer");
+    string productName = Application.productName;
+    _clientBuild = !string.Equals(productName, "VRisingServer");
     LogUtils.Init(Log);
     _self = this;
 
     if (!_clientBuild)
     {
-      LogUtils.LogInfo($"{PluginName} {PluginVersion} only runs on the game client, so it stays idle in {executableName}");
+      LogUtils.LogInfo($"{PluginName} {PluginVersion} only runs on the game client, so it stays idle in {productName}");
       return;
     }
 
     MigrateOldConfig();
 
-    _settings = new Settings();
-    _settings = _settings.InitConfig();
+    _settings = new Settings().InitConfig();
 
     QualeniaProtocolClient.LogSnapshots = () => Settings.PerfLog;
 
@@ -318,7 +317,7 @@ public sealed class Plugin : BasePlugin
     }
   }
 
-  static void Reset(string part, System.Action reset)
+  static void Reset(string part, Action reset)
   {
     try
     {

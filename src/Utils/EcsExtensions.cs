@@ -19,8 +19,7 @@ static class EcsExtensions
   {
     unsafe
     {
-      ref T result = ref Unsafe.AsRef<T>(Plugin.EntityManager.GetComponentDataRawRO(self, TypeIndexOf<T>()));
-      return result;
+      return Unsafe.AsRef<T>(Plugin.EntityManager.GetComponentDataRawRO(self, TypeIndexOf<T>()));
     }
   }
 

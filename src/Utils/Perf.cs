@@ -190,7 +190,7 @@ static class Perf
 
     _memHooked = true;
     _nextMem = UnityEngine.Time.realtimeSinceStartup + MemEverySeconds;
-    PrivaFen.Kit.Binding.Timed = CountRedraw;
+    Binding.Timed = CountRedraw;
     SessionTick.Frame += OnMemTick;
   }
 
