@@ -6,7 +6,6 @@ using PrivaFen.Services;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using W = PrivaFen.Window.W;
 
 namespace PrivaFen.Window;
 
@@ -164,7 +163,7 @@ internal sealed class SpellCard
     /// Refreshes the card in place: icon, name, state line, colours for the
     /// unlocked, equipped and selected states, and whether it can be clicked.
     /// </summary>
-    internal void Set(UnityEngine.Sprite icon, string name, string state,
+    internal void Set(Sprite icon, string name, string state,
                       bool unlocked, bool equipped, bool selected, bool clickable)
     {
         _icon.Sprite = icon;
