@@ -1,5 +1,5 @@
 using Kit = PrivaFen.Kit;
-using KE = PrivaFen.Kit.Ui;
+using Ui = PrivaFen.Kit.Ui;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -27,7 +27,7 @@ namespace PrivaFen.Window
             _rect = W.Flex(W.Panel(parent, pad: 10, gap: 6, bg: Kit.KTheme.Hex(0x202B30), edge: Kit.KTheme.Hex(0x42515A)), 1f, 0f);
             _bg = _rect.GetComponent<Image>();
             var row = W.Row(_rect, 6, 20);
-            _icon = KE.Icon(row, null, 18);
+            _icon = Ui.Icon(row, null, 18);
             _name = W.Text(row, s.FontSmall, Kit.KTheme.Bone, style: FontStyles.Bold);
             W.Flex(_name.Rect);
             _value = W.Text(row, s.FontSmall, Kit.KTheme.Bone, align: TextAlignmentOptions.MidlineRight);
@@ -35,7 +35,7 @@ namespace PrivaFen.Window
             _minor = W.Text(meta, s.FontSmall - 2, Kit.KTheme.StatLabel);
             W.Flex(_minor.Rect);
             _syn = W.Text(meta, s.FontSmall - 2, Kit.KTheme.Synergy, align: TextAlignmentOptions.MidlineRight);
-            _bar = KE.Bar(_rect, Kit.KTheme.Teal, 5);
+            _bar = Ui.Bar(_rect, Kit.KTheme.Teal, 5);
         }
 
         internal bool Visible

@@ -1,5 +1,5 @@
 using Kit = PrivaFen.Kit;
-using KE = PrivaFen.Kit.Ui;
+using Ui = PrivaFen.Kit.Ui;
 using TMPro;
 using UnityEngine;
 
@@ -19,7 +19,7 @@ namespace PrivaFen.Window
         internal PrefSwitch(Transform parent, Kit.KScale s, string key, string label)
         {
             _key = key;
-            Rect = KE.Row(parent, 0, 20);
+            Rect = Ui.Row(parent, 0, 20);
             _switch = new Kit.KSwitch(Rect, label, on =>
             {
                 // A click while a change is still pending sends nothing. The redraw puts the

@@ -4,8 +4,6 @@ using System.Globalization;
 using PrivaFen.Hud;
 using PrivaFen.Kit;
 using PrivaFen.Services;
-using Sect = PrivaFen.Services.QualeniaSections;
-using Tk = PrivaFen.Services.QualeniaSections.Track;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -75,7 +73,7 @@ internal sealed class ProfessionsPage : IWindowPage
 	/// The main store is used only off Eclipse when it serves "prof", and falls back to the Eclipse
 	/// data if it has none. On Eclipse the Eclipse data is always used.
 	/// </summary>
-	private static Dictionary<string, Sect.Track> Prof => !WindowData.OnEclipse && QualeniaStore.Serves("prof")
+	private static Dictionary<string, QualeniaSections.Track> Prof => !WindowData.OnEclipse && QualeniaStore.Serves("prof")
 		? QualeniaStore.Prof ?? QualeniaStore.Eclipse.Prof
 		: QualeniaStore.Eclipse.Prof;
 
@@ -97,7 +95,7 @@ internal sealed class ProfessionsPage : IWindowPage
 		if (!Root.gameObject.activeInHierarchy) return;
 		_fade.alpha = WindowData.Stale ? 0.6f : 1f;
 
-		Dictionary<string, Tk> prof = Prof;
+		Dictionary<string, QualeniaSections.Track> prof = Prof;
 		List<(string Key, string Label)> names = Names();
 		int max = WindowData.Config?.MaxProfession ?? 0;
 
@@ -140,7 +138,7 @@ internal sealed class ProfessionsPage : IWindowPage
 			if (i >= names.Count) { _cards[i].Visible = false; continue; }
 
 			(string key, string label) = names[i];
-			prof.TryGetValue(key, out Tk track);
+			prof.TryGetValue(key, out QualeniaSections.Track track);
 			// A key not in the HUD list falls back to the card's position for its icon.
 			int icon = Array.IndexOf(HudData.Professions, key);
 
@@ -165,14 +163,14 @@ internal sealed class ProfessionsPage : IWindowPage
 	/// <summary>
 	/// A level rise beats a bare XP rise; any first reading is a baseline, not a gain.
 	/// </summary>
-	private void NoteGain(Dictionary<string, Tk> prof)
+	private void NoteGain(Dictionary<string, QualeniaSections.Track> prof)
 	{
 		// The first batch only records a baseline, so opening the page never flags a gain.
 		bool baseline = _seen.Count == 0;
-		foreach (KeyValuePair<string, Tk> kv in prof)
+		foreach (KeyValuePair<string, QualeniaSections.Track> kv in prof)
 		{
 			string key = kv.Key;
-			Tk t = kv.Value;
+			QualeniaSections.Track t = kv.Value;
 			// Exact tracks compare raw XP. Others compare the fraction of the level.
 			float mark = t.Exact ? t.Xp : t.Fraction;
 			if (!baseline && _seen.TryGetValue(key, out (int, float) seen))
@@ -251,7 +249,7 @@ internal sealed class ProfessionCard
 		set { if (_rect.gameObject.activeSelf != value) _rect.gameObject.SetActive(value); }
 	}
 
-	internal void Set(Sprite icon, string key, string name, Tk t, int max, string gain)
+	internal void Set(Sprite icon, string key, string name, QualeniaSections.Track t, int max, string gain)
 	{
 		_icon.Sprite = icon;
 		_name.Set(name);

@@ -1,5 +1,5 @@
 using Kit = PrivaFen.Kit;
-using KE = PrivaFen.Kit.Ui;
+using Ui = PrivaFen.Kit.Ui;
 using System;
 using TMPro;
 using UnityEngine;
@@ -41,7 +41,7 @@ namespace PrivaFen.Window
 
         internal StatCell(Transform parent, Kit.KScale s, Action<string> choose)
         {
-            _rect = KE.Size(W.Row(parent, 5, s.Row + 4, 6), 0, s.Row + 4, 1f);
+            _rect = Ui.Size(W.Row(parent, 5, s.Row + 4, 6), 0, s.Row + 4, 1f);
             // Visible fades through this group instead of deactivating, so a hidden cell keeps its
             // layout slot and its neighbour keeps half the row.
             _fade = _rect.gameObject.AddComponent<CanvasGroup>();
@@ -50,18 +50,18 @@ namespace PrivaFen.Window
             _bg.type = Image.Type.Sliced;
             // The background takes no raycasts, so it never catches clicks.
             _bg.raycastTarget = false;
-            _icon = KE.Icon(_rect, null, 18);
+            _icon = Ui.Icon(_rect, null, 18);
             _name = W.Text(_rect, s.FontSmall, Kit.KTheme.Bone);
             W.Flex(_name.Rect);
             _value = W.Text(_rect, s.FontSmall, Kit.KTheme.Bone, align: TextAlignmentOptions.MidlineRight);
-            KE.Size(_value.Rect, 76, -1);
+            Ui.Size(_value.Rect, 76, -1);
             _syn = W.Text(_rect, s.FontSmall - 1, Kit.KTheme.Synergy, align: TextAlignmentOptions.MidlineRight);
-            KE.Size(_syn.Rect, 30, -1);
+            Ui.Size(_syn.Rect, 30, -1);
             // Disarms when the cell is about to show another key — see Set.
             Choose = new Kit.KButton(_rect, s.Row - 4, Kit.KButtonStyle.Secondary, true, () => choose(_key));
             Choose.Text = "Choose";
             Choose.ArmedText = "Confirm";
-            KE.Size(Choose.Rect, -1, s.Row - 4);
+            Ui.Size(Choose.Rect, -1, s.Row - 4);
             // The button never shrinks below 64 wide, however tight the row.
             Choose.Rect.GetComponent<LayoutElement>().minWidth = 64;
             var pad = new RectOffset { left = 8, right = 8 };

@@ -1,4 +1,3 @@
-using Bep = BepInEx;
 using System;
 
 namespace PrivaFen.Window
@@ -11,7 +10,7 @@ namespace PrivaFen.Window
         private static readonly float[] Sizes = { 0.8f, 1f, 1.25f };
 
         private static int _index = -1;
-        private static Bep.Configuration.ConfigEntry<string> _saved;
+        private static BepInEx.Configuration.ConfigEntry<string> _saved;
 
         internal static event Action Changed;
 

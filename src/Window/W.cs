@@ -1,5 +1,5 @@
 using Kit = PrivaFen.Kit;
-using KE = PrivaFen.Kit.Ui;
+using Ui = PrivaFen.Kit.Ui;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,14 +13,14 @@ namespace PrivaFen.Window
         internal static RectTransform Panel(Transform parent, float pad, float gap,
             Color? bg = null, Color? edge = null)
         {
-            var node = KE.Node(parent, "Panel");
+            var node = Ui.Node(parent, "Panel");
             var img = node.gameObject.AddComponent<Image>();
             img.sprite = Kit.KitSprites.Rounded;
             img.type = Image.Type.Sliced;
             img.color = bg ?? Kit.KTheme.Panel;
             // The background takes no raycasts, so clicks reach the panel's children.
             img.raycastTarget = false;
-            KE.Outline(node, edge ?? Kit.KTheme.PanelEdge);
+            Ui.Outline(node, edge ?? Kit.KTheme.PanelEdge);
             var g = node.gameObject.AddComponent<VerticalLayoutGroup>();
             Pad(g, pad, pad, pad, pad);
             g.spacing = gap;
@@ -35,13 +35,13 @@ namespace PrivaFen.Window
         // Horizontal padding, when given, goes on both ends.
         internal static RectTransform Row(Transform parent, float gap, float height = -1, float padX = 0)
         {
-            var r = KE.Row(parent, gap, height);
+            var r = Ui.Row(parent, gap, height);
             // A padX of zero or less leaves the row's padding untouched.
             if (padX > 0) Pad(r.GetComponent<HorizontalLayoutGroup>(), padX, padX, 0, 0);
             return r;
         }
 
-        internal static RectTransform Column(Transform parent, float gap = -1f) => KE.Column(parent, gap);
+        internal static RectTransform Column(Transform parent, float gap = -1f) => Ui.Column(parent, gap);
 
         internal static void Pad(HorizontalOrVerticalLayoutGroup g, float left, float right, float top, float bottom)
         {
@@ -58,13 +58,13 @@ namespace PrivaFen.Window
             return rt;
         }
 
-        internal static void Spacer(Transform parent) => Flex(KE.Node(parent, "Spacer"));
+        internal static void Spacer(Transform parent) => Flex(Ui.Node(parent, "Spacer"));
 
         internal static Kit.KText Text(Transform parent, float size, Color color, string text = null,
             FontStyles style = FontStyles.Normal, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft)
         {
-            var t = KE.Text(parent, size, color, align);
-            // A normal style leaves whatever style KE.Text gave the text.
+            var t = Ui.Text(parent, size, color, align);
+            // A normal style leaves whatever style Ui.Text gave the text.
             if (style != FontStyles.Normal) t.Style = style;
             if (text != null) t.Set(text);
             return t;
@@ -82,24 +82,24 @@ namespace PrivaFen.Window
         internal static Kit.KText Tag(Transform parent, float size, out RectTransform pill)
         {
             // The pill is eight taller than the font size: size 12 gives 20.
-            pill = KE.Row(parent, 0, size + 8);
+            pill = Ui.Row(parent, 0, size + 8);
             var node = pill;
             var img = node.gameObject.AddComponent<Image>();
             img.sprite = Kit.KitSprites.Pill;
             img.type = Image.Type.Sliced;
             img.color = Kit.KTheme.Hex(0x4B3620);
             img.raycastTarget = false;
-            KE.Outline(node, Kit.KTheme.Hex(0x766343));
+            Ui.Outline(node, Kit.KTheme.Hex(0x766343));
             Pad(node.GetComponent<HorizontalLayoutGroup>(), 8, 8, 0, 0);
             // The label is one point smaller than size, centred in the pill.
-            return new Kit.KText(KE.Node(node, "Tag"), size - 1, Kit.KTheme.Hex(0xF1D29A),
+            return new Kit.KText(Ui.Node(node, "Tag"), size - 1, Kit.KTheme.Hex(0xF1D29A),
                 TextAlignmentOptions.Center) { Style = FontStyles.Bold | FontStyles.UpperCase };
         }
 
         internal static string Hex(Color c) => Kit.KTheme.HexOf(c);
 
         // The `unavailable` placeholder: italic, dim.
-        internal static string Gap { get => GapAs("unavailable"); }
+        internal static string Gap { get => GapAs(Kit.KText.GapText); }
 
         /// <summary>
         /// Wraps the text in italic and dim-colour rich-text tags.

@@ -1,8 +1,6 @@
 using Kit = PrivaFen.Kit;
-using KC = PrivaFen.Services.QualeniaSections;
-using K = PrivaFen.Services.QualeniaStore;
-using ES = PrivaFen.Services.EclipseSectionMap;
 using HudData = PrivaFen.Hud.HudData;
+using PrivaFen.Services;
 using PrivaFen.Utils;
 using System;
 using System.Collections.Generic;
@@ -10,7 +8,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Unity.Entities;
 using UnityEngine;
-using PM = ProjectM;
 
 namespace PrivaFen.Window
 {
@@ -30,13 +27,13 @@ namespace PrivaFen.Window
         /// </summary>
         private static readonly Regex WordBreak = new Regex("(?<=[a-z])(?=[A-Z])");
 
-        internal static KC.Char Char => HudData.Char;
-        internal static KC.Config Config => HudData.Config;
+        internal static QualeniaSections.Char Char => HudData.Char;
+        internal static QualeniaSections.Config Config => HudData.Config;
 
         // Staleness is a property of the link, not of the data: the character
         // and config only describe where the last sync left them.
-        internal static bool OnEclipse => !K.Live("char");
-        internal static bool Stale => K.State == Services.QualeniaLinkState.Reconnecting;
+        internal static bool OnEclipse => !QualeniaStore.Live("char");
+        internal static bool Stale => QualeniaStore.State == Services.QualeniaLinkState.Reconnecting;
 
         // Every key of the section, held or not.
         internal static List<string> Keys(bool weapon)
@@ -52,7 +49,7 @@ namespace PrivaFen.Window
             }
             // No config yet: fall back to Eclipse's published order, with the
             // spaces taken out of each name.
-            foreach (var n in weapon ? ES.Weapons : Bloods) keys.Add(n.Replace(" ", ""));
+            foreach (var n in weapon ? EclipseSectionMap.Weapons : Bloods) keys.Add(n.Replace(" ", ""));
             return keys;
         }
 
@@ -66,14 +63,14 @@ namespace PrivaFen.Window
         // A described item's track. Reads the per-item tracks when the plugin
         // serves them, falling back to the running character's own meter for
         // the held item.
-        internal static KC.Track Track(bool weapon, string key)
+        internal static QualeniaSections.Track Track(bool weapon, string key)
         {
             if (key == null) return null;
             // Per-item tracks are used only off Eclipse and only when the plugin serves them; a
             // key missing from them falls through.
-            if (!OnEclipse && K.Serves("tracks"))
+            if (!OnEclipse && QualeniaStore.Serves("tracks"))
             {
-                var tracks = K.Tracks;
+                var tracks = QualeniaStore.Tracks;
                 if (tracks != null
                     && (weapon ? tracks.Weapons : tracks.Bloods).TryGetValue(key, out var t)) return t;
             }
@@ -94,8 +91,8 @@ namespace PrivaFen.Window
         internal static string Spaced(string key) =>
             string.IsNullOrEmpty(key) ? key : WordBreak.Replace(key, " ");
 
-        internal static List<KC.StatDef> Stats(bool weapon) =>
-            (weapon ? Config?.WeaponStats : Config?.BloodStats) ?? new List<KC.StatDef>();
+        internal static List<QualeniaSections.StatDef> Stats(bool weapon) =>
+            (weapon ? Config?.WeaponStats : Config?.BloodStats) ?? new List<QualeniaSections.StatDef>();
 
         internal static List<string> Synergy(bool weapon)
         {
@@ -127,10 +124,10 @@ namespace PrivaFen.Window
             try
             {
                 var entity = Plugin.LocalCharacter;
-                if (entity == Entity.Null || !entity.Exists() || !entity.Has<PM.Equipment>())
+                if (entity == Entity.Null || !entity.Exists() || !entity.Has<ProjectM.Equipment>())
                     return null;
                 // Rounded down: 79.9 shows as 79.
-                return (int)Math.Floor(entity.Read<PM.Equipment>().GetFullLevel());
+                return (int)Math.Floor(entity.Read<ProjectM.Equipment>().GetFullLevel());
             }
             catch { return null; }
         }
@@ -138,7 +135,7 @@ namespace PrivaFen.Window
         // The 1-based position of a stat in Eclipse's list, or 0 when absent.
         internal static int ChatStatNumber(bool weapon, string key)
         {
-            var names = weapon ? ES.WeaponStats : ES.BloodStats;
+            var names = weapon ? EclipseSectionMap.WeaponStats : EclipseSectionMap.BloodStats;
             for (int i = 0; i < names.Length; i++)
                 if (names[i].Replace(" ", "") == key) return i + 1;
             return 0;

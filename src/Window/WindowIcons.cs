@@ -1,5 +1,5 @@
 using Kit = PrivaFen.Kit;
-using ES = PrivaFen.Services.EclipseSectionMap;
+using PrivaFen.Services;
 using System;
 using UnityEngine;
 
@@ -19,7 +19,7 @@ namespace PrivaFen.Window
         // skipping the first entry; -1 when unknown.
         private static int ClassRow(string classKey)
         {
-            var classes = ES.Classes;
+            var classes = EclipseSectionMap.Classes;
             for (int i = 1; i < classes.Length; i++)
                 if (classes[i].Replace(" ", "") == classKey) return i - 1;
             return -1;
@@ -46,7 +46,7 @@ namespace PrivaFen.Window
         // Weapons sit four to a row, in Eclipse's order.
         internal static Sprite Weapon(string key)
         {
-            var weapons = ES.Weapons;
+            var weapons = EclipseSectionMap.Weapons;
             for (int i = 0; i < weapons.Length; i++)
                 if (weapons[i].Replace(" ", "") == key)
                     return Kit.KitSprites.Cell("weapon_icons_atlas.png", i % 4, i / 4);
@@ -57,7 +57,7 @@ namespace PrivaFen.Window
         // cell 12.
         internal static Sprite Stat(bool weapon, string key)
         {
-            int i = Array.FindIndex(weapon ? ES.WeaponStats : ES.BloodStats, n => n.Replace(" ", "") == key);
+            int i = Array.FindIndex(weapon ? EclipseSectionMap.WeaponStats : EclipseSectionMap.BloodStats, n => n.Replace(" ", "") == key);
             if (i < 0) return null;
             // Blood stat 3 is cell 15, which is column 7, row 1.
             int cell = weapon ? i : 12 + i;
