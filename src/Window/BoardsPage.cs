@@ -109,7 +109,7 @@ internal sealed class BoardsPage : IWindowPage
             // This guard keeps Tick subscribed at most once across repeated shows.
             if (!_ticking)
             {
-                PrivaFen.Kit.KitHost.Tick += Tick;
+                KitHost.Tick += Tick;
                 _ticking = true;
             }
             // Draw right away from the store's current data while the pull asks for fresh data.
@@ -138,7 +138,7 @@ internal sealed class BoardsPage : IWindowPage
         QualeniaStore.Changed -= OnStore;
         if (_ticking)
         {
-            PrivaFen.Kit.KitHost.Tick -= Tick;
+            KitHost.Tick -= Tick;
             _ticking = false;
         }
     }

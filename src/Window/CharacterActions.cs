@@ -43,7 +43,7 @@ internal static class CharacterActions
         QualeniaLink.ActOutcome += OnOutcome;
         QualeniaLink.Outcome += OnSetOutcome;
         QualeniaStore.Eclipse.Changed += (string s) => OnEclipse(s);
-        PrivaFen.Kit.KitHost.Tick += WatchChat;
+        KitHost.Tick += WatchChat;
         QualeniaStore.Changed += (string s) =>
         {
             if (s == "link")

@@ -8,8 +8,6 @@ using UnityEngine.UI;
 using static PrivaFen.Window.W;
 using static WindowData;
 
-using UnityVec2 = UnityEngine.Vector2;
-
 /// The Class page: every loaded class on the left, the selected one on the
 /// right.
 internal sealed class ClassPage : IWindowPage {
@@ -51,10 +49,10 @@ internal sealed class ClassPage : IWindowPage {
 
     internal ClassPage(Transform host, Frame frame, KScale s) {
         _s = s;
-        Root = PrivaFen.Kit.Ui.Row(host, s.Gap, -1);
-        Root.anchorMin = UnityVec2.zero;
-        Root.anchorMax = UnityVec2.one;
-        Root.offsetMin = Root.offsetMax = UnityVec2.zero;
+        Root = Ui.Row(host, s.Gap, -1);
+        Root.anchorMin = Vector2.zero;
+        Root.anchorMax = Vector2.one;
+        Root.offsetMin = Root.offsetMax = Vector2.zero;
         // Forcing child height makes both the class list and the detail scroll fill the page
         // height.
         Root.GetComponent<HorizontalLayoutGroup>().childForceExpandHeight = true;
@@ -62,7 +60,7 @@ internal sealed class ClassPage : IWindowPage {
         _fade = Root.gameObject.AddComponent<CanvasGroup>();
 
         RectTransform leftPanel = Panel(Root, s.Pad, s.Gap);
-        PrivaFen.Kit.Ui.Size(leftPanel, 240, -1, 0);
+        Ui.Size(leftPanel, 240, -1, 0);
         Flex(leftPanel, 0, 1);
 
         RectTransform head = Row(leftPanel, 6, 20, 0);
@@ -84,16 +82,16 @@ internal sealed class ClassPage : IWindowPage {
 
         // Hero ----------------------------------------------------------------
         RectTransform hero = Row(detail, 16, -1);
-        UnityEngine.UI.Image heroChrome = hero.gameObject.AddComponent<UnityEngine.UI.Image>();
+        Image heroChrome = hero.gameObject.AddComponent<Image>();
         heroChrome.sprite = KitSprites.Rounded;
-        heroChrome.type = UnityEngine.UI.Image.Type.Sliced;
+        heroChrome.type = Image.Type.Sliced;
         heroChrome.color = KTheme.Hex(0x192226);
         // The background takes no raycasts, so clicks reach the controls inside the hero row.
         heroChrome.raycastTarget = false;
-        PrivaFen.Kit.Ui.Outline(hero, KTheme.PanelEdge);
+        Ui.Outline(hero, KTheme.PanelEdge);
         W.Pad(hero.GetComponent<HorizontalLayoutGroup>(), 18, 18, 12, 12);
         hero.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.UpperLeft;
-        _heroIcon = PrivaFen.Kit.Ui.Icon(hero, null, 60);
+        _heroIcon = Ui.Icon(hero, null, 60);
 
         RectTransform heroText = Flex(Column(hero, 5), 1, 0);
         _heroName = Text(heroText, s.FontTitle + 5, KTheme.Bone,
@@ -136,7 +134,7 @@ internal sealed class ClassPage : IWindowPage {
 
         _chain = Row(hitPanel, 12, -1);
         (_procA, _procAName) = Proc(_chain, s);
-        PrivaFen.Kit.Ui.Icon(_chain, KitGlyphs.Get(KGlyph.Arrow), 18).Color = KTheme.Hex(0x8A6E48);
+        Ui.Icon(_chain, KitGlyphs.Get(KGlyph.Arrow), 18).Color = KTheme.Hex(0x8A6E48);
         (_procB, _procBName) = Proc(_chain, s);
         _hitText = Text(_chain, s.FontSmall, KTheme.Silver, align: TMPro.TextAlignmentOptions.MidlineLeft);
         _hitText.Wrap = true;
@@ -179,8 +177,8 @@ internal sealed class ClassPage : IWindowPage {
         chrome.type = Image.Type.Sliced;
         chrome.color = KTheme.Hex(0x1B2023);
         chrome.raycastTarget = false;
-        PrivaFen.Kit.Ui.Outline(p, KTheme.PanelEdge);
-        KIcon icon = PrivaFen.Kit.Ui.Icon(p, null, 30);
+        Ui.Outline(p, KTheme.PanelEdge);
+        KIcon icon = Ui.Icon(p, null, 30);
         KText name = Text(p, s.FontSmall, KTheme.Bone, align: TMPro.TextAlignmentOptions.MidlineLeft);
         return (icon, name);
     }
@@ -310,7 +308,7 @@ internal sealed class ClassPage : IWindowPage {
         _change.ArmedText = changing && !OnEclipse
             ? $"Click again to become {cls.Name} · {cost}"
             : $"Click again to become {cls.Name}";
-        // Clickable only in the Playable or Cloaked modes and while no other action is busy.
+        // Clickable only in the Act or Chat modes and while no other action is busy.
         _change.Interactable = (mode == ActionMode.Act || mode == ActionMode.Chat) && !CharacterActions.Busy;
     }
 
@@ -396,11 +394,11 @@ internal sealed class ClassPage : IWindowPage {
 
         _spellRow.gameObject.SetActive(true);
 
-        bool? lock_ = ShiftLock;
+        bool? shiftOn = ShiftLock;
         int prestige = Char?.Prestige ?? 0;
         // The equipped spell counts only for the player's own class and when Shift is not known to
         // be off; an unknown state still counts.
-        QualeniaSections.Named shift = yours && lock_ != false ? Char?.Shift : null;
+        QualeniaSections.Named shift = yours && shiftOn != false ? Char?.Shift : null;
         // Gives -1 when nothing is equipped or the equipped spell is not in this class's list.
         int equipped = shift == null ? -1 : spells.FindIndex(x => x.Guid == shift.Guid);
         // For the player's own class, the default selection is the equipped spell, else the first
@@ -451,11 +449,11 @@ internal sealed class ClassPage : IWindowPage {
         ActionMode mode = CharacterActions.Mode;
         // Shift must not be known to be off. The pick must differ from the equipped spell and be
         // unlocked by prestige.
-        bool can = (mode == ActionMode.Act || mode == ActionMode.Chat) && lock_ != false && pick != null && _selectedSpell != equipped
+        bool can = (mode == ActionMode.Act || mode == ActionMode.Chat) && shiftOn != false && pick != null && _selectedSpell != equipped
             && prestige >= pick.Prestige;
         _equip.Text = mode == ActionMode.Paused ? "Equip · paused while reconnecting"
             : CharacterActions.PendingKey == SpellKey ? "Equipping…"
-            : lock_ == false ? "Turn the Shift spell on first"
+            : shiftOn == false ? "Turn the Shift spell on first"
             : pick == null ? "Pick a spell"
             : _selectedSpell == equipped ? "Equipped"
             : "Equip " + pick.Name;

@@ -79,24 +79,24 @@ internal sealed class EchoesPage : IWindowPage
         sh.childForceExpandWidth = true; sh.childForceExpandHeight = true; sh.childAlignment = TextAnchor.UpperLeft;
         W.Flex(strip, 1);
         RectTransform currency = Ui.Size(W.Panel(strip, s.Pad, 8), 520 + s.Gap, -1);
-        RectTransform crow = W.Row(currency, 12);
-        Ui.Icon(crow, KitGlyphs.Get(KGlyph.Star), 30).Color = KTheme.Hex(0xD05AA0);
-        RectTransform cc = W.Flex(W.Column(crow, 2), 1);
-        _currencyLabel = W.Eyebrow(cc, s.FontSmall);
-        _balance = W.Text(cc, s.FontTitle + 6, KTheme.Hex(0xF0C46A));
+        RectTransform currencyRow = W.Row(currency, 12);
+        Ui.Icon(currencyRow, KitGlyphs.Get(KGlyph.Star), 30).Color = KTheme.Hex(0xD05AA0);
+        RectTransform currencyText = W.Flex(W.Column(currencyRow, 2), 1);
+        _currencyLabel = W.Eyebrow(currencyText, s.FontSmall);
+        _balance = W.Text(currencyText, s.FontTitle + 6, KTheme.Hex(0xF0C46A));
         // What it is and where it comes from.
-        RectTransform ct = W.Row(currency, 8, s.Control);
-        W.Text(ct, s.FontSmall, KTheme.Silver, "Carried in your inventory. Exo prestige awards it.");
-        new KButton(ct, s.Control, KButtonStyle.Subtle, false, () => CharacterWindow.Open(WindowSection.Prestige)) { Text = "Exo on the Prestige page" };
-        W.Spacer(ct);
+        RectTransform currencyNote = W.Row(currency, 8, s.Control);
+        W.Text(currencyNote, s.FontSmall, KTheme.Silver, "Carried in your inventory. Exo prestige awards it.");
+        new KButton(currencyNote, s.Control, KButtonStyle.Subtle, false, () => CharacterWindow.Open(WindowSection.Prestige)) { Text = "Exo on the Prestige page" };
+        W.Spacer(currencyNote);
         _tokenPanel = Ui.Size(W.Panel(strip, s.Pad, 8), 0, -1, 1);
         _tokenBg = _tokenPanel.GetComponent<Image>();
-        RectTransform trow = W.Row(_tokenPanel, 12);
-        _tokenIcon = Ui.Icon(trow, KitGlyphs.Get(KGlyph.Sun), 30);
-        RectTransform tc = W.Flex(W.Column(trow, 2), 1);
-        W.Eyebrow(tc, s.FontSmall, "Claim token");
-        _tokenTitle = W.Text(tc, s.FontTitle, KTheme.Bone);
-        _tokenHint = W.Text(tc, s.FontSmall, KTheme.Silver);
+        RectTransform tokenRow = W.Row(_tokenPanel, 12);
+        _tokenIcon = Ui.Icon(tokenRow, KitGlyphs.Get(KGlyph.Sun), 30);
+        RectTransform tokenText = W.Flex(W.Column(tokenRow, 2), 1);
+        W.Eyebrow(tokenText, s.FontSmall, "Claim token");
+        _tokenTitle = W.Text(tokenText, s.FontTitle, KTheme.Bone);
+        _tokenHint = W.Text(tokenText, s.FontSmall, KTheme.Silver);
         _tokenHint.Wrap = true;
 
         // No stock, so the body does not show. The page says what is missing instead
@@ -372,12 +372,12 @@ internal sealed class EchoesPage : IWindowPage
         // Buttons work only in normal mode with no request pending, so one request is in flight at
         // a time.
         bool idle = mode == ActionMode.Act && !CharacterActions.Busy;
-        string bk = BuyKey(item.Guid); string ck = ClaimKey(item.Guid);
+        string buyKey = BuyKey(item.Guid); string claimKey = ClaimKey(item.Guid);
         bool canShowBuy = takeable && e.Buy && CharacterActions.Offered("fam.echoes", false);
         _buy.Visible = canShowBuy;
         if (canShowBuy)
         {
-            _buy.Text = CharacterActions.PendingKey == bk ? "Buying…" : mode == ActionMode.Paused ? "Buy · paused"
+            _buy.Text = CharacterActions.PendingKey == buyKey ? "Buying…" : mode == ActionMode.Paused ? "Buy · paused"
                 : canBuy ? $"Buy · {item.Cost:N0}" : $"Short by {item.Cost - e.Balance:N0}";
             _buy.ArmedText = $"Click again to spend {item.Cost:N0} · no refund";
             // The button stays visible when short so it can show the shortfall, but it cannot be
@@ -392,7 +392,7 @@ internal sealed class EchoesPage : IWindowPage
             string tierName = Echoes.TierName(tier);
             // A null tier means no token on hand reaches this level. An empty tier id gets the
             // untiered wording with the count left.
-            _claim.Text = CharacterActions.PendingKey == ck ? "Claiming…" : tier == null ? $"No token reaches level {item.Level}"
+            _claim.Text = CharacterActions.PendingKey == claimKey ? "Claiming…" : tier == null ? $"No token reaches level {item.Level}"
                 : tier.Length == 0 ? $"Claim with token ({tokens} left)" : "Claim with " + tierName + " token";
             _claim.ArmedText = tier != null && tier.Length > 0 ? "Click again to use your " + tierName + " token on " + name
                 : "Click again to use a token on " + name;

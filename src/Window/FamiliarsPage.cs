@@ -573,24 +573,24 @@ internal sealed class FamiliarsPage : IWindowPage
         // Uses the published currency name, or Vampiric Dust when none is given.
         string noun = string.IsNullOrEmpty(cfg.Shiny.Name) ? "Vampiric Dust" : cfg.Shiny.Name;
         bool same = current == _shinyTarget;
-        // Clamped at zero. With a cost of 500 and 320 carried, short_ is 180; with 600 carried it
+        // Clamped at zero. With a cost of 500 and 320 carried, shortBy is 180; with 600 carried it
         // is 0.
-        int short_ = Math.Max(0, cost - carried);
+        int shortBy = Math.Max(0, cost - carried);
 
         _shinyPrice.Set((current == null ? "Make shiny" : "Change school")
             + ": <b>" + cost.ToString("N0") + " " + noun + "</b>"
             + "   Carried: <b>" + carried.ToString("N0") + "</b>"
-            + (!same && short_ > 0 ? $"   <color={W.Hex(KTheme.Warn)}>Short by {short_:N0}</color>" : ""));
+            + (!same && shortBy > 0 ? $"   <color={W.Hex(KTheme.Warn)}>Short by {shortBy:N0}</color>" : ""));
 
         _shinyGo.Text = CharacterActions.PendingKey == ShinyKey(fam.Guid) ? "Saving…"
             : mode == ActionMode.Paused ? "Paused" : same ? "School already selected"
-            : short_ > 0 ? $"Short by {short_:N0}"
+            : shortBy > 0 ? $"Short by {shortBy:N0}"
             : current == null ? $"Make shiny · {_shinyTarget} · {cost:N0}"
             : $"Change to {_shinyTarget} · {cost:N0}";
         _shinyGo.ArmedText = $"Click again to spend {cost:N0} {noun} · no refund";
         // Enabled only for a different school and enough dust. The button text above names
         // whichever condition is missing.
-        _shinyGo.Interactable = go && !same && short_ == 0;
+        _shinyGo.Interactable = go && !same && shortBy == 0;
 
         _shinyNote.Set(!effectsOn ? "Shiny effects are off: no color and no on-hit debuff for any familiar."
             : same && current != null && _shinyResult == null ? "This is its school now. Pick another to change it."
@@ -959,13 +959,13 @@ internal sealed class FamiliarsPage : IWindowPage
         _moveList.Selected = idx + 1;
 
         var target = _moveTo == null ? null : FindBox(boxes, _moveTo);
-        bool full_ = target != null && boxes.PerBox > 0 && target.Familiars.Count >= boxes.PerBox;
+        bool targetFull = target != null && boxes.PerBox > 0 && target.Familiars.Count >= boxes.PerBox;
         _move.Text = CharacterActions.PendingKey == MoveKey(_sel) ? "Moving…"
             : locked ? "Move · unlock it first"
-            : full_ ? "Move · box full" : "Move";
+            : targetFull ? "Move · box full" : "Move";
         // Left visible on a locked familiar and refused here, so the button
         // never goes dead with no reason on screen.
-        _move.Interactable = go && target != null && !full_ && !locked;
+        _move.Interactable = go && target != null && !targetFull && !locked;
     }
 
     // ---- actions ---------------------------------------------------------
@@ -978,10 +978,10 @@ internal sealed class FamiliarsPage : IWindowPage
         var fam = HudData.Fam;
         // Mirrors the label rule in DrawCurrent. "out" is sent true only to call back a familiar
         // that is known to be dismissed on the live link.
-        bool out_ = HudData.OnEclipseFor("fam") || fam == null || fam.Live;
+        bool isOut = HudData.OnEclipseFor("fam") || fam == null || fam.Live;
         CharacterActions.Send("call", "fam.call",
-            new Dictionary<string, object> { ["out"] = !out_ },
-            ".fam t", out_ ? "Dismissing" : "Calling back");
+            new Dictionary<string, object> { ["out"] = !isOut },
+            ".fam t", isOut ? "Dismissing" : "Calling back");
         Draw();
     }
 

@@ -319,12 +319,12 @@ internal sealed class OverviewPage : IWindowPage
         {
             // Free slots are the slot count minus the stats already chosen, e.g. 3 slots with 1
             // chosen gives "2 stat slots free"; zero or fewer adds no row.
-            int open = WindowData.Slots(false) - blood.Stats.Count;
-            if (open > 0)
+            int free = WindowData.Slots(false) - blood.Stats.Count;
+            if (free > 0)
             {
                 string bn = WindowData.Name(false, blood.Key);
                 _todos.Show(n++).Set(WindowIcons.Glance(WindowIcons.Summary.Blood), WindowIcons.BloodTint(blood.Key),
-                    $"{bn} blood: {open} stat slot{(open > 1 ? "s" : "")} free", "BLOOD", WindowSection.Character, CharacterTab.Blood);
+                    $"{bn} blood: {free} stat slot{(free > 1 ? "s" : "")} free", "BLOOD", WindowSection.Character, CharacterTab.Blood);
             }
         }
         // Daily quest not done yet: target, progress, goal.
@@ -387,7 +387,7 @@ internal sealed class OverviewPage : IWindowPage
                 if (i >= names.Count) { row.Items[col].Visible = false; continue; }
                 // Icons follow the name's position in the stock list; names not found there fall
                 // back to their position in this grid.
-                int stock = System.Array.IndexOf(HudData.Professions, names[i].Name);
+                int stock = Array.IndexOf(HudData.Professions, names[i].Name);
                 // Non-null here because the loop runs only when prof is non-null. A name missing
                 // from the dictionary leaves t null, which the cell shows as "-" with an empty
                 // bar.
@@ -522,10 +522,10 @@ internal sealed class OverviewPage : IWindowPage
         internal void Draw(Fam f)
         {
             bool bound = f != null && f.Bound;
-            bool ed = !HudData.OnEclipseFor("fam");
-            // "bound" or "dismissed" is shown only on the "ed" path; elsewhere a bound familiar
-            // always reads "bound".
-            _label.Set(f == null ? "Familiar" : bound ? "Familiar · " + (!ed || f.Live ? "bound" : "dismissed") : "Familiar");
+            bool linked = !HudData.OnEclipseFor("fam");
+            // "bound" or "dismissed" is shown only while the link serves fam; elsewhere a bound
+            // familiar always reads "bound".
+            _label.Set(f == null ? "Familiar" : bound ? "Familiar · " + (!linked || f.Live ? "bound" : "dismissed") : "Familiar");
             _name.Set(f == null ? W.Gap : bound ? f.Name : "Nothing bound");
             _name.Color = bound ? KTheme.Bone : KTheme.Dim;
             _tagPill.gameObject.SetActive(bound);
@@ -542,12 +542,12 @@ internal sealed class OverviewPage : IWindowPage
             _summon.Visible = hasTarget;
             _summon.Set(KGlyph.Star, bound ? KTheme.Good : KTheme.Ember, bound ? KTheme.Iron : KTheme.Ember);
             _summon.Tip = hasTarget ? "Summon " + QuickSummon.TargetName + (bound ? " (swaps from the bound familiar)" : "") : "";
-            // Off the "ed" path the familiar is always treated as out, and the call button reads
+            // Off the link the familiar is always treated as out, and the call button reads
             // as a plain toggle. Otherwise a missing Live value also counts as out.
-            _out = !ed || (f?.Live ?? true);
+            _out = !linked || (f?.Live ?? true);
             _call.Visible = bound;
-            _call.Set(_out ? KGlyph.Moon : KGlyph.Sun, !ed ? KTheme.Silver : _out ? KTheme.Good : KTheme.Ember, bound && !_out ? KTheme.Ember : KTheme.Iron);
-            _call.Tip = !ed ? "Call or dismiss (stays bound)" : _out ? "Dismiss (stays bound)" : "Call your familiar back";
+            _call.Set(_out ? KGlyph.Moon : KGlyph.Sun, !linked ? KTheme.Silver : _out ? KTheme.Good : KTheme.Ember, bound && !_out ? KTheme.Ember : KTheme.Iron);
+            _call.Tip = !linked ? "Call or dismiss (stays bound)" : _out ? "Dismiss (stays bound)" : "Call your familiar back";
         }
 
         internal void DrawHealth(Fam f)

@@ -101,12 +101,12 @@ internal sealed class QuestsPage : IWindowPage {
         // page is active in the hierarchy.
         if (!Root.gameObject.activeInHierarchy) return;
         _fade.alpha = WindowData.Stale ? 0.6f : 1f;
-        var box = Hud.HudData.Quests;
+        var quests = Hud.HudData.Quests;
         var eclipse = Hud.HudData.OnEclipseFor("quests");
-        // A null box means nothing has arrived yet, which the card shows differently from a box
-        // that has no quest.
-        _daily.Draw(box?.Daily, box == null, eclipse);
-        _weekly.Draw(box?.Weekly, box == null, eclipse);
+        // A null section means nothing has arrived yet, which the card shows differently from a
+        // section that has no quest.
+        _daily.Draw(quests?.Daily, quests == null, eclipse);
+        _weekly.Draw(quests?.Weekly, quests == null, eclipse);
     }
 
     /// <summary>

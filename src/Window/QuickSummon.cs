@@ -106,12 +106,12 @@ internal static class QuickSummon {
         // Null boxes means unknown data, so nothing is pruned.
         if (boxes == null || !Ensure()) return;
         var changed = false;
-        if (_pin.Value != 0 && boxes.Find(_pin.Value).Item1 == null) { _pin.Value = 0; changed = true; }
+        if (_pin.Value != 0 && boxes.Find(_pin.Value).box == null) { _pin.Value = 0; changed = true; }
         if (_lockSet.Count > 0) {
             var stale = new List<int>();
             // Stale IDs are collected first, because a HashSet cannot be modified while it is
             // being enumerated.
-            foreach (var id in _lockSet) if (boxes.Find(id).Item1 == null) stale.Add(id);
+            foreach (var id in _lockSet) if (boxes.Find(id).box == null) stale.Add(id);
             foreach (var id in stale) _lockSet.Remove(id);
             if (stale.Count > 0) { SaveLocks(); changed = true; }
         }

@@ -88,8 +88,8 @@ namespace PrivaFen.Window {
             _huds[4] = new HudCheck(huds.Row("Line Compact", "One line above the hotbar."), s, HudKind.LineCompact, "Shown");
             // Writes both settings together, so they stay equal after any click here.
             _topButtons = Check(huds.Row("Show Combat and Prestige on the top bar", null), s, delegate (bool on) {
-                Settings.Set("IsCombatButtonEnabled", on);
-                Settings.Set("IsPrestigeButtonEnabled", on);
+                Settings.Set(nameof(Settings.IsCombatButtonEnabled), on);
+                Settings.Set(nameof(Settings.IsPrestigeButtonEnabled), on);
                 TopBar.Refresh();
                 Draw();
             });
@@ -98,23 +98,23 @@ namespace PrivaFen.Window {
                 Draw();
             });
             _shiftSlot = Check(huds.Row("Shift spell on the ability bar", "Its icon and cooldown. Turn off Eclipse's Shift slot if you use both."), s, delegate (bool on) {
-                Settings.Set("ShiftCooldownSlot", on);
+                Settings.Set(nameof(Settings.ShiftCooldownSlot), on);
                 Draw();
             });
 
             var input = new Group(right, s, "Input & placement", "Saved on this PC", _groups);
             _blockTyping = Check(input.Row("Block game input while using PrivaFen", "Stops game controls while using PrivaFen."), s, delegate (bool on) {
-                Settings.Set("BlockGameInput", on);
+                Settings.Set(nameof(Settings.BlockGameInput), on);
                 Draw();
             });
             _blockOver = Check(input.Row("Block game input over PrivaFen panels and HUDs", "Hovering any PrivaFen window or HUD pauses movement, so clicks do not also attack. Turn off if HUDs get in your way in fights."), s, delegate (bool on) {
-                Settings.Set("BlockGameInputOverPanels", on);
+                Settings.Set(nameof(Settings.BlockGameInputOverPanels), on);
                 Draw();
             });
             row = input.Row("Shift spell on controller", "Applies on restart. R3 also claims journal rewards.");
             _pad = Seg(row, s, Pads, delegate (int i) {
                 // Saves the button name, not its index.
-                Settings.Set("ShiftSpellPadButton", Pads[i]);
+                Settings.Set(nameof(Settings.ShiftSpellPadButton), Pads[i]);
                 Draw();
             });
 

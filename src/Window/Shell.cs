@@ -678,7 +678,7 @@ namespace PrivaFen.Window
 
             var fam = HudData.Fam;
             _familiar.Set(WindowIcons.Glance(WindowIcons.Summary.Familiar),
-                fam == null ? "unavailable" : fam.Bound ? fam.Name : "None bound",
+                fam == null ? KText.GapText : fam.Bound ? fam.Name : "None bound",
                 fam == null ? KTheme.Dim : KTheme.Bone,
                 fam == null || !fam.Bound ? "" : $"Level {fam.Level} · {(fam.Live ? "summoned" : "dismissed")}",
                 stale, null);

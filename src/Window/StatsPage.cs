@@ -208,7 +208,7 @@ namespace PrivaFen.Window
             W.Spacer(top);
             _onlyValues = new KCheckbox(top, "Only stats with a value", s.FontSmall, delegate (bool on)
             {
-                Settings.Set("StatsOnlyWithValue", on);
+                Settings.Set(nameof(Settings.StatsOnlyWithValue), on);
                 Draw();
             });
             _empty = W.Panel(Root, s.Pad + 6f, 4f);

@@ -145,13 +145,13 @@ internal static class TopBar {
             rowPad.left = rowPad.right = stacked ? 5 : 6;
             rowPad.top = rowPad.bottom = stacked ? 6 : 1;
             if (stacked) {
-                VerticalLayoutGroup pad = row.GetComponent<VerticalLayoutGroup>();
-                pad.padding = rowPad;
-                pad.childAlignment = TextAnchor.UpperCenter;
+                VerticalLayoutGroup layout = row.GetComponent<VerticalLayoutGroup>();
+                layout.padding = rowPad;
+                layout.childAlignment = TextAnchor.UpperCenter;
             } else {
-                HorizontalLayoutGroup pad = row.GetComponent<HorizontalLayoutGroup>();
-                pad.padding = rowPad;
-                pad.childAlignment = TextAnchor.MiddleLeft;
+                HorizontalLayoutGroup layout = row.GetComponent<HorizontalLayoutGroup>();
+                layout.padding = rowPad;
+                layout.childAlignment = TextAnchor.MiddleLeft;
             }
 
             // The lock leads each layout; stacked, it shares a row with the dot.
@@ -167,11 +167,11 @@ internal static class TopBar {
 
             if (stacked) {
                 _dot = Ui.Dot(locks, 8);
-                KText idle = Ui.Text(row, KTheme.FontSmall + 1, KTheme.Bone, TextAlignmentOptions.Center);
-                idle.Style = FontStyles.Bold;
-                idle.Set("K<color=" + KTheme.HexOf(KTheme.Ember) + ">UI</color>");
-                Ui.Size(idle.Rect, 48, 18);
-                OpensOverview(idle);
+                KText title = Ui.Text(row, KTheme.FontSmall + 1, KTheme.Bone, TextAlignmentOptions.Center);
+                title.Style = FontStyles.Bold;
+                title.Set("K<color=" + KTheme.HexOf(KTheme.Ember) + ">UI</color>");
+                Ui.Size(title.Rect, 48, 18);
+                OpensOverview(title);
             } else {
                 KText title = Ui.Text(row, KTheme.FontSmall + 1, KTheme.Bone, TextAlignmentOptions.MidlineLeft);
                 title.Style = FontStyles.Bold;
@@ -249,8 +249,7 @@ internal static class TopBar {
             } else {
                 _combatSwitch = new KSwitch(_body, "Combat", _ => ToggleCombat());
                 Ui.IconButton(_body, KGlyph.Gear, 24, () => CharacterWindow.Open(WindowSection.Settings)).Tip = "Settings";
-                var sizes = new KButton(_body, 24, KButtonStyle.Subtle, false, NextSize);
-                _size = sizes.Label;
+                _size = new KButton(_body, 24, KButtonStyle.Subtle, false, NextSize).Label;
             }
         }
 
@@ -283,19 +282,19 @@ internal static class TopBar {
                 name.Set(label);
             } else {
                 btn = Ui.Size(Ui.Row(_body, 5, 26), -1, 26);
-                var fill2 = btn.gameObject.AddComponent<Image>();
-                fill2.sprite = KitSprites.Rounded;
-                fill2.type = Image.Type.Sliced;
-                fill2.color = KTheme.Charcoal;
+                var bg = btn.gameObject.AddComponent<Image>();
+                bg.sprite = KitSprites.Rounded;
+                bg.type = Image.Type.Sliced;
+                bg.color = KTheme.Charcoal;
                 Button press = btn.gameObject.AddComponent<Button>();
-                press.targetGraphic = fill2;
+                press.targetGraphic = bg;
                 press.navigation = new Navigation { mode = Navigation.Mode.None };
                 press.onClick.AddListener((UnityEngine.Events.UnityAction)(() => Open(menu)));
-                HorizontalLayoutGroup pad = btn.GetComponent<HorizontalLayoutGroup>();
-                var keep = new RectOffset();
-                keep.left = 9;
-                keep.right = 7;
-                pad.padding = keep;
+                HorizontalLayoutGroup layout = btn.GetComponent<HorizontalLayoutGroup>();
+                var padding = new RectOffset();
+                padding.left = 9;
+                padding.right = 7;
+                layout.padding = padding;
                 Ui.Text(btn, KTheme.FontSmall, KTheme.Bone, TextAlignmentOptions.MidlineLeft).Set(label);
                 KitChevron.Add(btn, 9, true);
             }
@@ -321,12 +320,12 @@ internal static class TopBar {
             press.navigation = new Navigation { mode = Navigation.Mode.None };
             // onClick may be null, and then the press does nothing.
             press.onClick.AddListener((UnityEngine.Events.UnityAction)(() => onClick?.Invoke()));
-            VerticalLayoutGroup pad = col.GetComponent<VerticalLayoutGroup>();
-            pad.childAlignment = TextAnchor.MiddleCenter;
-            var keep = new RectOffset();
-            keep.top = 4;
-            keep.bottom = 3;
-            pad.padding = keep;
+            VerticalLayoutGroup layout = col.GetComponent<VerticalLayoutGroup>();
+            layout.childAlignment = TextAnchor.MiddleCenter;
+            var padding = new RectOffset();
+            padding.top = 4;
+            padding.bottom = 3;
+            layout.padding = padding;
             if (icon != null) Ui.Icon(col, icon, 22);
             else {
                 Image glyphImage = Ui.Size(Ui.Node(col, "Glyph"), 18, 18).gameObject.AddComponent<Image>();
@@ -377,15 +376,15 @@ internal static class TopBar {
             _prestige.gameObject.SetActive(Settings.IsPrestigeButtonEnabled);
             _fam.Enabled = Settings.IsCombatButtonEnabled;
             QualeniaSections.Fam fam = HudData.Fam;
-            bool eclipse = !HudData.OnEclipseFor("fam");
-            // _combatOn is null unless eclipse holds and a fam is present. A null value makes
+            bool linked = !HudData.OnEclipseFor("fam");
+            // _combatOn is null unless the link serves fam and a fam is present. A null value makes
             // ToggleCombat go straight to the chat command, and the labels fall back to plain
             // "Combat".
-            _combatOn = eclipse ? fam?.Combat : null;
-            // The combat control needs the setting, a bound fam, and either eclipse or a fallback
+            _combatOn = linked ? fam?.Combat : null;
+            // The combat control needs the setting, a bound fam, and either the link or a fallback
             // that is not read-only.
             bool show = Settings.IsCombatButtonEnabled && fam != null && fam.Bound
-                && (eclipse || CharacterActions.Fallback != FallbackActions.ReadOnly);
+                && (linked || CharacterActions.Fallback != FallbackActions.ReadOnly);
             if (_stackedLayout) {
                 _combatStackedRect.gameObject.SetActive(show);
                 // Three states: on, off, or "Combat" when the state is unknown.

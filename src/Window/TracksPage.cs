@@ -204,7 +204,7 @@ internal sealed class TracksPage : IWindowPage
     /// Every blood uses one shared icon, told apart by tint; weapons use their own icon, untinted.
     /// </summary>
     internal Sprite? IconFor(string key) => _weapon ? WindowIcons.Weapon(key) : WindowIcons.Glance(WindowIcons.Summary.Blood);
-    internal UnityEngine.Color TintFor(string key) => _weapon ? UnityEngine.Color.white : WindowIcons.BloodTint(key);
+    internal Color TintFor(string key) => _weapon ? Color.white : WindowIcons.BloodTint(key);
     internal bool Weapon => _weapon;
 
     // The hero.
@@ -525,7 +525,7 @@ internal sealed class TrackRow
         _icon.Sprite = _page.IconFor(key);
         _icon.Color = _page.TintFor(key);
         _name.Set(WindowData.Name(_page.Weapon, key));
-        _name.Color = isSelected ? UnityEngine.Color.white : (isHeld ? Kit.KTheme.Gold : Kit.KTheme.Bone);
+        _name.Color = isSelected ? Color.white : (isHeld ? Kit.KTheme.Gold : Kit.KTheme.Bone);
         // Every row hides its pill; checking activeSelf first avoids a redundant SetActive on each
         // pooled row per draw.
         if (_tagPill.gameObject.activeSelf)
@@ -534,6 +534,6 @@ internal sealed class TrackRow
         }
         Services.QualeniaSections.Track? track = WindowData.Track(_page.Weapon, key);
         _level.Set(track == null ? "<i><color=" + Hex(Kit.KTheme.Dim) + ">n/a</color></i>" : $"Lv {track.Level}");
-        _level.Color = isSelected ? UnityEngine.Color.white : Kit.KTheme.Silver;
+        _level.Color = isSelected ? Color.white : Kit.KTheme.Silver;
     }
 }
